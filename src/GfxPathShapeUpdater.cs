@@ -200,16 +200,6 @@ namespace RobotStudio.Services.Graphics
             public RsMoveInstruction moveInstruction;
         }
 
-        // Data related to actions such as DrawBrush
-        private class EventData
-        {
-            public Axis axis;
-            public double posArg;
-            public Plane plane;
-            public RsActionInstruction instruction;
-            public int brushNum;
-        }
-
         /// <summary>
         /// PathData holds all the information related to a path and how it should be drawn.
         /// </summary>
@@ -889,6 +879,16 @@ namespace RobotStudio.Services.Graphics
         private static Dictionary<string, Color> _speedColors;
 
         #endregion
+    }
+
+    // Data related to actions such as DrawBrush
+    internal class EventData
+    {
+        public Axis axis;
+        public double posArg;
+        public Plane plane;
+        public RsActionInstruction instruction;
+        public int brushNum;
     }
 
 }

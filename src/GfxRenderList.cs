@@ -20,7 +20,7 @@ namespace RobotStudio.Services.Graphics
         {
             // The constructor takes its own reference, which Dispose releases; the handle is
             // zeroed afterwards.
-            _renderList = GfxInterop.RenderList_Create(primary ? GfxRenderListType.Primary : GfxRenderListType.Temporary);
+            _renderList = GfxInterop.RenderList_Create(primary ? GfxRenderListType.Primary : GfxRenderListType.Secondary);
             GfxInterop.RefCounted_AddRef(_renderList);
         }
 

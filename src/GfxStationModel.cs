@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
-using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
+using ABB.Robotics.Math;
+using ABB.Robotics.RobotStudio.Stations;
 using RobotStudio.API.Internal;
 
 namespace RobotStudio.Services.Graphics
@@ -75,7 +75,7 @@ namespace RobotStudio.Services.Graphics
                     // only station parts still in a project are kept, and the traversal below
                     // re-adds every object whose render states are non-null.
                     _renderStateObjects.RemoveWhere(obj =>
-                        obj.Gfx.ShapeType != GfxShapeType.StationPart || ((DRAVEVIO.Robotics.RobotStudio.ProjectObject)obj).ContainingProject == null);
+                        obj.Gfx.ShapeType != GfxShapeType.StationPart || ((ABB.Robotics.RobotStudio.ProjectObject)obj).ContainingProject == null);
                     _objectMap.Clear();
 
                     TraverseGfxTree(RootObject as IGfxObject);
@@ -89,7 +89,7 @@ namespace RobotStudio.Services.Graphics
                     System.Collections.Generic.HashSet<Part> skinParts = new System.Collections.Generic.HashSet<Part>();
                     foreach (IGfxObject obj in _updateTransforms)
                     {
-                        ReplaceTransform(obj.Gfx.GfxId, obj.Gfx.SpatialMatrix);
+                        ReplaceTransform(obj.Gfx.GfxId, obj.Gfx.SpatialMatrix.Value);
 
                         GraphicComponent gc = obj as GraphicComponent;
                         if (gc != null)
@@ -127,7 +127,7 @@ namespace RobotStudio.Services.Graphics
                     foreach (IGfxObject obj in _updateRenderFlags)
                     {
                         GfxRenderFlags flags = obj.Gfx.RenderFlags;
-                        var projObj = obj as DRAVEVIO.Robotics.RobotStudio.ProjectObject;
+                        var projObj = obj as ABB.Robotics.RobotStudio.ProjectObject;
                         if (projObj != null && !projObj.TagVisible())
                         {
                             // Objects hidden by tag are forced hidden in the renderer without
@@ -157,7 +157,7 @@ namespace RobotStudio.Services.Graphics
 
         private void TraverseGfxTree(IGfxObject obj)
         {
-            var projObj = obj as DRAVEVIO.Robotics.RobotStudio.ProjectObject;
+            var projObj = obj as ABB.Robotics.RobotStudio.ProjectObject;
             var gfxData = obj.Gfx;
 
             int gfxId = gfxData.GfxId;
@@ -268,12 +268,12 @@ namespace RobotStudio.Services.Graphics
             }
         }
 
-        public DRAVEVIO.Robotics.RobotStudio.ProjectObject LookupObject(int gfxId)
+        public ABB.Robotics.RobotStudio.ProjectObject LookupObject(int gfxId)
         {
             // Returns null when the id is unknown or the object is not a ProjectObject. The map is
             // filled only by full rebuilds, so ids added since the last one are not found.
             _objectMap.TryGetValue(gfxId, out IGfxObject gfxObject);
-            return gfxObject as DRAVEVIO.Robotics.RobotStudio.ProjectObject;
+            return gfxObject as ABB.Robotics.RobotStudio.ProjectObject;
         }
 
         private void UpdateBoneMatrices(Part part)

@@ -140,6 +140,55 @@ namespace RobotStudio.Services.Graphics
 		}
 	}
 
+	internal struct GfxColor
+	{
+		public float r, g, b, a;
+
+		public GfxColor(System.Drawing.Color c)
+		{
+			r = c.R / 255.0f;
+			g = c.G / 255.0f;
+			b = c.B / 255.0f;
+			a = c.A / 255.0f;
+		}
+
+		public GfxColor(float _r, float _g, float _b, float _a)
+		{
+			r = _r;
+			g = _g;
+			b = _b;
+			a = _a;
+		}
+
+		/// <summary>
+		/// Components outside 0..1 are clamped, e.g. a = -0.2 gives alpha 0.
+		/// </summary>
+		public System.Drawing.Color ToApi()
+		{
+			Func<float, int> c = v => (int)(Math.Max(0.0f, Math.Min(1.0f, v)) * 255.0f + 0.5f);
+			return System.Drawing.Color.FromArgb(c(a), c(r), c(g), c(b));
+		}
+	}
+
+	/// <summary>
+	/// Axis-aligned box in millimetres; min greater than max means empty.
+	/// </summary>
+	internal struct GfxBoundingBox
+	{
+		public GfxVector3 min, max;
+
+		public GfxBoundingBox(BoundingBox box)
+		{
+			min = GfxVector3.FromPoint(box.min);
+			max = GfxVector3.FromPoint(box.max);
+		}
+
+		public BoundingBox ToApi()
+		{
+			return new BoundingBox(min.ToPoint(), max.ToPoint());
+		}
+	}
+
 	internal struct GfxRay
 	{
 		public GfxVector3 origin, direction;
@@ -222,6 +271,44 @@ namespace RobotStudio.Services.Graphics
 	}
 
 	#endregion // PrimitiveStructs
+
+	/// <summary>
+	/// Result of a collision query, lengths in millimetres. Returned by value, so it stays blittable.
+	/// </summary>
+	internal struct GfxCollisionResult
+	{
+		public int type;
+		public GfxVector3 point1, point2;
+		public float distance;
+
+		public CollisionResult ToApi()
+		{
+			return new CollisionResult { Type = (Stations.CollisionType)type, Point1 = point1.ToPoint(), Point2 = point2.ToPoint(), Distance = distance * 0.001 };
+		}
+	}
+
+	internal enum GfxFrameType
+	{
+		CoordSys,
+		Rectangle,
+	}
+
+	/// <summary>
+	/// CoordSys: axes p0-p1, p2-p3, p4-p5 coloured c0..c5. Rectangle: corners p0..p3 (c0..c3),
+	/// centre p4. Positions in millimetres.
+	/// </summary>
+	internal struct GfxFrameShapeData
+	{
+		public GfxFrameType type;
+		public int gfxId;
+		public float lineWidth;
+		public GfxVector3 p0, p1, p2, p3, p4, p5;
+		public GfxColor c0, c1, c2, c3, c4, c5;
+		[MarshalAs(UnmanagedType.LPWStr)]
+		public string label;
+		public float labelSize;
+		public bool coordLabels;
+	}
 
 	/// <summary>
 	/// Structures passed in and out of interop calls.
@@ -335,6 +422,11 @@ namespace RobotStudio.Services.Graphics
 		}
 	}
 
+	internal enum GfxEffectType
+	{
+		Default,
+	}
+
 	internal struct GfxEffectData
 	{
 		public GfxEffectType		type;
@@ -378,6 +470,36 @@ namespace RobotStudio.Services.Graphics
 				BlendMode = blendMode,
 				TextureLuminosity = textureLuminosity,
 			};
+		}
+	}
+
+	/// <summary>
+	/// One face of a geometry shape. The buffers belong to the engine: Dispose hands them back once.
+	/// </summary>
+	internal struct GfxFaceData
+	{
+		public int numVertices;
+		public IntPtr pVertices;
+		public IntPtr pNormals;
+		public IntPtr pTexCoords;
+		public IntPtr pVertexWeights;
+		public IntPtr pVertexWeightIndices;
+		public int numCenterPoints;
+		public IntPtr pCenterPoints;
+		public int numMidPoints;
+		public IntPtr pMidPoints;
+		public int numEndPoints;
+		public IntPtr pEndPoints;
+		public int numTriIndices;
+		public IntPtr pTriIndices;
+		public int numWireIndices;
+		public IntPtr pWireIndices;
+		public GfxEffectData effect;
+		public Stations.MeshFlags flags;
+
+		public void Dispose()
+		{
+			GfxInterop.GeoShape_FreeFaceData(ref this);
 		}
 	}
 

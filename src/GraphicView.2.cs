@@ -396,8 +396,8 @@ namespace RobotStudio.Services.Graphics
 			{
 				for (int y = top; y <= bottom; y += (bottom - top) / 4)
 				{
-					PickRay ray = PickRayFromScreenPos(x, y, 1);
-					PickResult? res = SimplePick(ray, PickResultType.FloorMask | PickResultType.BodyMask, true, false);
+					PickRay sampleRay = PickRayFromScreenPos(x, y, 1);
+					PickResult? res = SimplePick(sampleRay, PickResultType.FloorMask | PickResultType.BodyMask, true, false);
 					if (res.HasValue)
 					{
 						if (res.Value.Point.HasValue)

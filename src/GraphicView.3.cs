@@ -42,6 +42,28 @@ namespace RobotStudio.Services.Graphics
 		}
 
 		[ExcludeFromCodeCoverage]
+		private static void Init3Dx2()
+		{
+			_3DxDevice = new Device();
+			_3DxSensor = _3DxDevice.Sensor;
+			_3DxSensor.SensorInput += _3DxSensor_SensorInput;
+			_3DxDevice.Connect();
+		}
+
+		[ExcludeFromCodeCoverage]
+		private static void Shutdown3Dx()
+		{
+			if (_3DxDevice == null)
+			{
+				return;
+			}
+			_3DxSensor.SensorInput -= _3DxSensor_SensorInput;
+			_3DxDevice.Disconnect();
+			_3DxSensor = null;
+			_3DxDevice = null;
+		}
+
+		[ExcludeFromCodeCoverage]
 		static void _3DxSensor_SensorInput()
 		{
 			if (_activeView == null)

@@ -537,6 +537,7 @@ namespace RobotStudio.Services.Graphics
             int minWaitTime = int.MaxValue;
             while (true)
             {
+                activeStereoMode = ActiveStereoView != null ? ActiveStereoView._stereoMode : GraphicStereoMode.None;
                 int waitTime = -1;
                 if (minWaitTime < int.MaxValue)
                 {

@@ -233,7 +233,8 @@ namespace RobotStudio.Services.Graphics
         HighlightAndOutline     = 0x03,
         Hide                    = 0x04,
         Effect                  = 0x08,
-        ClipPlane               = 0x10
+        ClipPlane               = 0x10,
+        Transparent             = 0x20
     }
 
     /// <summary>
@@ -304,6 +305,20 @@ namespace RobotStudio.Services.Graphics
         public bool AutoAlpha;
     }
 
+    /// <summary>
+    /// Camera of a view: look points in millimetres, field of view in degrees (longer side).
+    /// A zero vLookDir means the direction from vLookFrom to vLookAt.
+    /// </summary>
+    internal struct GfxCamera
+    {
+        public GfxVector3 vLookFrom;
+        public GfxVector3 vLookAt;
+        public GfxVector3 vUp;
+        public GfxVector3 vLookDir;
+        public float fFOV;
+        public GraphicProjection projection;
+    }
+
     internal struct GfxViewData
     {
         /// <summary>
@@ -348,6 +363,17 @@ namespace RobotStudio.Services.Graphics
         public int viewId;
         public float pixelConst2;
         public GraphicProjection projection;
+    }
+
+    /// <summary>
+    /// Device restriction, parsed by name from the GraphicsDeviceType setting.
+    /// </summary>
+    internal enum GfxDeviceType
+    {
+        Default = 0,
+        Hardware = 1,
+        Reference = 2,
+        Warp = 3,
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using DRAVEVIO.Robotics.Math;
+using ABB.Robotics.Math;
 
 namespace RobotStudio.Services.Graphics
 {

@@ -1,15 +1,13 @@
-using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio.UI;
-using RobotStudio.Interop.Graphics;
+using ABB.Robotics.Math;
 using System;
 using System.Threading;
 using RobotStudio.API.Internal;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
-using DRAVEVIO.Robotics.RobotStudio.Stations.Forms;
+using ABB.Robotics.RobotStudio.Stations;
+using ABB.Robotics.RobotStudio.Stations.Forms;
 using System.Drawing;
 using System.Linq;
-using Matrix4 = DRAVEVIO.Robotics.Math.Matrix4;
-using Vector3 = DRAVEVIO.Robotics.Math.Vector3;
+using Matrix4 = ABB.Robotics.Math.Matrix4;
+using Vector3 = ABB.Robotics.Math.Vector3;
 
 namespace RobotStudio.Services.Graphics
 {
@@ -191,7 +189,7 @@ namespace RobotStudio.Services.Graphics
                 {
                     // The exception is logged and swallowed, so one failing frame does not stop
                     // later updates on the UI thread.
-                    DRAVEVIO.Robotics.RobotStudio.Diagnostics.ApplicationLogger.LogExceptionOnce(ex, true);
+                    ABB.Robotics.RobotStudio.Diagnostics.ApplicationLogger.LogExceptionOnce(ex, true);
                 }
                 finally
                 {

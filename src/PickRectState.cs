@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using DRAVEVIO.Robotics.Math;
+using ABB.Robotics.Math;
 using RobotStudio.API;
 using RobotStudio.API.Internal;
 

@@ -1,4 +1,4 @@
-using DRAVEVIO.Robotics.RobotStudio;
+using ABB.Robotics.RobotStudio;
 
 namespace RobotStudio.Services.Graphics
 {

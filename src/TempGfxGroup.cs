@@ -1,7 +1,6 @@
 using System.Collections.Generic;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
-using DRAVEVIO.Robotics.RobotStudio.Stations.Forms;
-using DRAVEVIO.Robotics.RobotStudio.UI;
+using ABB.Robotics.RobotStudio.Stations;
+using ABB.Robotics.RobotStudio.Stations.Forms;
 
 namespace RobotStudio.Services.Graphics
 {

@@ -1,4 +1,5 @@
 using ABB.Robotics.Math;
+using ABB.Robotics.RobotStudio;
 using ABB.Robotics.RobotStudio.Stations;
 using RobotStudio.API.Internal;
 using System.Collections.Generic;

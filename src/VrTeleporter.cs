@@ -1,6 +1,6 @@
-using DRAVEVIO.Robotics.Math;
-using DRAVEVIO.Robotics.RobotStudio.Stations;
-using DRAVEVIO.Robotics.RobotStudio.Stations.Forms;
+using ABB.Robotics.Math;
+using ABB.Robotics.RobotStudio.Stations;
+using ABB.Robotics.RobotStudio.Stations.Forms;
 using RobotStudio.API.Internal;
 using System.Drawing;
 using System.Linq;

@@ -8,6 +8,8 @@ namespace RobotStudio.Services.Graphics
 {
     internal static class Win32
     {
+        public const int ERROR_SUCCESS = 0;
+
         /// <summary>
         /// The high bit of the result is set while the key is down at the time of the call.
         /// </summary>
