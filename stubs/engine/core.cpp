@@ -76,14 +76,16 @@ void RWLock::unlock(bool write) {
 
 // ---- engine, device ----
 static std::u16string u16(const char16_t* s) { return s ? std::u16string(s) : std::u16string(); }
-void reportError(const char* msg, int severity) {
-	LOCK;
-	if (!g_host) return;
+void reportError(const char* msg, int severity) {   // called without holding g_lock
+	void* host;
+	{ LOCK; host = g_host; if (host) ((uint32_t(*)(void*))vfn(host, 1))(host); }
+	if (!host) return;
 	size_t n = strlen(msg);   // BSTR: 4-byte byte length, UTF-16 text, 2 zero bytes; points after the length
 	char* b = (char*)calloc(1, 4 + 2 * n + 2);
 	*(uint32_t*)b = (uint32_t)(2 * n);
 	for (size_t i = 0; i < n; i++) ((char16_t*)(b + 4))[i] = (unsigned char)msg[i];
-	((HRESULT(*)(void*, char16_t*, int32_t))vfn(g_host, 3))(g_host, (char16_t*)(b + 4), severity);
+	((HRESULT(*)(void*, char16_t*, int32_t))vfn(host, 3))(host, (char16_t*)(b + 4), severity);
+	((uint32_t(*)(void*))vfn(host, 2))(host);
 	free(b);
 }
 static bool envIs(const char* name, const char* value) { const char* v = getenv(name); return v && !strcasecmp(v, value); }

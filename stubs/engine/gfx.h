@@ -170,7 +170,9 @@ template <class F> void walk(RenderList* rl, F f) {
 extern std::recursive_mutex g_lock;
 extern unsigned g_generation;   // bumped on every change that needs a redraw
 #define LOCK std::lock_guard<std::recursive_mutex> _guard(g_lock)
-void reportError(const char* msg, int severity);
+void reportError(const char* msg, int severity);   // IGfxHost.OnError; call without g_lock held
+API BOOL OculusRiftConnected();
+API BOOL OpenVRConnected();
 inline void* vfn(void* com, int i) { return (*(void***)com)[i]; }   // COM vtable slot
 Effect* faceEffect(const Face& f);
 Color faceColor(const Face& f);
