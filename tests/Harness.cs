@@ -81,6 +81,36 @@ namespace Graphics.Tests
 		}
 
 		/// <summary>
+		/// A box of the given edge (m) with its corner at the origin, in the engine stand-in's
+		/// geometry stream format: one body, one face, 8 vertices, 12 triangles.
+		/// </summary>
+		public static MemoryStream BoxStream(double size, int bodyId = 1, int faceId = 2)
+		{
+			var ms = new MemoryStream();
+			var w = new BinaryWriter(ms);
+			w.Write(new[] { (byte)'G', (byte)'F', (byte)'X', (byte)'S' });
+			w.Write(1u); w.Write(1u); w.Write(1u); w.Write(bodyId); w.Write(1u);
+			w.Write(faceId); w.Write(0); w.Write((int)PickResultType.Surface);
+			foreach (float c in new[] { .5f, .5f, .5f, 1, .7f, .7f, .7f, 1, 0, 0, 0, 1, 0, 0, 0, 1 })
+				w.Write(c);
+			w.Write(10); w.Write(0); w.Write(0f);
+			w.Write(8u);
+			for (int i = 0; i < 8; i++)
+				foreach (int bit in new[] { 1, 2, 4 })
+					w.Write((i & bit) != 0 ? (float)(size * 1000) : 0f);
+			w.Write(0u);
+			int[] tris = { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+			w.Write((uint)tris.Length);
+			foreach (int t in tris)
+				w.Write(t);
+			w.Write(0u);
+			ms.Position = 0;
+			return ms;
+		}
+
+		public static IGfxGeoShape LoadBox(double size) => Service.ShapeFactory.LoadGeoShape(BoxStream(size), null, 0, 1);
+
+		/// <summary>
 		/// A station with a frame, a work object with four targets, a path of three moves (the
 		/// last circular), a light, a camera and a part without a shape.
 		/// </summary>
@@ -101,7 +131,7 @@ namespace Graphics.Tests
 			path.Add(new RsMoveInstruction("MoveC", MotionType.Circular, ("CirPoint", "Target_3"), ("ToPoint", "Target_2"), ("Speed", "v200"), ("Zone", "fine"), ("WObj", "wobj1")));
 			station.Add(new Light("Light1") { Type = LightType.Spot, CastShadows = true }).Gfx.Matrix = new Matrix4(new Vector3(0, 0, 2));
 			station.Add(new Camera("Camera1")).SetView(Vector3.ZeroVector, new Vector3(2, 2, 1.5), Vector3.ZVector);
-			station.Add(new Part("Part1"));
+			station.Add(new Part("Part1")).Gfx.Shape = (IGfxShape)LoadBox(0.1);
 			return station;
 		}
 	}
