@@ -791,9 +791,9 @@ namespace RobotStudio.Services.Graphics
                             if (normal.Dot(v1.Cross(v2)) < 0)
                                 angle = 2 * Math.PI - angle;
 
-                            // Tiny arcs of at most half a turn are drawn through the mid point
-                            // only.
-                            if (radius <= 5 && angle <= Math.PI && angle >= -Math.PI)
+                            // Tiny arcs (radius up to 5 mm) of at most half a turn are drawn
+                            // through the mid point only.
+                            if (radius <= 0.005 && angle <= Math.PI && angle >= -Math.PI)
                             {
                                 curSeg.vertices.Add(midPoint);
                             }

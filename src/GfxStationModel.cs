@@ -89,7 +89,10 @@ namespace RobotStudio.Services.Graphics
                     System.Collections.Generic.HashSet<Part> skinParts = new System.Collections.Generic.HashSet<Part>();
                     foreach (IGfxObject obj in _updateTransforms)
                     {
-                        ReplaceTransform(obj.Gfx.GfxId, obj.Gfx.SpatialMatrix.Value);
+                        // Objects without a spatial matrix push nothing; the spatial ones below get
+                        // their own SpatialMatrixChanged.
+                        if (obj.Gfx.SpatialMatrix.HasValue)
+                            ReplaceTransform(obj.Gfx.GfxId, obj.Gfx.SpatialMatrix.Value);
 
                         GraphicComponent gc = obj as GraphicComponent;
                         if (gc != null)

@@ -325,7 +325,7 @@ namespace RobotStudio.Services.Graphics
 				return;
 			}
 			Examining = false;
-			FlyTo(_preExamineCamera.vLookAt.ToPoint(), _preExamineCamera.vLookFrom.ToPoint(), time);
+			FlyTo(_preExamineCamera.vLookAt.ToPoint(), _preExamineCamera.vLookFrom.ToPoint(), time, _preExamineCamera.vUp.ToDirection());
 		}
 
 		public void Zoom(double dX, double time)
@@ -416,7 +416,7 @@ namespace RobotStudio.Services.Graphics
 				minDist = (LookAt - LookFrom).Length();
 			}
 
-			double fov = MathUtils.VertFovFromMaxFov(_camera.fFOV, Width, Height);
+			double fov = MathUtils.VertFovFromMaxFov(_camera.fFOV, Width, Height) * Math.PI / 360;
 			double centerY = Height / 2;
 
 			// Converts the rectangle's top and bottom rows to view angles to find the visible

@@ -283,15 +283,15 @@ namespace RobotStudio.Services.Graphics
 			}
 
 			// The floor is tested on the z=0 plane only when the ray points down or the floor is
-			// opaque. It wins only if it is nearer than any scene hit and inside the floor
-			// rectangle.
+			// opaque. It wins only if it is in front of the eye, nearer than any scene hit and
+			// inside the floor rectangle.
 			if (type.HasFlag(PickResultType.FloorMask) && ShowFloor && (ray.Ray.direction.z < 0 || FloorColor.A == 255))
 			{
 				double floorY = -ray.Ray.origin.z / ray.Ray.direction.z;
 				Vector3 floorPoint = ray.Ray.origin + ray.Ray.direction * floorY;
 				floorPoint.z = 0;
 
-				if (floorY < closestResult.Distance)
+				if (floorY >= 0 && floorY < closestResult.Distance)
 				{
 					if (FloorSize.Left <= floorPoint.x && floorPoint.x <= FloorSize.Right
 						&& FloorSize.Top <= floorPoint.y && floorPoint.y <= FloorSize.Bottom)

@@ -1200,7 +1200,7 @@ namespace RobotStudio.Services.Graphics
 				var clipSpace = _cameraData.projectionTf.ToApi(false) * _cameraData.viewTf.ToApi(true);
 				var v = new Vector3(clipSpace * new Vector4(point, 1), true);
 
-				return new System.Drawing.Point((int)(.5 * (v.x + 1) * Width), (int)(.5 * (v.y * 1) * Height));
+				return new System.Drawing.Point((int)(.5 * (v.x + 1) * Width), (int)(.5 * (1 - v.y) * Height));
 			}
 		}
 

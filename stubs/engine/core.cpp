@@ -214,3 +214,14 @@ API BOOL RenderList_GetTransform(RenderList* rl, int32_t id, M4* m) {
 
 // Test read-back: number of commands (push, shape, pop) in a render list.
 API int32_t Test_RenderListCommandCount(RenderList* rl) { LOCK; return rl ? (int32_t)rl->cmds.size() : 0; }
+// Test read-back: render state types of a render list (up to max), returns their count.
+API int32_t Test_RenderListStates(RenderList* rl, int32_t* types, int32_t max) { LOCK; int n = 0; for (auto& s : rl->states) { if (n < max) types[n] = s.type; n++; } return n; }
+// Test read-back: flags of the commands of item id and its bone count (-1: no such item).
+API int32_t Test_RenderListItem(RenderList* rl, int32_t id, int32_t* flags) {
+	LOCK; int n = -1; *flags = 0;
+	for (auto& c : rl->cmds) if (c.id == id && c.op != Cmd::Pop) { *flags |= c.flags; n = std::max(n, (int)c.bones.size()); }
+	return n;
+}
+API int32_t Test_RefCount(Obj* o) { LOCK; return o ? o->refs : 0; }
+API uint32_t Test_TexturePixel(Texture* t, int32_t x, int32_t y) { LOCK; int w = t ? t->data.width : 0; return t && x >= 0 && x < w && y >= 0 && (size_t)(y * w + x) < t->pixels.size() ? t->pixels[y * w + x] : 0; }
+API BOOL Test_SpriteElement(Sprite* s, int32_t i, SpriteElement* out) { LOCK; if (!s || i < 0 || i >= (int)s->elements.size()) return 0; *out = s->elements[i]; return 1; }

@@ -137,6 +137,7 @@ struct Shape : Obj {
 	BBox extra = emptyBox();          // extent not given by vertices (particles, markups)
 	int changes = 0; bool dynamic = false;
 	FrameShapeData frame{}; MarkupData markup{}; ParticleData particles{};
+	std::vector<SegmentData> segs; std::vector<std::u16string> segLabels;   // path segments as given (read back by Test_ShapeData)
 	RWLock lock;
 	Mesh& mesh() { if (lods.empty()) lods.resize(1); return lods[0]; }
 };

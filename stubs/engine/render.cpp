@@ -13,6 +13,7 @@ struct Renderer {
 };
 static uint32_t g_ovrInput; static VRTracking g_tracking; static bool g_hasTracking;
 static float g_haptic[2]; static int g_hapticCount;
+static int g_ovrRecenters, g_ovrDebugToggles;
 
 // ---- view data ----
 static void calcView(Renderer& r) {
@@ -357,8 +358,8 @@ API int32_t CollisionDetector_IntersectVolume(Shape* s, M4 tf, BBox box, M4 boxT
 
 // ---- VR ----
 API uint32_t ViewRenderer_OvrGetInputState(Renderer*) { LOCK; return g_ovrInput; }
-API void ViewRenderer_OvrRecenterPose(Renderer* r) { LOCK; r->lastGen = 0; }   // no tracked pose to recenter: just redraw
-API void ViewRenderer_OvrToggleDebugDisplay(Renderer* r) { LOCK; r->ovrDebug = !r->ovrDebug; r->lastGen = 0; }
+API void ViewRenderer_OvrRecenterPose(Renderer* r) { LOCK; r->lastGen = 0; g_ovrRecenters++; }   // no tracked pose to recenter: just redraw
+API void ViewRenderer_OvrToggleDebugDisplay(Renderer* r) { LOCK; r->ovrDebug = !r->ovrDebug; r->lastGen = 0; g_ovrDebugToggles++; }
 // Tracking: what Test_SetVrState gave, else the headset at the camera and no controllers.
 API void ViewRenderer_OpenVRGetTrackingData(Renderer* r, VRTracking* t) {
 	LOCK;
@@ -378,3 +379,4 @@ API BOOL Test_RendererInfo(Renderer* r, Camera* cam, ViewSettings* vs, int32_t* 
 }
 API int32_t Test_LastHaptics(float* left, float* right) { LOCK; *left = g_haptic[0]; *right = g_haptic[1]; return g_hapticCount; }
 API void Test_SetVrState(uint32_t ovrInput, const VRTracking* t) { LOCK; g_ovrInput = ovrInput; g_hasTracking = t != nullptr; if (t) g_tracking = *t; }
+API int32_t Test_OvrCounts(int32_t* debugToggles) { LOCK; *debugToggles = g_ovrDebugToggles; return g_ovrRecenters; }

@@ -110,7 +110,19 @@ API void Shape_AddPathSegment(Shape* s, SegmentData d) {
 	for (int i = 1; i < (int)f.v.size(); i++) { f.wire.push_back(i - 1); f.wire.push_back(i); }
 	s->mesh().bodies.push_back(Body{ d.gfxId > 0 ? d.gfxId : 0, { f } });
 	if (d.pZone) s->children.push_back(Ref<Shape>((Shape*)d.pZone));
+	s->segLabels.push_back(u16(d.label)); d.pVertices = nullptr; d.label = nullptr; s->segs.push_back(d);
 	changed(s);
+}
+// Test read-back: the text of the shape (child >= 0: of that child), or with seg >= 0 that path
+// segment as given (no vertices) and its label; returns the number of path segments.
+API int32_t Test_ShapeData(Shape* s, int32_t child, int32_t seg, SegmentData* out, char16_t* text, int32_t n) {
+	LOCK;
+	if (s && child >= 0) s = child < (int)s->children.size() ? s->children[child].p : nullptr;
+	if (!s) return -1;
+	std::u16string t = s->text;
+	if (seg >= 0 && seg < (int)s->segs.size()) { *out = s->segs[seg]; t = s->segLabels[seg]; }
+	if (text && n > 0) { size_t k = std::min(t.size(), (size_t)n - 1); t.copy(text, k); text[k] = 0; }
+	return (int32_t)s->segs.size();
 }
 API void Shape_AddPathFrame(Shape* s, FrameShapeData d) { LOCK; if (s) { s->mesh().bodies.push_back(frameBody(d)); changed(s); } }
 API Shape* Shape_Clone(Shape* s) { LOCK; return s ? cloneShape(*s) : nullptr; }

@@ -1,0 +1,338 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Drawing;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using ABB.Robotics.Math;
+using ABB.Robotics.RobotStudio.Stations.Forms;
+using Microsoft.Win32;
+using RobotStudio.API.Internal;
+using RobotStudio.Services.Graphics;
+using TDx.TDxInput;
+using Windows7.Multitouch.WinForms;
+using Xunit;
+
+namespace Graphics.Tests
+{
+	public class NavigationTests
+	{
+		const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+		static readonly Type X11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+
+		// Mono's X11 driver keeps what Control.MouseButtons/ModifierKeys read here (Xvfb has no input).
+		static void Hold(MouseButtons mb, Keys mods)
+		{
+			X11.GetField("MouseState", Any).SetValue(null, mb);
+			object kb = X11.GetField("Keyboard", Any).GetValue(null);
+			var table = (byte[])kb.GetType().GetField("key_state_table", Any).GetValue(kb);
+			table[0x10] = (byte)((mods & Keys.Shift) != 0 ? 0x80 : 0);
+			table[0x11] = (byte)((mods & Keys.Control) != 0 ? 0x80 : 0);
+		}
+
+		static void Call(GraphicView v, string name, object args) =>
+			Harness.Ui(() => typeof(GraphicView).GetMethod(name, Any).Invoke(v, new[] { args }));
+
+		static MouseEventArgs At(MouseButtons b, int x, int y, int d = 0) => new MouseEventArgs(b, 1, x, y, d);
+
+		static Rectangle band;
+
+		// Presses b with mods at path[0] (the pointer too), moves along path, releases; returns the
+		// last cursor and keeps the last rubberband.
+		static Cursor Drag(GraphicView v, MouseButtons b, Keys mods, params Point[] path)
+		{
+			Harness.Ui(() => Cursor.Position = v.PointToScreen(path[0]));
+			Hold(b, mods);
+			Cursor seen = null;
+			try
+			{
+				Call(v, "OnMouseDown", At(b, path[0].X, path[0].Y));
+				foreach (Point p in path)
+				{
+					Call(v, "OnMouseMove", At(b, p.X, p.Y));
+					seen = Harness.Ui(() => v.Cursor);
+					band = Field<Rectangle>(v, "_rubberbandRect");
+				}
+			}
+			finally
+			{
+				Hold(MouseButtons.None, Keys.None);
+			}
+			Point end = path[path.Length - 1];
+			Call(v, "OnMouseUp", At(b, end.X, end.Y));
+			return seen;
+		}
+
+		static void WithEnv(string name, string value, Action a)
+		{
+			Environment.SetEnvironmentVariable(name, value);
+			try { a(); }
+			finally { Environment.SetEnvironmentVariable(name, null); }
+		}
+
+		static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
+		static double Dist(GraphicView v) => (v.LookAt - v.LookFrom).Length();
+		static GraphicView NewCamView()
+		{
+			GraphicView v = Harness.NewView();
+			Harness.Ui(() => v.FlyTo(Vector3.ZeroVector, new Vector3(3, 0, 1)));
+			v.Redraw(true, true);
+			return v;
+		}
+		static Cursor StateCursor<T>(GraphicView v) => v.ViewStates.OfType<T>().Cast<GfxViewState>().Single().Cursor;
+
+		[Fact]
+		public void MouseDragsZoomRotateAndPanByButtonsAndModifiers()
+		{
+			GraphicView v = NewCamView();
+			Point c = new Point(200, 150);
+			double d0 = Dist(v);
+			Cursor seen = Drag(v, MouseButtons.Middle, Keys.None, c, new Point(240, 150));
+			Assert.Same(StateCursor<ZoomState>(v), seen);
+			Assert.True(Dist(v) < d0 * 0.7);
+			Assert.False(Harness.Ui(() => v.Capture));
+
+			Vector3 at = v.LookAt, dir = v.LookAt - v.LookFrom;
+			Drag(v, MouseButtons.Left, Keys.Control, c, new Point(260, 150));
+			Assert.True((v.LookAt - at).Length() > 1e-3);
+			Assert.True(((v.LookAt - v.LookFrom) - dir).Length() < 1e-6);
+
+			// Middle+left outranks the middle button's zoom: it orbits about the look-at point.
+			at = v.LookAt; d0 = Dist(v);
+			seen = Drag(v, MouseButtons.Middle | MouseButtons.Left, Keys.None, c, new Point(260, 150));
+			Assert.Same(StateCursor<RotateState>(v), seen);
+			Assert.True((v.LookAt - at).Length() < 1e-6 && Math.Abs(Dist(v) - d0) < 1e-6);
+			Assert.True(((v.LookAt - v.LookFrom) - dir).Length() > 1e-3);
+			Harness.Close(v);
+		}
+
+		[Fact]
+		public void HeldKeysNavigateOnTheTimerUntilReleased()
+		{
+			GraphicView v = NewCamView();
+			double d0 = Dist(v);
+			WithEnv("GFX_KEYS", ((int)Keys.PageUp).ToString(), () =>
+			{
+				Call(v, "OnKeyDown", new KeyEventArgs(Keys.PageUp));
+				Thread.Sleep(300);
+			});
+			Call(v, "OnKeyUp", new KeyEventArgs(Keys.PageUp));
+			double d1 = Dist(v);
+			Assert.True(d1 < d0 * 0.9);
+			Thread.Sleep(150);
+			Assert.Equal(d1, Dist(v));
+			Harness.Close(v);
+		}
+
+		[Fact]
+		public void ZoomRectangleKeepsTheViewsAspectAndZoomsOnRelease()
+		{
+			GraphicView v = NewCamView();
+			double d0 = Dist(v);
+			Drag(v, MouseButtons.Right, Keys.Shift, new Point(100, 100), new Point(200, 110));
+			Assert.Equal(new Rectangle(100, 100, 100, 75), band);
+			Assert.Equal(Rectangle.Empty, Field<Rectangle>(v, "_rubberbandRect"));
+			Thread.Sleep(400);
+			v.Redraw(true, true);
+			Assert.True(Dist(v) < d0 * 0.5);
+			Harness.Close(v);
+		}
+
+		[Fact]
+		public void PickRectangleRaisesTheRectangleOrClicksUnder4Pixels()
+		{
+			GraphicView v = NewCamView();
+			var rects = new List<MouseRectangleEventArgs>();
+			var downs = new List<Point>();
+			Harness.Ui(() => { v.MouseRectangle += (s, e) => rects.Add(e); v.MouseDown += (s, e) => downs.Add(e.Location); });
+			WithEnv("GFX_KEYS", ((int)Keys.A).ToString(), () => Drag(v, MouseButtons.Left, Keys.Shift, new Point(50, 60), new Point(150, 20)));
+			Drag(v, MouseButtons.Left, Keys.Shift, new Point(50, 60), new Point(52, 63));
+			Assert.Single(rects);
+			Assert.Equal(new Rectangle(50, 20, 100, 40), rects[0].Rectangle);
+			Assert.Equal(new[] { Keys.A }, rects[0].Keys);
+			Assert.Equal(new[] { new Point(51, 61) }, downs);
+			Harness.Close(v);
+		}
+
+		[Fact]
+		public void LeavingWhileCapturedEndsStateAndWheelZooms12PercentTowardCursor()
+		{
+			GraphicView v = NewCamView();
+			Harness.Ui(() => Cursor.Position = v.PointToScreen(new Point(200, 150)));
+			Hold(MouseButtons.Middle, Keys.None);
+			Call(v, "OnMouseDown", At(MouseButtons.Middle, 200, 150));
+			bool captured = Harness.Ui(() => v.Capture);
+			Call(v, "OnMouseLeave", EventArgs.Empty);
+			Hold(MouseButtons.None, Keys.None);
+			Assert.True(captured);
+			Assert.Null(Field<GfxViewState>(v, "_currentViewState"));
+			Assert.Same(v.DefaultCursor, Harness.Ui(() => v.Cursor));
+
+			double d0 = Dist(v);
+			Vector3 at = v.LookAt;
+			Call(v, "OnMouseWheel", At(MouseButtons.None, 350, 150, 120));
+			Assert.Equal(0.88, Dist(v) / d0, 6);
+			// The cursor is right of centre: the look-at point moves to the view's right.
+			Vector3 right = (v.LookAt - v.LookFrom).Cross(v.UpVec);
+			Assert.True((v.LookAt - at).Dot(right) > 0);
+			Harness.Close(v);
+		}
+
+		[DllImport("GfxEngine")] static extern bool Test_SpriteElement(IntPtr sprite, int i, out GfxSpriteElement e);
+
+		static void MoveTo(GraphicView v, int x, int y) => Drag(v, MouseButtons.None, Keys.None, new Point(x, y));
+
+		static float Width(GfxButton b) => Test_SpriteElement(b.NativeSprite, 1, out var e) ? e.Size.u : -1;
+
+		[Fact]
+		public void OverlayButtonsFadeWithDistanceGrowWhenTrackedAndClick()
+		{
+			GraphicView v = NewCamView();
+			var b = (GfxButton)Harness.Ui(() => Harness.Service.CreateButton(10, 10, new Bitmap(32, 32)));
+			var tracked = new List<IApiGfxButton>();
+			var clicks = new List<IApiGfxButton>();
+			Harness.Ui(() => { b.Enabled = true; v.AddSprite(b); v.GfxButtonTrack += tracked.Add; v.GfxButtonClick += clicks.Add; });
+			MoveTo(v, 20, 20);
+			Assert.Equal(new IApiGfxButton[] { b }, tracked);
+			Assert.Same(Cursors.Default, Harness.Ui(() => v.Cursor));
+			Assert.Equal(32 * 1.25f * 1.2f, Width(b), 3);
+			Drag(v, MouseButtons.Left, Keys.None, new Point(20, 20));
+			Assert.Equal(new IApiGfxButton[] { b }, clicks);
+
+			// 100 px right (weighed as 50): 0.75; far: the 0.2 floor; checked: opaque.
+			MoveTo(v, 142, 26);
+			Thread.Sleep(800);
+			Assert.Equal(new IApiGfxButton[] { b, null }, tracked);
+			Assert.Equal(0.75f, b.Alpha, 3);
+			Assert.Equal(32 * 1.25f, Width(b), 3);
+			MoveTo(v, 390, 290);
+			Thread.Sleep(800);
+			Assert.Equal(0.2f, b.Alpha, 3);
+			Harness.Ui(() => b.Checked = true);
+			MoveTo(v, 390, 291);
+			Thread.Sleep(800);
+			Assert.Equal(1f, b.Alpha, 3);
+
+			Harness.Ui(() => v.RemoveSprite(b));
+			MoveTo(v, 20, 20);
+			Assert.Equal(2, tracked.Count);
+			Harness.Close(v);
+			b.Dispose();
+		}
+
+		[Fact]
+		public void TouchFirstFingerClicksOneRotatesTwoPanPinchZooms()
+		{
+			GraphicView v = NewCamView();
+			TouchHandler h = Harness.Ui(() => Factory.GetHandler(v));
+			var downs = new List<Point>();
+			Harness.Ui(() => v.MouseDown += (s, e) => downs.Add(e.Location));
+			Vector3 at = v.LookAt, dir = v.LookAt - v.LookFrom;
+			Harness.Ui(() => { h.RaiseTouchDown(1, new Point(200, 150)); h.RaiseTouchMove(1, new Point(230, 150)); });
+			Assert.Equal(new[] { new Point(200, 150) }, downs);
+			Assert.True((v.LookAt - at).Length() < 1e-6 && (v.LookAt - v.LookFrom - dir).Length() > 1e-3);
+
+			at = v.LookAt; dir = v.LookAt - v.LookFrom;
+			Harness.Ui(() =>
+			{
+				h.RaiseTouchDown(2, new Point(260, 150));
+				h.RaiseTouchMove(1, new Point(230, 190));
+				h.RaiseTouchMove(2, new Point(260, 190));
+			});
+			Assert.Single(downs);
+			Assert.True((v.LookAt - at).Length() > 1e-3 && (v.LookAt - v.LookFrom).Angle(dir) < 1e-6);
+
+			double d0 = Dist(v);
+			Harness.Ui(() => { h.RaiseTouchMove(1, new Point(190, 190)); h.RaiseTouchMove(2, new Point(300, 190)); });
+			double d1 = Dist(v);
+			Assert.True(d1 < d0 * 0.8);
+
+			at = v.LookAt;
+			Harness.Ui(() =>
+			{
+				v.TouchNavigation = false;
+				h.RaiseTouchMove(1, new Point(150, 100));
+				h.RaiseTouchMove(2, new Point(310, 200));
+				h.RaiseTouchUp(1, new Point(150, 100));
+				h.RaiseTouchUp(2, new Point(310, 200));
+			});
+			Assert.Equal(d1, Dist(v));
+			Assert.Equal(at, v.LookAt);
+			Harness.Close(v);
+		}
+
+		[Fact]
+		public void ThreeDMouseLivesWithViewsWhenDriverKeyExistsAndMovesActiveView()
+		{
+			FieldInfo sensor = typeof(GraphicView).GetField("_3DxSensor", Any);
+			GraphicView v = null;
+			Registry.LocalMachine.CreateSubKey(@"Software\3DConnexion\3DxWare").Dispose();
+			try
+			{
+				v = NewCamView();
+			}
+			finally
+			{
+				Registry.LocalMachine.DeleteSubKeyTree(@"Software\3DConnexion");
+			}
+			var s = (Sensor)sensor.GetValue(null);
+			double d0 = Dist(v);
+			Harness.Ui(() => s.Input(0, 0, -100, 0, 0, 0, 0, 100));
+			Assert.Equal(1 - 0.333, Dist(v) / d0, 3);
+
+			Vector3 at = v.LookAt, dir = v.LookAt - v.LookFrom;
+			Harness.Ui(() => s.Input(100, 0, 0, 0, 0, 0, 0, 100));
+			Assert.True((v.LookAt - at).Length() > 1e-3 && (v.LookAt - v.LookFrom - dir).Length() < 1e-6);
+
+			at = v.LookAt;
+			Harness.Ui(() => s.Input(0, 0, 0, 0, 1, 0, 10, 100));
+			Assert.True((v.LookAt - at).Length() < 1e-6 && (v.LookAt - v.LookFrom - dir).Length() > 1e-3);
+			Harness.Close(v);
+			Assert.Null(sensor.GetValue(null));
+
+			v = Harness.NewView();
+			Assert.Null(sensor.GetValue(null));
+			Harness.Close(v);
+		}
+
+		[Fact]
+		public void GamepadAtFirstViewMovesCameraOutsideDeadZonesPitchStopsNearVertical()
+		{
+			GraphicView v = NewCamView();
+			Vector3 from = v.LookFrom;
+			try
+			{
+				// Connected after the first view: never seen.
+				Environment.SetEnvironmentVariable("GFX_PAD", "0,0,0,0,20000,0,0");
+				Thread.Sleep(200);
+				Assert.Equal(from, v.LookFrom);
+				Harness.Close(v);
+
+				v = NewCamView();
+				from = v.LookFrom;
+				Thread.Sleep(300);
+				Vector3 moved = v.LookFrom - from;
+				Assert.True(moved.x < -0.05 && Math.Abs(moved.y) < 1e-6 && Math.Abs(moved.z) < 1e-6);
+
+				Environment.SetEnvironmentVariable("GFX_PAD", "0,30,30,7800,-7800,8600,-8600");
+				Thread.Sleep(100);
+				from = v.LookFrom;
+				Vector3 at = v.LookAt;
+				Thread.Sleep(200);
+				Assert.True(from == v.LookFrom && at == v.LookAt);
+
+				Environment.SetEnvironmentVariable("GFX_PAD", "0,0,0,0,0,0,32767");
+				Thread.Sleep(2000);
+				double toDown = (v.LookAt - v.LookFrom).Angle(-Vector3.ZVector);
+				Assert.InRange(toDown, Math.PI / 10 - 0.3, Math.PI / 10 + 1e-6);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("GFX_PAD", null);
+			}
+			Harness.Close(v);
+		}
+	}
+}
