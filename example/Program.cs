@@ -8,7 +8,7 @@ using ABB.Robotics.RobotStudio.Stations;
 using RobotStudio.API.Internal;
 using RobotStudio.Services.Graphics;
 
-static class Program
+public static class Program
 {
 	[STAThread]
 	static int Main()
@@ -36,7 +36,7 @@ static class Program
 		return 0;
 	}
 
-	static Station BuildStation()
+	public static Station BuildStation()
 	{
 		var station = new Station { Parent = new Project() };
 		Station.ActiveStation = station;

@@ -2,6 +2,7 @@
 // (started once per run, as the host does), views in forms, and a small station.
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using ABB.Robotics.Math;
@@ -111,27 +112,13 @@ namespace Graphics.Tests
 		public static IGfxGeoShape LoadBox(double size) => Service.ShapeFactory.LoadGeoShape(BoxStream(size), null, 0, 1);
 
 		/// <summary>
-		/// A station with a frame, a work object with four targets, a path of three moves (the
-		/// last circular), a light, a camera and a part without a shape.
+		/// The start's station (a frame, a work object with four targets, a path of three moves,
+		/// the last circular, a light, a camera and a part), its part given a 0.1 m box.
 		/// </summary>
 		public static Station NewStation()
 		{
-			var station = new Station { Parent = new Project() };
-			Station.ActiveStation = station;
-			station.Add(new Frame("Frame1") { ShowName = true }).Gfx.Matrix = new Matrix4(new Vector3(1, 0, 0));
-			var task = station.Add(new RsIrc5Controller("Controller1")).Add(new RsTask("T_ROB1"));
-			task.Add(new RsWorkObject("wobj0"));
-			var wobj = task.Add(new RsWorkObject("wobj1") { ShowName = true });
-			wobj.UserFrame.Matrix = new Matrix4(new Vector3(0.5, 0, 0.2));
-			for (int i = 0; i < 4; i++)
-				task.Add(new RsRobTarget("Target_" + i)).Gfx.Matrix = new Matrix4(new Vector3(0.2 * (i % 2), 0.2 * (i / 2), 0));
-			var path = task.Add(new RsPathProcedure("Path_10") { ShowName = true });
-			path.Add(new RsMoveInstruction("MoveJ", MotionType.Joint, ("ToPoint", "Target_0"), ("Speed", "v1000"), ("Zone", "z10"), ("WObj", "wobj1")));
-			path.Add(new RsMoveInstruction("MoveL", MotionType.Linear, ("ToPoint", "Target_1"), ("Speed", "v500"), ("Zone", "z10"), ("WObj", "wobj1")));
-			path.Add(new RsMoveInstruction("MoveC", MotionType.Circular, ("CirPoint", "Target_3"), ("ToPoint", "Target_2"), ("Speed", "v200"), ("Zone", "fine"), ("WObj", "wobj1")));
-			station.Add(new Light("Light1") { Type = LightType.Spot, CastShadows = true }).Gfx.Matrix = new Matrix4(new Vector3(0, 0, 2));
-			station.Add(new Camera("Camera1")).SetView(Vector3.ZeroVector, new Vector3(2, 2, 1.5), Vector3.ZVector);
-			station.Add(new Part("Part1")).Gfx.Shape = (IGfxShape)LoadBox(0.1);
+			Station station = Program.BuildStation();
+			station.GraphicComponents.OfType<Part>().First().Gfx.Shape = (IGfxShape)LoadBox(0.1);
 			return station;
 		}
 	}
