@@ -17,6 +17,8 @@ namespace Graphics.Tests
 	{
 		[DllImport("GfxEngine")]
 		static extern bool Test_RendererInfo(IntPtr renderer, out GfxCamera camera, out GfxViewSettings settings, out int numLights, out int stereoMode);
+		[DllImport("GfxEngine")]
+		static extern void Test_RendererPushes(IntPtr renderer, int[] counts, int[] size, int[] rubber);
 
 		static T Field<T>(object o, string name) =>
 			(T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -249,6 +251,40 @@ namespace Graphics.Tests
 			Assert.True(b.GetAndResetRedrawCount() > 0);
 			Harness.Close(a);
 			Harness.Close(b);
+		}
+
+		/// <summary>The renderer's pushes of window, settings, camera, lights and rubber band since the last call.</summary>
+		static int[] Pushes(GraphicView view, int[] last, int[] size = null, int[] rubber = null)
+		{
+			view.Redraw(false, true);
+			var now = new int[5];
+			Test_RendererPushes(Field<IntPtr>(view, "_viewRenderer"), now, size ?? new int[2], rubber ?? new int[4]);
+			var d = now.Select((n, i) => n - last[i]).ToArray();
+			now.CopyTo(last, 0);
+			return d;
+		}
+
+		[Fact]
+		public void RenderThreadPushesEachChangedItemOnce()
+		{
+			GraphicView view = Harness.NewView();
+			Settle(view);
+			int[] last = new int[5], size = new int[2], rubber = new int[4];
+			Pushes(view, last);
+			Harness.Ui(() => view.FindForm().ClientSize = new Size(320, 200));
+			Assert.Equal(new[] { 1, 0, 0, 0, 0 }, Pushes(view, last, size));
+			Assert.Equal(new[] { 320, 200 }, size);
+			view.SetRubberband(Rectangle.FromLTRB(10, 20, 30, 40));
+			Assert.Equal(new[] { 0, 0, 0, 0, 1 }, Pushes(view, last, rubber: rubber));
+			Assert.Equal(new[] { 10, 20, 30, 40 }, rubber);
+			Harness.Ui(() => view.BackgroundColorTop = Color.Red);
+			Assert.Equal(new[] { 0, 1, 0, 0, 0 }, Pushes(view, last));
+			Harness.Ui(() => view.LookAt = new Vector3(0.1, 0, 0));
+			Assert.Equal(new[] { 0, 0, 1, 0, 0 }, Pushes(view, last));
+			Harness.Ui(() => view.LightSource = new LightCollection(new[] { new Light("L") }));
+			Assert.Equal(new[] { 0, 0, 0, 1, 0 }, Pushes(view, last));
+			Assert.Equal(new int[5], Pushes(view, last));
+			Harness.Close(view);
 		}
 
 		[Fact]

@@ -18,7 +18,7 @@ namespace Graphics.Tests
 		[DllImport("GfxEngine")] static extern void Test_SetVrState(uint ovr, IntPtr tracking);
 		[DllImport("GfxEngine", EntryPoint = "Test_SetVrState")] static extern void SetVrState(uint ovr, ref GfxInteropOpenVRTrackingData d);
 		[DllImport("GfxEngine")] static extern int Test_LastHaptics(out float l, out float r);
-		[DllImport("GfxEngine")] static extern int Test_OvrCounts(out int toggles);
+		[DllImport("GfxEngine")] static extern int Test_OvrCounts(out int toggles, out int ctrlShapes, out GfxStereoSettings stereo);
 
 		class Session : VrSession { }
 
@@ -141,7 +141,7 @@ namespace Graphics.Tests
 			{
 				Harness.Ui(() => view.StereoMode = GraphicStereoMode.OculusVr);
 				Settle(view);
-				int before = Test_OvrCounts(out _);
+				int before = Test_OvrCounts(out _, out _, out _);
 				foreach (Camera expected in new[] { station.Cameras[0], cam2, station.Cameras[0] })
 				{
 					Test_SetVrState(0x100000, IntPtr.Zero);
@@ -151,7 +151,7 @@ namespace Graphics.Tests
 					Test_SetVrState(0x1, IntPtr.Zero);
 					Settle(view);
 				}
-				Assert.Equal(before + 6, Test_OvrCounts(out _));
+				Assert.Equal(before + 6, Test_OvrCounts(out _, out _, out _));
 			}
 			finally
 			{
@@ -169,10 +169,10 @@ namespace Graphics.Tests
 			{
 				Harness.Ui(() => view.StereoMode = GraphicStereoMode.OculusVr);
 				Settle(view);
-				int recentres = Test_OvrCounts(out int toggles);
+				int recentres = Test_OvrCounts(out int toggles, out _, out _);
 				Pad("16384");
 				Settle(view);
-				Assert.Equal(recentres + 1, Test_OvrCounts(out _));
+				Assert.Equal(recentres + 1, Test_OvrCounts(out _, out _, out _));
 				foreach (string tag in new[] { "Release", "Developer" })
 				{
 					ApiConfiguration.BuildTag = tag;
@@ -181,7 +181,7 @@ namespace Graphics.Tests
 					Pad("8192");
 					Settle(view);
 				}
-				Test_OvrCounts(out int toggled);
+				Test_OvrCounts(out int toggled, out _, out _);
 				Assert.Equal(toggles + 1, toggled);
 			}
 			finally
@@ -215,10 +215,16 @@ namespace Graphics.Tests
 		{
 			Harness.NewStation();
 			GraphicView view = Harness.NewView();
+			var options = new (string, object)[] { ("Graphics.Rift.Mirror", false), ("Graphics.Rift.Quality", 50), ("Graphics.Stereo.DisableAA", false) };
+			var saved = options.Select(o => (o.Item1, Options.GetValue("RobotStudio", o.Item1))).ToArray();
 			try
 			{
+				foreach (var o in options)
+					Options.SetValue("RobotStudio", o.Item1, o.Item2);
 				var head = new Matrix4(new Vector3(0.3, 0.2, 1.7));
 				OpenVrSession session = EnterOpenVr(view, head);
+				Test_OvrCounts(out _, out int shapes, out GfxStereoSettings stereo);
+				Assert.Equal((false, 0.5f, true), (stereo.RiftMirror, stereo.RiftQuality, stereo.AllowMultiSampling));
 				Assert.True((session.Headset.Transform.Translation - head.Translation).Length() < 1e-6);
 				Assert.Equal(new[] { G.Sphere, G.Cone }, Types(session.RightController.TemporaryGraphics));
 
@@ -228,12 +234,22 @@ namespace Graphics.Tests
 				Assert.Equal(sent + 1, Test_LastHaptics(out _, out float right));
 				Assert.Equal(0.5f, right);
 
+				// A new controller shape is pushed once, and only once one was given.
+				session.UpdateControllerShape(IntPtr.Zero, Matrix4.Identity);
+				Settle(view);
+				session.UpdateControllerShape(((IGfxShape)Harness.LoadBox(0.1)).NativeShape, Matrix4.Identity);
+				Settle(view);
+				Test_OvrCounts(out _, out int pushed, out _);
+				Assert.Equal(shapes + 1, pushed);
+
 				Harness.Ui(() => view.StereoMode = GraphicStereoMode.None);
 				Settle(view);
 				Assert.Null(VrEnvironment.Session);
 			}
 			finally
 			{
+				foreach (var o in saved)
+					Options.SetValue("RobotStudio", o.Item1, o.Item2);
 				Restore(view);
 			}
 		}

@@ -10,10 +10,11 @@ struct Renderer {
 	int rubber[4]{}, stereo = 0; StereoSettings stereoSettings{}; ViewData vd{}; unsigned lastGen = 0;
 	std::vector<uint32_t> px; std::vector<float> depth; PickSet keys;   // colour key k -> keys.results[k - 1]
 	Ref<Shape> ctrlShape; M4 ctrlTf{}; Ref<RenderList> ctrlLists[2];
+	int sets[5]{};   // test read-back: pushes of window settings, view settings, camera, lights, rubber band
 };
 static uint32_t g_ovrInput; static VRTracking g_tracking; static bool g_hasTracking;
 static float g_haptic[2]; static int g_hapticCount;
-static int g_ovrRecenters, g_ovrDebugToggles;
+static int g_ovrRecenters, g_ovrDebugToggles, g_ctrlShapeSets; static StereoSettings g_stereoSettings;
 
 // ---- view data ----
 static void calcView(Renderer& r) {
@@ -57,21 +58,21 @@ API HRESULT Renderer_SetWindowSettings(Renderer* r, WindowSettings ws) {
 	LOCK;
 	if (!r || ws.width < 0 || ws.height < 0 || ws.width > 16384 || ws.height > 16384) return E_INVALIDARG_;
 	ws.multiSampleCount = std::min(std::max(ws.multiSampleCount, 1), 8);
-	r->ws = ws; calcView(*r);
+	r->ws = ws; calcView(*r); r->sets[0]++;
 	return S_OK_;
 }
 API void Renderer_SetScene(Renderer* r, Scene* s) { LOCK; r->scene = s; r->lastGen = 0; }
-API void Renderer_SetCamera(Renderer* r, Camera c) { LOCK; r->cam = c; calcView(*r); }
-API void Renderer_SetViewSettings(Renderer* r, ViewSettings vs) { LOCK; r->vs = vs; r->lastGen = 0; }
-API void Renderer_SetLights(Renderer* r, int32_t n, const LightData* l) { LOCK; r->lights.assign(l, l + std::max(n, 0)); r->lastGen = 0; }
-API void Renderer_SetRubberband(Renderer* r, int32_t l, int32_t t, int32_t rt, int32_t b) { LOCK; r->rubber[0] = l; r->rubber[1] = t; r->rubber[2] = rt; r->rubber[3] = b; r->lastGen = 0; }
+API void Renderer_SetCamera(Renderer* r, Camera c) { LOCK; r->cam = c; calcView(*r); r->sets[2]++; }
+API void Renderer_SetViewSettings(Renderer* r, ViewSettings vs) { LOCK; r->vs = vs; r->lastGen = 0; r->sets[1]++; }
+API void Renderer_SetLights(Renderer* r, int32_t n, const LightData* l) { LOCK; r->lights.assign(l, l + std::max(n, 0)); r->lastGen = 0; r->sets[3]++; }
+API void Renderer_SetRubberband(Renderer* r, int32_t l, int32_t t, int32_t rt, int32_t b) { LOCK; r->rubber[0] = l; r->rubber[1] = t; r->rubber[2] = rt; r->rubber[3] = b; r->lastGen = 0; r->sets[4]++; }
 API void BitmapRenderer_SetTransparent(Renderer* r, BOOL t) { LOCK; r->transparent = t; }
 API void Renderer_BeforeRedraw(Renderer* r, BOOL* need) { LOCK; *need = r->lastGen != g_generation; }
 API void Renderer_CalcViewData(Renderer* r) { LOCK; calcView(*r); }
 API void Renderer_GetViewData(Renderer* r, ViewData* d) { LOCK; *d = r->vd; }
 API void Renderer_SetStereoMode(Renderer* r, int32_t mode, StereoSettings s) {
 	if ((mode == 2 && !OculusRiftConnected()) || (mode == 3 && !OpenVRConnected())) { reportError("Stereo mode unavailable: no headset connected", 2); mode = 0; }
-	LOCK; r->stereo = mode; r->stereoSettings = s; r->lastGen = 0;
+	LOCK; r->stereo = mode; r->stereoSettings = g_stereoSettings = s; r->lastGen = 0;
 }
 
 // ---- render states ----
@@ -366,7 +367,7 @@ API void ViewRenderer_OpenVRGetTrackingData(Renderer* r, VRTracking* t) {
 	if (g_hasTracking) { *t = g_tracking; return; }
 	*t = VRTracking{}; t->head = inverse(r->vd.viewTf); t->left.transform = t->right.transform = identity(); t->idle = 1;
 }
-API void ViewRenderer_OpenVRSetControllerShape(Renderer* r, int32_t, Shape* s, M4 tf) { LOCK; r->ctrlShape = s; r->ctrlTf = tf; r->lastGen = 0; }
+API void ViewRenderer_OpenVRSetControllerShape(Renderer* r, int32_t, Shape* s, M4 tf) { LOCK; r->ctrlShape = s; r->ctrlTf = tf; r->lastGen = 0; g_ctrlShapeSets++; }
 API void ViewRenderer_OpenVRHapticFeedback(Renderer*, float l, float rt) { LOCK; g_haptic[0] = l; g_haptic[1] = rt; g_hapticCount++; }
 API void ViewRenderer_OpenVRSetControllerRenderLists(Renderer* r, RenderList* l, RenderList* rt) { LOCK; r->ctrlLists[0] = l; r->ctrlLists[1] = rt; r->lastGen = 0; }
 
@@ -379,4 +380,10 @@ API BOOL Test_RendererInfo(Renderer* r, Camera* cam, ViewSettings* vs, int32_t* 
 }
 API int32_t Test_LastHaptics(float* left, float* right) { LOCK; *left = g_haptic[0]; *right = g_haptic[1]; return g_hapticCount; }
 API void Test_SetVrState(uint32_t ovrInput, const VRTracking* t) { LOCK; g_ovrInput = ovrInput; g_hasTracking = t != nullptr; if (t) g_tracking = *t; }
-API int32_t Test_OvrCounts(int32_t* debugToggles) { LOCK; *debugToggles = g_ovrDebugToggles; return g_ovrRecenters; }
+// Also the controller shapes set and the stereo settings last given to any renderer.
+API int32_t Test_OvrCounts(int32_t* debugToggles, int32_t* ctrlShapes, StereoSettings* stereo) { LOCK; *debugToggles = g_ovrDebugToggles; *ctrlShapes = g_ctrlShapeSets; *stereo = g_stereoSettings; return g_ovrRecenters; }
+// Pushes per kind (the order of Renderer::sets), the window size (2) and the rubber band (4).
+API void Test_RendererPushes(Renderer* r, int32_t* counts, int32_t* size, int32_t* rubber) {
+	LOCK; for (int i = 0; i < 5; i++) counts[i] = r->sets[i];
+	size[0] = r->ws.width; size[1] = r->ws.height; for (int i = 0; i < 4; i++) rubber[i] = r->rubber[i];
+}

@@ -21,12 +21,10 @@ namespace RobotStudio.API.Internal
 	{
 		public static string BuildTag { get; set; } = "Release";
 
-		static string _dataDirectory;
-		/// <summary>The "Data" folder next to the host API assembly unless the start sets another.</summary>
+		/// <summary>The "Data" folder next to the host API assembly.</summary>
 		public static string DataDirectory
 		{
-			get { return _dataDirectory ?? Path.Combine(Path.GetDirectoryName(typeof(ApiConfiguration).Assembly.Location), "Data"); }
-			set { _dataDirectory = value; }
+			get { return Path.Combine(Path.GetDirectoryName(typeof(ApiConfiguration).Assembly.Location), "Data"); }
 		}
 	}
 
@@ -35,21 +33,15 @@ namespace RobotStudio.API.Internal
 		public static string DataDirectory
 		{
 			get { return ApiConfiguration.DataDirectory; }
-			set { ApiConfiguration.DataDirectory = value; }
 		}
 	}
 
-	/// <summary>Prints each usage entry and keeps it in Entries.</summary>
+	/// <summary>Prints each usage entry.</summary>
 	public static class UsageLogger
 	{
-		public static readonly List<string> Entries = new List<string>();
-
 		public static void Log(string key, string value)
 		{
-			string entry = key + ": " + value;
-			lock (Entries)
-				Entries.Add(entry);
-			Console.WriteLine("Usage " + entry);
+			Console.WriteLine("Usage " + key + ": " + value);
 		}
 	}
 

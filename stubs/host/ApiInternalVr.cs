@@ -17,11 +17,8 @@ namespace RobotStudio.API.Internal
 	{
 		internal float _hapticFeedback;
 
-		public bool Available { get; internal set; }
 		public bool TriggerPressed { get; internal set; }
 		public bool TouchPadPressed { get; internal set; }
-		public bool TouchPadTouched { get; internal set; }
-		public Vector2 TouchPadPosition { get; internal set; }
 		public TemporaryGraphicCollection TemporaryGraphics { get; } = new TemporaryGraphicCollection();
 
 		/// <summary>Requests a pulse of the given strength; the session sends it with the next frame.</summary>
@@ -91,11 +88,8 @@ namespace RobotStudio.API.Internal
 			bool triggerPressed, bool touchPadPressed, bool touchPadTouched, Vector2 touchPadPosition)
 		{
 			controller.Transform = transform;
-			controller.Available = available;
 			controller.TriggerPressed = triggerPressed;
 			controller.TouchPadPressed = touchPadPressed;
-			controller.TouchPadTouched = touchPadTouched;
-			controller.TouchPadPosition = touchPadPosition;
 		}
 
 		public static float GetAndClearHapticFeedback(VrController controller)

@@ -58,7 +58,7 @@ namespace ABB.Robotics.RobotStudio
 	}
 
 	/// <summary>Values match the severities the native engine reports.</summary>
-	public enum LogMessageSeverity { Information = 0, Warning = 1, Error = 2 }
+	public enum LogMessageSeverity { Information = 0, Error = 2 }
 
 	public class LogMessage
 	{

@@ -42,7 +42,7 @@ namespace ABB.Robotics.RobotStudio.Stations.Forms
 	public enum GraphicStereoMode { None = 0, Anaglyph = 1, OculusRift = 2, OculusVr = 2, HTCVive = 3, OpenVR = 3 }
 
 	/// <summary>What a snap looks for on a shape (passed through to the engine).</summary>
-	public enum SnapMode { None = 0, Vertex = 1, Edge = 2, Center = 3 }
+	public enum SnapMode { Center = 3 }
 
 	public class MouseRectangleEventArgs : EventArgs
 	{

@@ -178,19 +178,13 @@ namespace ABB.Robotics.RobotStudio.Stations
 			lock (list) list.Add(child);
 		}
 
-		internal void RemoveChild(IGfxObject child, bool attachment)
-		{
-			var list = attachment ? _attachments : _children;
-			lock (list) list.Remove(child);
-		}
-
 		internal GfxData Root => _parent == null ? this : _parent.Root;
 		internal IGfxObject Owner => _owner;
 	}
 
 	/// <summary>
 	/// Base of the stand-in station objects: a project object with graphics data. Setting a property
-	/// raises GfxEvents (PropertyValue unless noted); Add/Remove/Attach/Detach build the tree.
+	/// raises GfxEvents (PropertyValue unless noted); Add/Attach build the tree.
 	/// </summary>
 	public abstract class StationObject : ProjectObject, IGfxObject
 	{
@@ -201,12 +195,6 @@ namespace ABB.Robotics.RobotStudio.Stations
 		}
 
 		public GfxData Gfx { get; }
-
-		public override string Name
-		{
-			get { return base.Name; }
-			set { string old = base.Name; base.Name = value; Notify(GfxChange.PropertyValue, old); }
-		}
 
 		public override bool TagHidden
 		{
@@ -225,17 +213,6 @@ namespace ABB.Robotics.RobotStudio.Stations
 			return child;
 		}
 
-		public void Remove(StationObject child)
-		{
-			if (child.Gfx._attachedTo?.Owner is StationObject owner)
-				owner.Detach(child);
-			Gfx.RemoveChild(child, false);
-			child.Parent = null;
-			child.Gfx._parent = null;
-			GfxEvents.NotifyChange(child, GfxChange.ChildRemoved, this);
-			Notify(GfxChange.StructureChanged, null);
-		}
-
 		/// <summary>
 		/// Attaches an object of the same tree to this one: its Matrix is then relative to this
 		/// object. AttachmentsChanged is raised on this object and on the root of the tree.
@@ -244,13 +221,6 @@ namespace ABB.Robotics.RobotStudio.Stations
 		{
 			obj.Gfx._attachedTo = Gfx;
 			Gfx.AddChild(obj, true);
-			NotifyAttachments();
-		}
-
-		public void Detach(StationObject obj)
-		{
-			obj.Gfx._attachedTo = null;
-			Gfx.RemoveChild(obj, true);
 			NotifyAttachments();
 		}
 
@@ -332,7 +302,7 @@ namespace ABB.Robotics.RobotStudio.Stations
 		public SizeF TextureSize { get; set; }
 	}
 
-	public enum BlendMode { Default = 0 }
+	public enum BlendMode { }
 
 	[Flags]
 	public enum MeshFlags { None = 0, UseMaterial = 1 }

@@ -39,7 +39,7 @@ namespace ABB.Robotics.RobotStudio.Stations.Forms
 		public double LineWidth { get; internal set; }
 		public Vector3[] Points { get; internal set; }
 
-		/// <summary>The display shape: built by ShapeBuilder on first read unless set.</summary>
+		/// <summary>The display shape: built by ShapeBuilder on first read.</summary>
 		public IGfxShape Shape
 		{
 			get
@@ -51,7 +51,6 @@ namespace ABB.Robotics.RobotStudio.Stations.Forms
 					return _shape;
 				}
 			}
-			set { lock (this) _shape = value; }
 		}
 
 		/// <summary>Removes the graphic from its collection and disposes its shape.</summary>

@@ -17,7 +17,6 @@ namespace TDx.TDxInput
 	{
 		public double X { get; internal set; }
 		public double Y { get; internal set; }
-		public double Z { get; internal set; }
 		public double Angle { get; internal set; }
 	}
 
@@ -33,7 +32,7 @@ namespace TDx.TDxInput
 		public void Input(double tx, double ty, double tz, double rx, double ry, double rz, double angle, double period)
 		{
 			Translation.X = tx; Translation.Y = ty; Translation.Z = tz;
-			Rotation.X = rx; Rotation.Y = ry; Rotation.Z = rz; Rotation.Angle = angle;
+			Rotation.X = rx; Rotation.Y = ry; Rotation.Angle = angle;
 			Period = period;
 			if (Connected)
 				SensorInput?.Invoke();
