@@ -14,6 +14,7 @@ using RobotStudio.Services.Graphics;
 using TDx.TDxInput;
 using Windows7.Multitouch.WinForms;
 using Xunit;
+using static System.Windows.Forms.MouseButtons;
 
 namespace Graphics.Tests
 {
@@ -39,30 +40,54 @@ namespace Graphics.Tests
 
 		static Rectangle band;
 
-		// Presses b with mods at path[0] (the pointer too), moves along path, releases; returns the
-		// last cursor and keeps the last rubberband.
+		// Warps the pointer to path[0], lets its events land, then in one UI turn (an X FocusOut
+		// between would clear mods) presses, moves along path, releases.
 		static Cursor Drag(GraphicView v, MouseButtons b, Keys mods, params Point[] path)
 		{
-			Harness.Ui(() => Cursor.Position = v.PointToScreen(path[0]));
-			Hold(b, mods);
-			Cursor seen = null;
+			Harness.Ui(() => { Cursor.Position = v.PointToScreen(path[0]); Application.DoEvents(); });
+			return Harness.Ui(() =>
+			{
+				Hold(b, mods);
+				Cursor seen = null;
+				try
+				{
+					Call(v, "OnMouseDown", At(b, path[0].X, path[0].Y));
+					foreach (Point p in path)
+					{
+						Call(v, "OnMouseMove", At(b, p.X, p.Y));
+						seen = v.Cursor;
+						band = Field<Rectangle>(v, "_rubberbandRect");
+					}
+				}
+				finally
+				{
+					Hold(None, Keys.None);
+				}
+				Call(v, "OnMouseUp", At(b, path.Last().X, path.Last().Y));
+				return seen;
+			});
+		}
+
+		// Closes the view even on failure: later tests may need to open the first view.
+		static void OnView(Action<GraphicView> body)
+		{
+			GraphicView v = Harness.NewView();
 			try
 			{
-				Call(v, "OnMouseDown", At(b, path[0].X, path[0].Y));
-				foreach (Point p in path)
-				{
-					Call(v, "OnMouseMove", At(b, p.X, p.Y));
-					seen = Harness.Ui(() => v.Cursor);
-					band = Field<Rectangle>(v, "_rubberbandRect");
-				}
+				Harness.Ui(() => v.FlyTo(Vector3.ZeroVector, new Vector3(3, 0, 1)));
+				v.Redraw(true, true);
+				body(v);
 			}
-			finally
-			{
-				Hold(MouseButtons.None, Keys.None);
-			}
-			Point end = path[path.Length - 1];
-			Call(v, "OnMouseUp", At(b, end.X, end.Y));
-			return seen;
+			finally { Harness.Close(v); }
+		}
+
+		static void Pad(string s) => Environment.SetEnvironmentVariable("GFX_PAD", s);
+
+		static bool Until(Func<bool> ok)
+		{
+			for (int i = 0; i < 150 && !ok(); i++)
+				Thread.Sleep(20);
+			return ok();
 		}
 
 		static void WithEnv(string name, string value, Action a)
@@ -74,44 +99,34 @@ namespace Graphics.Tests
 
 		static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
 		static double Dist(GraphicView v) => (v.LookAt - v.LookFrom).Length();
-		static GraphicView NewCamView()
-		{
-			GraphicView v = Harness.NewView();
-			Harness.Ui(() => v.FlyTo(Vector3.ZeroVector, new Vector3(3, 0, 1)));
-			v.Redraw(true, true);
-			return v;
-		}
 		static Cursor StateCursor<T>(GraphicView v) => v.ViewStates.OfType<T>().Cast<GfxViewState>().Single().Cursor;
 
 		[Fact]
-		public void MouseDragsZoomRotateAndPanByButtonsAndModifiers()
+		public void MouseDragsZoomRotateAndPanByButtonsAndModifiers() => OnView(v =>
 		{
-			GraphicView v = NewCamView();
 			Point c = new Point(200, 150);
 			double d0 = Dist(v);
-			Cursor seen = Drag(v, MouseButtons.Middle, Keys.None, c, new Point(240, 150));
+			Cursor seen = Drag(v, Middle, Keys.None, c, new Point(240, 150));
 			Assert.Same(StateCursor<ZoomState>(v), seen);
 			Assert.True(Dist(v) < d0 * 0.7);
 			Assert.False(Harness.Ui(() => v.Capture));
 
 			Vector3 at = v.LookAt, dir = v.LookAt - v.LookFrom;
-			Drag(v, MouseButtons.Left, Keys.Control, c, new Point(260, 150));
+			Drag(v, Left, Keys.Control, c, new Point(260, 150));
 			Assert.True((v.LookAt - at).Length() > 1e-3);
 			Assert.True(((v.LookAt - v.LookFrom) - dir).Length() < 1e-6);
 
 			// Middle+left outranks the middle button's zoom: it orbits about the look-at point.
 			at = v.LookAt; d0 = Dist(v);
-			seen = Drag(v, MouseButtons.Middle | MouseButtons.Left, Keys.None, c, new Point(260, 150));
+			seen = Drag(v, Middle | Left, Keys.None, c, new Point(260, 150));
 			Assert.Same(StateCursor<RotateState>(v), seen);
 			Assert.True((v.LookAt - at).Length() < 1e-6 && Math.Abs(Dist(v) - d0) < 1e-6);
 			Assert.True(((v.LookAt - v.LookFrom) - dir).Length() > 1e-3);
-			Harness.Close(v);
-		}
+		});
 
 		[Fact]
-		public void HeldKeysNavigateOnTheTimerUntilReleased()
+		public void HeldKeysNavigateOnTheTimerUntilReleased() => OnView(v =>
 		{
-			GraphicView v = NewCamView();
 			double d0 = Dist(v);
 			WithEnv("GFX_KEYS", ((int)Keys.PageUp).ToString(), () =>
 			{
@@ -123,73 +138,69 @@ namespace Graphics.Tests
 			Assert.True(d1 < d0 * 0.9);
 			Thread.Sleep(150);
 			Assert.Equal(d1, Dist(v));
-			Harness.Close(v);
-		}
+		});
 
 		[Fact]
-		public void ZoomRectangleKeepsTheViewsAspectAndZoomsOnRelease()
+		public void ZoomRectangleKeepsTheViewsAspectAndZoomsOnRelease() => OnView(v =>
 		{
-			GraphicView v = NewCamView();
 			double d0 = Dist(v);
-			Drag(v, MouseButtons.Right, Keys.Shift, new Point(100, 100), new Point(200, 110));
+			Drag(v, Right, Keys.Shift, new Point(100, 100), new Point(200, 110));
 			Assert.Equal(new Rectangle(100, 100, 100, 75), band);
 			Assert.Equal(Rectangle.Empty, Field<Rectangle>(v, "_rubberbandRect"));
 			Thread.Sleep(400);
 			v.Redraw(true, true);
 			Assert.True(Dist(v) < d0 * 0.5);
-			Harness.Close(v);
-		}
+		});
 
 		[Fact]
-		public void PickRectangleRaisesTheRectangleOrClicksUnder4Pixels()
+		public void PickRectangleRaisesTheRectangleOrClicksUnder4Pixels() => OnView(v =>
 		{
-			GraphicView v = NewCamView();
 			var rects = new List<MouseRectangleEventArgs>();
 			var downs = new List<Point>();
 			Harness.Ui(() => { v.MouseRectangle += (s, e) => rects.Add(e); v.MouseDown += (s, e) => downs.Add(e.Location); });
-			WithEnv("GFX_KEYS", ((int)Keys.A).ToString(), () => Drag(v, MouseButtons.Left, Keys.Shift, new Point(50, 60), new Point(150, 20)));
-			Drag(v, MouseButtons.Left, Keys.Shift, new Point(50, 60), new Point(52, 63));
+			WithEnv("GFX_KEYS", ((int)Keys.A).ToString(), () => Drag(v, Left, Keys.Shift, new Point(50, 60), new Point(150, 20)));
+			Drag(v, Left, Keys.Shift, new Point(50, 60), new Point(52, 63));
 			Assert.Single(rects);
 			Assert.Equal(new Rectangle(50, 20, 100, 40), rects[0].Rectangle);
 			Assert.Equal(new[] { Keys.A }, rects[0].Keys);
 			Assert.Equal(new[] { new Point(51, 61) }, downs);
-			Harness.Close(v);
-		}
+		});
 
 		[Fact]
-		public void LeavingWhileCapturedEndsStateAndWheelZooms12PercentTowardCursor()
+		public void LeavingWhileCapturedEndsStateAndWheelZooms12PercentTowardCursor() => OnView(v =>
 		{
-			GraphicView v = NewCamView();
-			Harness.Ui(() => Cursor.Position = v.PointToScreen(new Point(200, 150)));
-			Hold(MouseButtons.Middle, Keys.None);
-			Call(v, "OnMouseDown", At(MouseButtons.Middle, 200, 150));
-			bool captured = Harness.Ui(() => v.Capture);
-			Call(v, "OnMouseLeave", EventArgs.Empty);
-			Hold(MouseButtons.None, Keys.None);
+			bool captured = Harness.Ui(() =>
+			{
+				Cursor.Position = v.PointToScreen(new Point(200, 150));
+				Hold(Middle, Keys.None);
+				Call(v, "OnMouseDown", At(Middle, 200, 150));
+				Hold(None, Keys.None);
+				bool c = v.Capture;
+				Call(v, "OnMouseLeave", EventArgs.Empty);
+				return c;
+			});
 			Assert.True(captured);
 			Assert.Null(Field<GfxViewState>(v, "_currentViewState"));
 			Assert.Same(v.DefaultCursor, Harness.Ui(() => v.Cursor));
 
 			double d0 = Dist(v);
 			Vector3 at = v.LookAt;
-			Call(v, "OnMouseWheel", At(MouseButtons.None, 350, 150, 120));
+			Call(v, "OnMouseWheel", At(None, 350, 150, 120));
 			Assert.Equal(0.88, Dist(v) / d0, 6);
 			// The cursor is right of centre: the look-at point moves to the view's right.
 			Vector3 right = (v.LookAt - v.LookFrom).Cross(v.UpVec);
 			Assert.True((v.LookAt - at).Dot(right) > 0);
-			Harness.Close(v);
-		}
+		});
 
 		[DllImport("GfxEngine")] static extern bool Test_SpriteElement(IntPtr sprite, int i, out GfxSpriteElement e);
 
-		static void MoveTo(GraphicView v, int x, int y) => Drag(v, MouseButtons.None, Keys.None, new Point(x, y));
+		static void MoveTo(GraphicView v, int x, int y) => Drag(v, None, Keys.None, new Point(x, y));
 
 		static float Width(GfxButton b) => Test_SpriteElement(b.NativeSprite, 1, out var e) ? e.Size.u : -1;
 
 		[Fact]
-		public void OverlayButtonsFadeWithDistanceGrowWhenTrackedAndClick()
+		public void OverlayButtonsFadeWithDistanceGrowWhenTrackedAndClick() => OnView(v =>
 		{
-			GraphicView v = NewCamView();
 			var b = (GfxButton)Harness.Ui(() => Harness.Service.CreateButton(10, 10, new Bitmap(32, 32)));
 			var tracked = new List<IApiGfxButton>();
 			var clicks = new List<IApiGfxButton>();
@@ -198,34 +209,35 @@ namespace Graphics.Tests
 			Assert.Equal(new IApiGfxButton[] { b }, tracked);
 			Assert.Same(Cursors.Default, Harness.Ui(() => v.Cursor));
 			Assert.Equal(32 * 1.25f * 1.2f, Width(b), 3);
-			Drag(v, MouseButtons.Left, Keys.None, new Point(20, 20));
+			Drag(v, Left, Keys.None, new Point(20, 20));
 			Assert.Equal(new IApiGfxButton[] { b }, clicks);
 
 			// 100 px right (weighed as 50): 0.75; far: the 0.2 floor; checked: opaque.
 			MoveTo(v, 142, 26);
-			Thread.Sleep(800);
+			Fade(b, 0.75f);
 			Assert.Equal(new IApiGfxButton[] { b, null }, tracked);
-			Assert.Equal(0.75f, b.Alpha, 3);
 			Assert.Equal(32 * 1.25f, Width(b), 3);
 			MoveTo(v, 390, 290);
-			Thread.Sleep(800);
-			Assert.Equal(0.2f, b.Alpha, 3);
+			Fade(b, 0.2f);
 			Harness.Ui(() => b.Checked = true);
 			MoveTo(v, 390, 291);
-			Thread.Sleep(800);
-			Assert.Equal(1f, b.Alpha, 3);
+			Fade(b, 1f);
 
 			Harness.Ui(() => v.RemoveSprite(b));
 			MoveTo(v, 20, 20);
 			Assert.Equal(2, tracked.Count);
-			Harness.Close(v);
 			b.Dispose();
+		});
+
+		static void Fade(GfxButton b, float alpha)
+		{
+			Until(() => Math.Abs(b.Alpha - alpha) < 1e-5);
+			Assert.Equal(alpha, b.Alpha, 3);
 		}
 
 		[Fact]
-		public void TouchFirstFingerClicksOneRotatesTwoPanPinchZooms()
+		public void TouchFirstFingerClicksOneRotatesTwoPanPinchZooms() => OnView(v =>
 		{
-			GraphicView v = NewCamView();
 			TouchHandler h = Harness.Ui(() => Factory.GetHandler(v));
 			var downs = new List<Point>();
 			Harness.Ui(() => v.MouseDown += (s, e) => downs.Add(e.Location));
@@ -260,79 +272,78 @@ namespace Graphics.Tests
 			});
 			Assert.Equal(d1, Dist(v));
 			Assert.Equal(at, v.LookAt);
-			Harness.Close(v);
-		}
+		});
 
 		[Fact]
 		public void ThreeDMouseLivesWithViewsWhenDriverKeyExistsAndMovesActiveView()
 		{
 			FieldInfo sensor = typeof(GraphicView).GetField("_3DxSensor", Any);
-			GraphicView v = null;
 			Registry.LocalMachine.CreateSubKey(@"Software\3DConnexion\3DxWare").Dispose();
 			try
 			{
-				v = NewCamView();
+				OnView(v =>
+				{
+					Registry.LocalMachine.DeleteSubKeyTree(@"Software\3DConnexion");
+					var s = (Sensor)sensor.GetValue(null);
+					double d0 = Dist(v);
+					Harness.Ui(() => s.Input(0, 0, -100, 0, 0, 0, 0, 100));
+					Assert.Equal(1 - 0.333, Dist(v) / d0, 3);
+
+					Vector3 at = v.LookAt, dir = v.LookAt - v.LookFrom;
+					Harness.Ui(() => s.Input(100, 0, 0, 0, 0, 0, 0, 100));
+					Assert.True((v.LookAt - at).Length() > 1e-3 && (v.LookAt - v.LookFrom - dir).Length() < 1e-6);
+
+					at = v.LookAt;
+					Harness.Ui(() => s.Input(0, 0, 0, 0, 1, 0, 10, 100));
+					Assert.True((v.LookAt - at).Length() < 1e-6 && (v.LookAt - v.LookFrom - dir).Length() > 1e-3);
+				});
 			}
 			finally
 			{
-				Registry.LocalMachine.DeleteSubKeyTree(@"Software\3DConnexion");
+				Registry.LocalMachine.DeleteSubKeyTree(@"Software\3DConnexion", false);
 			}
-			var s = (Sensor)sensor.GetValue(null);
-			double d0 = Dist(v);
-			Harness.Ui(() => s.Input(0, 0, -100, 0, 0, 0, 0, 100));
-			Assert.Equal(1 - 0.333, Dist(v) / d0, 3);
-
-			Vector3 at = v.LookAt, dir = v.LookAt - v.LookFrom;
-			Harness.Ui(() => s.Input(100, 0, 0, 0, 0, 0, 0, 100));
-			Assert.True((v.LookAt - at).Length() > 1e-3 && (v.LookAt - v.LookFrom - dir).Length() < 1e-6);
-
-			at = v.LookAt;
-			Harness.Ui(() => s.Input(0, 0, 0, 0, 1, 0, 10, 100));
-			Assert.True((v.LookAt - at).Length() < 1e-6 && (v.LookAt - v.LookFrom - dir).Length() > 1e-3);
-			Harness.Close(v);
 			Assert.Null(sensor.GetValue(null));
-
-			v = Harness.NewView();
-			Assert.Null(sensor.GetValue(null));
-			Harness.Close(v);
+			OnView(v => Assert.Null(sensor.GetValue(null)));
 		}
 
 		[Fact]
 		public void GamepadAtFirstViewMovesCameraOutsideDeadZonesPitchStopsNearVertical()
 		{
-			GraphicView v = NewCamView();
-			Vector3 from = v.LookFrom;
 			try
 			{
 				// Connected after the first view: never seen.
-				Environment.SetEnvironmentVariable("GFX_PAD", "0,0,0,0,20000,0,0");
-				Thread.Sleep(200);
-				Assert.Equal(from, v.LookFrom);
-				Harness.Close(v);
+				OnView(v =>
+				{
+					Vector3 from = v.LookFrom;
+					Pad("0,0,0,0,20000,0,0");
+					Thread.Sleep(200);
+					Assert.Equal(from, v.LookFrom);
+				});
+				OnView(v =>
+				{
+					Vector3 from = v.LookFrom;
+					Assert.True(Until(() => (v.LookFrom - from).x < -0.05));
+					Assert.True((v.LookFrom - from).Cross(Vector3.XVector).Length() < 1e-6);
 
-				v = NewCamView();
-				from = v.LookFrom;
-				Thread.Sleep(300);
-				Vector3 moved = v.LookFrom - from;
-				Assert.True(moved.x < -0.05 && Math.Abs(moved.y) < 1e-6 && Math.Abs(moved.z) < 1e-6);
+					Pad("0,30,30,7800,-7800,8600,-8600");
+					v.Redraw(true, true);
+					v.Redraw(true, true);
+					from = v.LookFrom;
+					Vector3 at = v.LookAt;
+					Thread.Sleep(200);
+					Assert.True(from == v.LookFrom && at == v.LookAt);
 
-				Environment.SetEnvironmentVariable("GFX_PAD", "0,30,30,7800,-7800,8600,-8600");
-				Thread.Sleep(100);
-				from = v.LookFrom;
-				Vector3 at = v.LookAt;
-				Thread.Sleep(200);
-				Assert.True(from == v.LookFrom && at == v.LookAt);
-
-				Environment.SetEnvironmentVariable("GFX_PAD", "0,0,0,0,0,0,32767");
-				Thread.Sleep(2000);
-				double toDown = (v.LookAt - v.LookFrom).Angle(-Vector3.ZVector);
-				Assert.InRange(toDown, Math.PI / 10 - 0.3, Math.PI / 10 + 1e-6);
+					Pad("0,0,0,0,0,0,32767");
+					Func<double> toDown = () => (v.LookAt - v.LookFrom).Angle(-Vector3.ZVector);
+					Until(() => toDown() < Math.PI / 10 + 1e-6);
+					Thread.Sleep(200);
+					Assert.InRange(toDown(), Math.PI / 10 - 0.3, Math.PI / 10 + 1e-6);
+				});
 			}
 			finally
 			{
-				Environment.SetEnvironmentVariable("GFX_PAD", null);
+				Pad(null);
 			}
-			Harness.Close(v);
 		}
 	}
 }

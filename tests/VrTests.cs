@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using ABB.Robotics.Math;
@@ -10,6 +11,7 @@ using RobotStudio.API.Internal;
 using RobotStudio.Services.Graphics;
 using Xunit;
 using G = ABB.Robotics.RobotStudio.Stations.Forms.TemporaryGraphicType;
+using static ABB.Robotics.RobotStudio.Stations.Forms.GraphicStereoMode;
 
 namespace Graphics.Tests
 {
@@ -22,7 +24,13 @@ namespace Graphics.Tests
 
 		class Session : VrSession { }
 
+		static readonly Matrix4 Id = Matrix4.Identity;
+
 		static void SetTracking(GfxInteropOpenVRTrackingData d) => SetVrState(0, ref d);
+
+		static void Headset(string h) => Environment.SetEnvironmentVariable("GFX_HEADSET", h);
+
+		static void Stereo(GraphicView v, GraphicStereoMode m) => Harness.Ui(() => v.StereoMode = m);
 
 		static void Pad(string buttons) => Environment.SetEnvironmentVariable("GFX_PAD", buttons == null ? null : buttons + ",0,0,0,0,0,0");
 
@@ -46,18 +54,27 @@ namespace Graphics.Tests
 		static GfxInteropOpenVRTrackingData Tracking(Matrix4 head, Matrix4 right, bool touchPad = false, bool idle = false)
 		{
 			var d = new GfxInteropOpenVRTrackingData { HeadTransform = new GfxMatrix4(head, true), Idle = idle };
-			d.LeftController.Transform = new GfxMatrix4(Matrix4.Identity, true);
+			d.LeftController.Transform = new GfxMatrix4(Id, true);
 			d.RightController = new GfxInteropOpenVRControllerData { Transform = new GfxMatrix4(right, true), Available = true, TouchPadPressed = touchPad };
 			return d;
 		}
 
 		static void Restore(GraphicView view)
 		{
-			Harness.Ui(() => view.StereoMode = GraphicStereoMode.None);
+			Harness.Ui(() => view.SuspendRedraw = false);
+			Stereo(view, None);
 			Settle(view);
 			Test_SetVrState(0, IntPtr.Zero);
-			Environment.SetEnvironmentVariable("GFX_HEADSET", null);
+			Headset(null);
 			Harness.Close(view);
+		}
+
+		// The view is restored and closed even on failure.
+		static void InVr(Action<GraphicView> body)
+		{
+			GraphicView view = Harness.NewView();
+			try { body(view); }
+			finally { Restore(view); }
 		}
 
 		[Fact]
@@ -66,28 +83,25 @@ namespace Graphics.Tests
 			Func<GraphicStereoMode, bool> ok = Harness.Service.IsStereoModeAvailable;
 			try
 			{
-				Assert.True(ok(GraphicStereoMode.Anaglyph));
-				Assert.False(ok(GraphicStereoMode.OculusVr));
-				Assert.False(ok(GraphicStereoMode.OpenVR));
-				Environment.SetEnvironmentVariable("GFX_HEADSET", "oculus");
-				Assert.True(ok(GraphicStereoMode.OculusVr));
-				Assert.False(ok(GraphicStereoMode.OpenVR));
-				Environment.SetEnvironmentVariable("GFX_HEADSET", "openvr");
-				Assert.True(ok(GraphicStereoMode.OpenVR));
+				Func<string> all = () => string.Concat(new[] { Anaglyph, OculusVr, OpenVR }.Select(m => ok(m) ? 1 : 0));
+				Assert.Equal("100", all());
+				Headset("oculus");
+				Assert.Equal("110", all());
+				Headset("openvr");
+				Assert.Equal("101", all());
 				SetAdvancedLighting(false);
-				Assert.False(ok(GraphicStereoMode.Anaglyph));
-				Assert.False(ok(GraphicStereoMode.OpenVR));
+				Assert.Equal("000", all());
 			}
 			finally
 			{
 				SetAdvancedLighting(true);
-				Environment.SetEnvironmentVariable("GFX_HEADSET", null);
+				Headset(null);
 			}
 		}
 
 		static void SetAdvancedLighting(bool on)
 		{
-			var f = typeof(GfxService).GetField("_caps", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			var f = typeof(GfxService).GetField("_caps", BindingFlags.NonPublic | BindingFlags.Instance);
 			var caps = (GraphicCapabilities)f.GetValue(Harness.Service);
 			caps.SupportsAdvancedLighting = on;
 			f.SetValue(Harness.Service, caps);
@@ -108,16 +122,16 @@ namespace Graphics.Tests
 			try
 			{
 				Harness.Ui(() => view.SimpleLighting = true);
-				Harness.Ui(() => view.StereoMode = GraphicStereoMode.OculusVr);
-				Assert.Equal(GraphicStereoMode.None, view.StereoMode);
+				Stereo(view, OculusVr);
+				Assert.Equal(None, view.StereoMode);
 				Assert.True(view.SimpleLighting);
 
 				Assert.True(RedrawsIn300ms(view) < 3);
 
-				Harness.Ui(() => view.StereoMode = GraphicStereoMode.Anaglyph);
+				Stereo(view, Anaglyph);
 				Assert.Same(view, GraphicView.ActiveStereoView);
 				Assert.False(view.SimpleLighting);
-				Assert.Throws<InvalidOperationException>(() => other.StereoMode = GraphicStereoMode.Anaglyph);
+				Assert.Throws<InvalidOperationException>(() => other.StereoMode = Anaglyph);
 
 				Assert.True(RedrawsIn300ms(view) > 5);
 			}
@@ -130,44 +144,36 @@ namespace Graphics.Tests
 		}
 
 		[Fact]
-		public void OculusInputRecentresAndFliesToTheNextViewpoint()
+		public void OculusInputRecentresAndFliesToTheNextViewpoint() => InVr(view =>
 		{
-			Environment.SetEnvironmentVariable("GFX_HEADSET", "oculus");
+			Headset("oculus");
 			Station station = Harness.NewStation();
 			Camera cam2 = station.Add(new Camera("Camera2"));
 			cam2.SetView(new Vector3(1, 0, 0), new Vector3(1, -3, 1), Vector3.ZVector);
-			GraphicView view = Harness.NewView();
-			try
+			Stereo(view, OculusVr);
+			Settle(view);
+			int before = Test_OvrCounts(out _, out _, out _);
+			foreach (Camera expected in new[] { station.Cameras[0], cam2, station.Cameras[0] })
 			{
-				Harness.Ui(() => view.StereoMode = GraphicStereoMode.OculusVr);
+				Test_SetVrState(0x100000, IntPtr.Zero);
 				Settle(view);
-				int before = Test_OvrCounts(out _, out _, out _);
-				foreach (Camera expected in new[] { station.Cameras[0], cam2, station.Cameras[0] })
-				{
-					Test_SetVrState(0x100000, IntPtr.Zero);
-					Settle(view);
-					Assert.True((view.LookFrom - expected.LookFrom).Length() < 1e-3);
-					Assert.True((view.LookAt - expected.LookAt).Length() < 1e-3);
-					Test_SetVrState(0x1, IntPtr.Zero);
-					Settle(view);
-				}
-				Assert.Equal(before + 6, Test_OvrCounts(out _, out _, out _));
+				Assert.True((view.LookFrom - expected.LookFrom).Length() < 1e-3);
+				Assert.True((view.LookAt - expected.LookAt).Length() < 1e-3);
+				Test_SetVrState(0x1, IntPtr.Zero);
+				Settle(view);
 			}
-			finally
-			{
-				Restore(view);
-			}
-		}
+			Assert.Equal(before + 6, Test_OvrCounts(out _, out _, out _));
+		});
 
 		[Fact]
 		public void OculusGamepadRecentresAndTogglesDebugOnlyInDeveloperBuild()
 		{
-			Environment.SetEnvironmentVariable("GFX_HEADSET", "oculus");
+			Headset("oculus");
 			Pad("0");
 			GraphicView view = Harness.NewView();
 			try
 			{
-				Harness.Ui(() => view.StereoMode = GraphicStereoMode.OculusVr);
+				Stereo(view, OculusVr);
 				Settle(view);
 				int recentres = Test_OvrCounts(out int toggles, out _, out _);
 				Pad("16384");
@@ -200,9 +206,9 @@ namespace Graphics.Tests
 
 		static OpenVrSession EnterOpenVr(GraphicView view, Matrix4 head)
 		{
-			Environment.SetEnvironmentVariable("GFX_HEADSET", "openvr");
-			SetTracking(Tracking(head, Matrix4.Identity));
-			Harness.Ui(() => view.StereoMode = GraphicStereoMode.OpenVR);
+			Headset("openvr");
+			SetTracking(Tracking(head, Id));
+			Stereo(view, OpenVR);
 			Settle(view);
 			return Assert.IsType<OpenVrSession>(VrEnvironment.Session);
 		}
@@ -235,14 +241,14 @@ namespace Graphics.Tests
 				Assert.Equal(0.5f, right);
 
 				// A new controller shape is pushed once, and only once one was given.
-				session.UpdateControllerShape(IntPtr.Zero, Matrix4.Identity);
+				session.UpdateControllerShape(IntPtr.Zero, Id);
 				Settle(view);
-				session.UpdateControllerShape(((IGfxShape)Harness.LoadBox(0.1)).NativeShape, Matrix4.Identity);
+				session.UpdateControllerShape(((IGfxShape)Harness.LoadBox(0.1)).NativeShape, Id);
 				Settle(view);
 				Test_OvrCounts(out _, out int pushed, out _);
 				Assert.Equal(shapes + 1, pushed);
 
-				Harness.Ui(() => view.StereoMode = GraphicStereoMode.None);
+				Stereo(view, None);
 				Settle(view);
 				Assert.Null(VrEnvironment.Session);
 			}
@@ -255,87 +261,72 @@ namespace Graphics.Tests
 		}
 
 		[Fact]
-		public void OpenVrSessionHalvesIdleUpdatesAndDropsFramesBeyondFour()
+		public void OpenVrSessionHalvesIdleUpdatesAndDropsFramesBeyondFour() => InVr(view =>
 		{
 			Harness.NewStation();
-			GraphicView view = Harness.NewView();
-			try
-			{
-				OpenVrSession session = EnterOpenVr(view, Matrix4.Identity);
-				var mode = new CountingMode();
-				session.ActiveInputMode = mode;
-				Harness.Ui(() => view.SuspendRedraw = true);
-				Thread.Sleep(50);
-				Harness.Ui(() => { });
+			OpenVrSession session = EnterOpenVr(view, Id);
+			var mode = new CountingMode();
+			session.ActiveInputMode = mode;
+			Harness.Ui(() => view.SuspendRedraw = true);
+			Thread.Sleep(50);
+			Harness.Ui(() => { });
 
-				int n = mode.Count;
-				for (int i = 0; i < 10; i++)
-				{
-					session.OnTrackingData(Tracking(Matrix4.Identity, Matrix4.Identity, idle: true));
-					Harness.Ui(() => { });
-				}
-				Assert.Equal(n + 5, mode.Count);
-
-				var gate = new ManualResetEvent(false);
-				view.BeginInvoke((Action)(() => gate.WaitOne()));
-				n = mode.Count;
-				for (int i = 0; i < 10; i++)
-					session.OnTrackingData(Tracking(Matrix4.Identity, Matrix4.Identity));
-				gate.Set();
-				Harness.Ui(() => { });
-				Assert.Equal(n + 4, mode.Count);
-			}
-			finally
+			int n = mode.Count;
+			for (int i = 0; i < 10; i++)
 			{
-				Harness.Ui(() => view.SuspendRedraw = false);
-				Restore(view);
+				session.OnTrackingData(Tracking(Id, Id, idle: true));
+				Harness.Ui(() => { });
 			}
-		}
+			Assert.Equal(n + 5, mode.Count);
+
+			var gate = new ManualResetEvent(false);
+			view.BeginInvoke((Action)(() => gate.WaitOne()));
+			n = mode.Count;
+			for (int i = 0; i < 10; i++)
+				session.OnTrackingData(Tracking(Id, Id));
+			gate.Set();
+			Harness.Ui(() => { });
+			Assert.Equal(n + 4, mode.Count);
+		});
 
 		[Fact]
-		public void VrTeleporterMovesTheViewToAValidTargetOnRelease()
+		public void VrTeleporterMovesTheViewToAValidTargetOnRelease() => InVr(view =>
 		{
 			Station station = Harness.NewStation();
-			GraphicView view = Harness.NewView();
-			try
-			{
-				var head = new Matrix4(new Vector3(0.2, 0.1, 1.7));
-				var hand = new Vector3(0, 0, 1.5);
-				EnterOpenVr(view, head);
-				Vector3 from = view.LookFrom, at = view.LookAt;
+			var head = new Matrix4(new Vector3(0.2, 0.1, 1.7));
+			var hand = new Vector3(0, 0, 1.5);
+			Matrix4 level = Pointing(hand, Vector3.XVector), down = Pointing(hand, new Vector3(1, 0, -1));
+			Func<G[]> drawn = () => Types(station.TemporaryGraphics);
+			EnterOpenVr(view, head);
+			Vector3 from = view.LookFrom, at = view.LookAt;
 
-				// Level: the arc lands about 5 m away, outside the station's box grown by 2 m.
-				SetTracking(Tracking(head, Pointing(hand, Vector3.XVector), touchPad: true));
-				Thread.Sleep(300);
-				Settle(view);
-				Assert.Equal(new[] { G.LineStrip, G.Circle, G.Line, G.Line }, Types(station.TemporaryGraphics));
-				SetTracking(Tracking(head, Pointing(hand, Vector3.XVector)));
-				Settle(view);
-				Assert.Empty(Types(station.TemporaryGraphics));
-				Assert.True((view.LookFrom - from).Length() < 1e-6);
+			// Level: the arc lands about 5 m away, outside the station's box grown by 2 m.
+			SetTracking(Tracking(head, level, touchPad: true));
+			Thread.Sleep(300);
+			Settle(view);
+			Assert.Equal(new[] { G.LineStrip, G.Circle, G.Line, G.Line }, drawn());
+			SetTracking(Tracking(head, level));
+			Settle(view);
+			Assert.Empty(drawn());
+			Assert.True((view.LookFrom - from).Length() < 1e-6);
 
-				// Downwards: invalid for the first 250 ms, then valid.
-				SetTracking(Tracking(head, Pointing(hand, new Vector3(1, 0, -1)), touchPad: true));
-				Settle(view);
-				Assert.Contains(G.Line, Types(station.TemporaryGraphics));
-				Thread.Sleep(300);
-				Settle(view);
-				Assert.Equal(new[] { G.LineStrip, G.Circle, G.SurfaceCircle }, Types(station.TemporaryGraphics));
-				Vector3 target = Harness.Ui(() => station.TemporaryGraphics.Graphics[1].Transform.Translation);
-				target.z = 0;
+			// Downwards: invalid for the first 250 ms, then valid.
+			SetTracking(Tracking(head, down, touchPad: true));
+			Settle(view);
+			Assert.Contains(G.Line, drawn());
+			Thread.Sleep(300);
+			Settle(view);
+			Assert.Equal(new[] { G.LineStrip, G.Circle, G.SurfaceCircle }, drawn());
+			Vector3 target = Harness.Ui(() => station.TemporaryGraphics.Graphics[1].Transform.Translation);
+			target.z = 0;
 
-				SetTracking(Tracking(head, Pointing(hand, new Vector3(1, 0, -1))));
-				Settle(view);
-				Vector3 expected = from + (target - head.Translation);
-				expected.z = 0;
-				Assert.True((view.LookFrom - expected).Length() < 1e-3);
-				Assert.True((view.LookAt - (expected + (at - from))).Length() < 1e-3);
-			}
-			finally
-			{
-				Restore(view);
-			}
-		}
+			SetTracking(Tracking(head, down));
+			Settle(view);
+			Vector3 expected = from + (target - head.Translation);
+			expected.z = 0;
+			Assert.True((view.LookFrom - expected).Length() < 1e-3);
+			Assert.True((view.LookAt - (expected + (at - from))).Length() < 1e-3);
+		});
 
 		[Fact]
 		public void VrPickerKeepsThePickedPartWhileTheTriggerIsHeld()
@@ -347,31 +338,35 @@ namespace Graphics.Tests
 			link.Gfx.Matrix = new Matrix4(new Vector3(1, 0, 0));
 			var session = new Session();
 			var picker = new VrPicker();
-			Action<double, bool> point = (x, trigger) => VrInternal.UpdateControllerData(session.RightController,
-				new Matrix4(new Vector3(x, 0.05, 0.05) - OpenVrSession.RelativePointerPosition), true, trigger, false, false, new Vector2());
+			Action<double, bool> point = (x, trigger) =>
+			{
+				VrInternal.UpdateControllerData(session.RightController,
+					new Matrix4(new Vector3(x, 0.05, 0.05) - OpenVrSession.RelativePointerPosition), true, trigger, false, false, new Vector2());
+				picker.Update(session);
+			};
 			Func<float> haptic = () => VrInternal.GetAndClearHapticFeedback(session.RightController);
 
-			point(0.05, false); picker.Update(session);
+			point(0.05, false);
 			Assert.Same(part, picker.TrackedPart);
 			Assert.Equal(1f, haptic());
-			point(0.05, true); picker.Update(session);
-			point(5, true); picker.Update(session);
+			point(0.05, true);
+			point(5, true);
 			Assert.Same(part, picker.PickedPart);
-			point(5, false); picker.Update(session);
+			point(5, false);
 			Assert.Null(picker.PickedPart);
 			Assert.Null(picker.TrackedPart);
 			Assert.Equal(0f, haptic());
 
-			point(1.05, true); picker.Update(session);
+			point(1.05, true);
 			Assert.Null(picker.PickedPart);
-			point(1.05, false); picker.Update(session);
+			point(1.05, false);
 			picker.PickMechanisms = true;
-			point(1.05, true); picker.Update(session);
+			point(1.05, true);
 			Assert.Same(link, picker.PickedPart);
 
 			picker.PickMechanisms = false;
 			part.Detectable = false;
-			point(0.05, false); picker.Update(session);
+			point(0.05, false);
 			Assert.Null(picker.TrackedPart);
 		}
 	}
