@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using ABB.Robotics.Math;
@@ -21,6 +22,10 @@ namespace Graphics.Tests
 		static Form _ui;
 
 		public static GfxService Service { get; private set; }
+
+		/// <summary>What the engine stand-in's renderer last got (a read-back for tests).</summary>
+		[DllImport("GfxEngine")]
+		internal static extern bool Test_RendererInfo(IntPtr renderer, out GfxCamera camera, out GfxViewSettings settings, out int numLights, out int stereoMode);
 
 		static Harness()
 		{

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using ABB.Robotics.Math;
 using ABB.Robotics.RobotStudio.Stations;
@@ -14,9 +13,6 @@ namespace Graphics.Tests
 {
 	public class PickTests
 	{
-		[DllImport("GfxEngine")]
-		static extern bool Test_RendererInfo(IntPtr r, out GfxCamera cam, out GfxViewSettings vs, out int numLights, out int stereoMode);
-
 		const PickResultType Body = PickResultType.BodyMask, Floor = PickResultType.FloorMask, Grid = PickResultType.UCSGridMask;
 
 		// A station (box part 1 at the origin) plus box part 2 0.3 m above it, in a view looking at part 1.
@@ -38,7 +34,7 @@ namespace Graphics.Tests
 		static (GfxCamera cam, GfxViewSettings vs) BitmapRendererInfo()
 		{
 			var r = (IntPtr)typeof(GraphicView).GetField("_bitmapRenderer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-			Assert.True(Test_RendererInfo(r, out GfxCamera cam, out GfxViewSettings vs, out _, out _));
+			Assert.True(Harness.Test_RendererInfo(r, out GfxCamera cam, out GfxViewSettings vs, out _, out _));
 			return (cam, vs);
 		}
 

@@ -16,8 +16,6 @@ namespace Graphics.Tests
 	public class ViewTests
 	{
 		[DllImport("GfxEngine")]
-		static extern bool Test_RendererInfo(IntPtr renderer, out GfxCamera camera, out GfxViewSettings settings, out int numLights, out int stereoMode);
-		[DllImport("GfxEngine")]
 		static extern void Test_RendererPushes(IntPtr renderer, int[] counts, int[] size, int[] rubber);
 
 		static T Field<T>(object o, string name) =>
@@ -27,7 +25,7 @@ namespace Graphics.Tests
 		static GfxViewSettings Info(GraphicView view, out GfxCamera cam, out int lights)
 		{
 			view.Redraw(true, true);
-			Assert.True(Test_RendererInfo(Field<IntPtr>(view, "_viewRenderer"), out cam, out GfxViewSettings vs, out lights, out _));
+			Assert.True(Harness.Test_RendererInfo(Field<IntPtr>(view, "_viewRenderer"), out cam, out GfxViewSettings vs, out lights, out _));
 			return vs;
 		}
 
@@ -237,7 +235,7 @@ namespace Graphics.Tests
 			Harness.Ui(() => a.BackgroundColorTop = Color.Red);
 			Settle(b);
 			Assert.Equal(0, a.GetAndResetRedrawCount());
-			Test_RendererInfo(Field<IntPtr>(a, "_viewRenderer"), out _, out GfxViewSettings vs, out _, out _);
+			Harness.Test_RendererInfo(Field<IntPtr>(a, "_viewRenderer"), out _, out GfxViewSettings vs, out _, out _);
 			Assert.NotEqual(Color.Red.ToArgb(), vs.BgColorTop.ToApi().ToArgb());
 			a.SuspendRedraw = false;
 			Assert.Equal(Color.Red.ToArgb(), Info(a).BgColorTop.ToApi().ToArgb());
