@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using ABB.Robotics.Math;
 using ABB.Robotics.RobotStudio;
 using ABB.Robotics.RobotStudio.Stations;
+using ABB.Robotics.RobotStudio.Stations.Forms;
 using RobotStudio.API.Internal;
 using RobotStudio.Services.Graphics;
 using Xunit;
@@ -52,6 +53,15 @@ namespace Graphics.Tests
 			ready.WaitOne();
 			_ui = ui;
 			Service = service;
+		}
+
+		/// <summary>Switches the service's device caps, as a device without feature level 10.1 would.</summary>
+		public static void SetAdvancedLighting(bool on)
+		{
+			var field = typeof(GfxService).GetField("_caps", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			var caps = (GraphicCapabilities)field.GetValue(Service);
+			caps.SupportsAdvancedLighting = on;
+			field.SetValue(Service, caps);
 		}
 
 		/// <summary>Runs on the UI thread and waits for the result.</summary>

@@ -132,11 +132,7 @@ namespace Graphics.Tests
 		[Fact]
 		public void SimpleLightingIsForcedWithoutAdvancedLighting()
 		{
-			FieldInfo capsField = typeof(GfxService).GetField("_caps", BindingFlags.NonPublic | BindingFlags.Instance);
-			var caps = (GraphicCapabilities)capsField.GetValue(Harness.Service);
-			var weak = caps;
-			weak.SupportsAdvancedLighting = false;
-			capsField.SetValue(Harness.Service, weak);
+			Harness.SetAdvancedLighting(false);
 			GraphicView view = null;
 			try
 			{
@@ -146,7 +142,7 @@ namespace Graphics.Tests
 			}
 			finally
 			{
-				capsField.SetValue(Harness.Service, caps);
+				Harness.SetAdvancedLighting(true);
 				if (view != null)
 					Harness.Close(view);
 			}

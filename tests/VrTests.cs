@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using ABB.Robotics.Math;
@@ -89,22 +88,14 @@ namespace Graphics.Tests
 				Assert.Equal("110", all());
 				Headset("openvr");
 				Assert.Equal("101", all());
-				SetAdvancedLighting(false);
+				Harness.SetAdvancedLighting(false);
 				Assert.Equal("000", all());
 			}
 			finally
 			{
-				SetAdvancedLighting(true);
+				Harness.SetAdvancedLighting(true);
 				Headset(null);
 			}
-		}
-
-		static void SetAdvancedLighting(bool on)
-		{
-			var f = typeof(GfxService).GetField("_caps", BindingFlags.NonPublic | BindingFlags.Instance);
-			var caps = (GraphicCapabilities)f.GetValue(Harness.Service);
-			caps.SupportsAdvancedLighting = on;
-			f.SetValue(Harness.Service, caps);
 		}
 
 		static int RedrawsIn300ms(GraphicView view)
