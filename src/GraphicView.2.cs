@@ -225,7 +225,7 @@ namespace RobotStudio.Services.Graphics
 					double angle = lookDir1.Angle(lookDir2);
 					if (angle > _apiCamera.LockRotate)
 					{
-						var rotAxis = lookDir2.Cross(lookDir1);
+						var rotAxis = lookDir1.Cross(lookDir2);
 						// Parallel look directions give a zero cross product, so no rotation axis
 						// exists and the view is left as it is.
 						if (rotAxis.SquareLength() > 0)
@@ -425,7 +425,7 @@ namespace RobotStudio.Services.Graphics
 			double angBottom = Math.Atan((centerY - bottom) / centerY * Math.Tan(fov));
 			double angDiff = (angTop - angBottom) * 180 / Math.PI;
 
-			double h = MathUtils.HeightFromPersp(minDist, angDiff * .5);
+			double h = MathUtils.HeightFromPersp(minDist, angDiff);
 
 			double lookDist = h / Math.Tan(fov);
 

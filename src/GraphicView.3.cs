@@ -326,7 +326,8 @@ namespace RobotStudio.Services.Graphics
 					BoundingBox bb = _settings.FloorSize.ToApi();
 					bb = bb.TransformAffine(ucsTfInv);
 
-					if (bb.Contains(floorPoint))
+					if (bb.min.x <= floorPoint.x && floorPoint.x <= bb.max.x
+						&& bb.min.y <= floorPoint.y && floorPoint.y <= bb.max.y)
 					{
 						hit = true;
 						floorPoint.x = GridSpaceX * Math.Round(floorPoint.x / GridSpaceX);

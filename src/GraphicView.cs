@@ -1027,7 +1027,7 @@ namespace RobotStudio.Services.Graphics
                     Vector3 center = box.Center();
                     // Distance at which 0.4 of the box diameter fills half the smaller field of
                     // view, leaving a small margin around the object.
-                    double lookDist = 0.4 * box.Diameter() / Math.Tan(Math.PI / 360 * MathUtils.MinFovFromMaxFov(_camera.fFOV, Width, Height));
+                    double lookDist = 0.4 * box.Diameter() / Math.Tan(Math.PI / 360 * MathUtils.MinFovFromMaxFov(_camera.fFOV, width, height));
                     Vector3 dir = lookDir ?? (LookAt - LookFrom);
                     dir.Normalize();
                     camera = new GfxCamera
@@ -1041,7 +1041,7 @@ namespace RobotStudio.Services.Graphics
                 }
             }
 
-            var task = RenderToBitmap(scene != IntPtr.Zero ? scene : _scene.NativeScene, camera, width, height, options);
+            var task = RenderToBitmap(scene != IntPtr.Zero ? scene : _scene?.NativeScene ?? IntPtr.Zero, camera, width, height, options);
 			if (scene != IntPtr.Zero)
 			{
 				AddRenderAction(_ => GfxInterop.RefCounted_Release(scene));
@@ -1197,8 +1197,8 @@ namespace RobotStudio.Services.Graphics
 			lock (_instanceLock)
 			{
 				EnsureCameraData();
-				var clipSpace = _cameraData.projectionTf.ToApi(false) * _cameraData.viewTf.ToApi(true);
-				var v = new Vector3(clipSpace * new Vector4(point, 1), true);
+				var clipSpace = _cameraData.projectionTf.ToApi(false) * _cameraData.viewTf.ToApi(false);
+				var v = new Vector3(clipSpace * new Vector4(point * 1000, 1), true);
 
 				return new System.Drawing.Point((int)(.5 * (v.x + 1) * Width), (int)(.5 * (1 - v.y) * Height));
 			}

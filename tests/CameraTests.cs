@@ -142,9 +142,8 @@ namespace Graphics.Tests
 			Point[] sp = Harness.Ui(() => Array.ConvertAll(pts, view.ProjectPointToScreen));
 			Assert.InRange(sp[0].X, 148, 152);
 			Assert.InRange(sp[0].Y, 148, 152);
-			// HeightFromPersp's documented factor 1.5 at half the angle leaves about a quarter
-			// more than the view: the content fills it, its edges just outside.
-			Assert.InRange((sp[2].Y - sp[1].Y) / (double)view.Height, 1.0, 1.4);
+			// HeightFromPersp's documented factor 1.5 leaves a margin: the whole rectangle is inside.
+			Assert.InRange((sp[2].Y - sp[1].Y) / (double)view.Height, 0.6, 0.75);
 			Harness.Close(view);
 		}
 
@@ -206,7 +205,8 @@ namespace Graphics.Tests
 				cam.LockTranslate = -1;
 				cam.LockRotate = 0.1;
 				view.Rotate(40, 0, 0);
-				Assert.Equal(0.1, (cam.LookAt - cam.LookFrom).Angle(view.LookAt - view.LookFrom), 3);
+				// Cut to the lock angle in the direction of the turn (from +y towards +x).
+				Near(new Vector3(Math.Sin(0.1), Math.Cos(0.1), 0), (view.LookAt - view.LookFrom).Normalized());
 				cam.LockRotate = -1;
 
 				var other = new Camera("Other") { FieldOfView = 50 };
@@ -243,7 +243,9 @@ namespace Graphics.Tests
 			view.SyncCamera(cam, true, 0);
 			view.Redraw(true, true);
 			Ray a = Harness.Ui(() => view.RayFromScreenPos(200, 150));
-			Ray b = Harness.Ui(() => view.RayFromScreenPos(100, 70));
+			Ray b = Harness.Ui(() => view.RayFromScreenPos(100.5, 70.5));
+			foreach (double d in new[] { 1.0, 3, 8 })
+				Assert.Equal(new Point(100, 70), Harness.Ui(() => view.ProjectPointToScreen(b.origin + b.direction * d)));
 			Near(view.LookFrom, a.origin);
 			Near(a.direction, b.direction);
 			Near((view.LookAt - view.LookFrom).Normalized(), a.direction);

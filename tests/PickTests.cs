@@ -61,7 +61,8 @@ namespace Graphics.Tests
 				Assert.True((floor.Point.Value - onFloor).Length() < 1e-6);
 
 				// The grid node is found in UCS space and given back in world coordinates.
-				var ucs = new Matrix4(Vector3.YVector, -Vector3.XVector, Vector3.ZVector, new Vector3(0.3, 0.2, 0));
+				// The UCS is raised off the floor: the ray meets its plane at z 0.2.
+				var ucs = new Matrix4(Vector3.YVector, -Vector3.XVector, Vector3.ZVector, new Vector3(0.3, 0.2, 0.2));
 				v.UCS = ucs;
 				v.GridSpaceX = 0.25;
 				v.GridSpaceY = 0.2;
@@ -69,9 +70,10 @@ namespace Graphics.Tests
 				Assert.Equal(PickResultType.UCSGridMask, node.Type);
 				var inv = ucs;
 				inv.InvertRigid();
-				Vector3 local = inv.MultiplyPoint(node.Point.Value), raw = inv.MultiplyPoint(onFloor);
+				Vector3 local = inv.MultiplyPoint(node.Point.Value), raw = inv.MultiplyPoint(ray.origin + ray.direction * ((0.2 - ray.origin.z) / ray.direction.z));
 				Assert.Equal(Math.Round(raw.x / 0.25) * 0.25, local.x, 6);
 				Assert.Equal(Math.Round(raw.y / 0.2) * 0.2, local.y, 6);
+				Assert.Equal(0, local.z, 6);
 
 				// Outside the floor: no floor hit.
 				v.FloorAutoSize = false;
@@ -121,18 +123,20 @@ namespace Graphics.Tests
 		[Fact]
 		public void RenderToBitmapDrawsTheSceneAShapeOrAModel()
 		{
-			GraphicView v = Look(out int id1, out _, new Vector3(1, -1, 1));
+			GraphicView v = Look(out int id1, out _, new Vector3(0.05, -1, 0.05));
 			IGfxShape shape = (IGfxShape)Harness.LoadBox(0.2);
 			using (Bitmap scene = v.RenderToBitmap(null, 64, 48, ScreenshotOptions.None, null, null, null).Result)
 			{
 				Assert.Equal(new Size(64, 48), scene.Size);
 				Assert.NotEqual(scene.GetPixel(0, 47), scene.GetPixel(32, 24));
 			}
-			// A shape is framed from the view's direction: the box covers the centre.
-			using (Bitmap framed = v.RenderToBitmap(shape, 64, 64, ScreenshotOptions.TransparentBackground, null, null, null).Result)
+			// A shape is framed from the view's direction in the bitmap's own aspect: the box covers
+			// the centre with a margin on the narrow side.
+			using (Bitmap framed = v.RenderToBitmap(shape, 32, 96, ScreenshotOptions.TransparentBackground, null, null, null).Result)
 			{
-				Assert.Equal(0, framed.GetPixel(0, 0).A);
-				Assert.Equal(255, framed.GetPixel(32, 32).A);
+				Assert.Equal(0, framed.GetPixel(0, 48).A);
+				Assert.Equal(0, framed.GetPixel(31, 48).A);
+				Assert.Equal(255, framed.GetPixel(16, 48).A);
 			}
 			var (cam, _) = BitmapRendererInfo();
 			Assert.Equal(100, cam.vLookAt.x, 3);
@@ -190,6 +194,7 @@ namespace Graphics.Tests
 			Task<Bitmap> shot = v.RenderToBitmap(null, 32, 32, ScreenshotOptions.None, null, null, null);
 			Harness.Close(v);
 			Assert.True(shot.IsCanceled);
+			Assert.Null(v.RenderToBitmap(null, 32, 32, ScreenshotOptions.None, null, null, null).Result);
 		}
 
 		[Fact]
