@@ -464,11 +464,11 @@ namespace RobotStudio.Services.Graphics
                     if (isLastPoint)
                     {
                         // Events not crossed by any vertex pair are tested against the straight
-                        // line from start to end. They are kept only if the crossing is within 10
+                        // line from start to end. They are kept only if the crossing is within 10 mm
                         // of either end; otherwise they are discarded without a frame.
                         movInfo.events[0].plane.Intersect(pStart, pEnd, out closestIntersect);
 
-                        if ((pStart - closestIntersect).Length() < 10 || (pEnd - closestIntersect).Length() < 10)
+                        if ((pStart - closestIntersect).Length() < 0.01 || (pEnd - closestIntersect).Length() < 0.01)
                             closestEvent = movInfo.events[0];
                         else
                             movInfo.events.RemoveAt(0);

@@ -114,40 +114,47 @@ namespace RobotStudio.Services.Graphics
 
         /// <summary>
         /// One model per root object. Each acquire adds a reference and must be matched by
-        /// ReleaseGfxModel. Unsupported root types throw.
+        /// ReleaseGfxModel. Unsupported root types throw. The table is locked, as the render thread
+        /// acquires VR models while the UI thread updates.
         /// </summary>
         public IApiGfxModel AcquireGfxModel(object rootObject)
         {
-            GfxModelBase model;
-            if (!_models.TryGetValue(rootObject, out model))
+            lock (_models)
             {
-                if (rootObject is IGfxObject)
-                    model = new GfxStationModel((IGfxObject)rootObject);
-                else if (rootObject is TemporaryGraphicCollection)
-                    model = new GfxTempModel((TemporaryGraphicCollection)rootObject);
-                else if (rootObject is IGfxShape)
-                    model = new GfxShapeModel((IGfxShape)rootObject);
-                else
-                    throw new InvalidOperationException();
+                GfxModelBase model;
+                if (!_models.TryGetValue(rootObject, out model))
+                {
+                    if (rootObject is IGfxObject)
+                        model = new GfxStationModel((IGfxObject)rootObject);
+                    else if (rootObject is TemporaryGraphicCollection)
+                        model = new GfxTempModel((TemporaryGraphicCollection)rootObject);
+                    else if (rootObject is IGfxShape)
+                        model = new GfxShapeModel((IGfxShape)rootObject);
+                    else
+                        throw new InvalidOperationException();
 
-                _models.Add(rootObject, model);
+                    _models.Add(rootObject, model);
+                }
+
+                model.AddRef();
+                return model;
             }
-
-            model.AddRef();
-            return model;
         }
 
         public void ReleaseGfxModel(object rootObject)
         {
             // Throws KeyNotFoundException for a root that was never acquired or has already been
             // fully released.
-            GfxModelBase model = _models[rootObject];
-
-            // The model is disposed and forgotten only when its last reference goes.
-            if (model.Release() == 0)
+            lock (_models)
             {
-                model.Dispose();
-                _models.Remove(rootObject);
+                GfxModelBase model = _models[rootObject];
+
+                // The model is disposed and forgotten only when its last reference goes.
+                if (model.Release() == 0)
+                {
+                    model.Dispose();
+                    _models.Remove(rootObject);
+                }
             }
         }
 
@@ -202,7 +209,8 @@ namespace RobotStudio.Services.Graphics
         {
             // A null list means update every model currently held.
             if (models == null)
-                models = _models.Values;
+                lock (_models)
+                    models = new List<GfxModelBase>(_models.Values);
 
             bool hasVisibleGraphicsChanges;
             GfxUpdater.UpdateGraphics(models, force, out hasVisibleGraphicsChanges);

@@ -16,6 +16,9 @@ namespace RobotStudio.Services.Graphics
 		public List<Vector3> Normals { get; } = new List<Vector3>();
 		public List<int> Indices { get; } = new List<int>();
 
+		// The pick type each dynamic shape was built with, so a rewrite keeps it.
+		private static readonly Dictionary<IntPtr, PickResultType> _dynamicPickTypes = new Dictionary<IntPtr, PickResultType>();
+
 		public void AddSphere(int segments, Vector3 center, double radius)
 		{
 			int rings = Math.Max(2, segments / 2);
@@ -170,13 +173,15 @@ namespace RobotStudio.Services.Graphics
 
 		/// <summary>
 		/// Rewrites the geometry of a shape made by CreateTriangleShape(..., dynamic: true), keeping
-		/// the material it has.
+		/// the material and pick type it has.
 		/// </summary>
 		public void UpdateDynamicShape(IntPtr nativeShape)
 		{
 			GfxEffectData effect;
 			Material mat = GfxInterop.Shape_GetEffect(nativeShape, -1, 0, out effect) ? effect.ToMaterial() : new Material(System.Drawing.Color.White);
 			var data = new GfxSimpleShapeData(GfxPrimitiveType.TriangleList, 0, mat, 0, Vertices, Normals, null, Indices);
+			lock (_dynamicPickTypes)
+				_dynamicPickTypes.TryGetValue(nativeShape, out data.pickType);
 			GfxInterop.Shape_UpdateSimpleShape(nativeShape, data);
 			data.Dispose();
 		}
@@ -186,6 +191,9 @@ namespace RobotStudio.Services.Graphics
 			data.pickType = pickType;
 			IntPtr shape = GfxInterop.Shape_CreateSimpleShape(data, dynamic);
 			data.Dispose();
+			if (dynamic)
+				lock (_dynamicPickTypes)
+					_dynamicPickTypes[shape] = pickType;
 			return shape;
 		}
 

@@ -147,6 +147,13 @@ namespace Graphics.Tests
 			Assert.True(p.GetBoundingBox(-1).max.z > 4);
 			Assert.Same(c, cable.Gfx.Shape);
 			Assert.Equal(2, c.GetBoundingBox(-1).max.y, 2);
+			// The rewritten cable keeps its Root pick type.
+			GraphicView v = Harness.NewView();
+			Harness.Show(v, station);
+			var down = new PickRay { Ray = new Ray(new Vector3(0, 1, 1), -Vector3.ZVector), ProjType = GraphicProjection.Perspective };
+			Assert.Equal(new[] { cable.Gfx.GfxId }, Harness.Ui(() => v.Pick(down, PickResultType.Root).Select(r => r.GfxID).ToArray()));
+			Harness.Close(v);
+			Drop(station); // Show's reference
 			cable.Positions = new[] { Vector3.ZeroVector };
 			Update();
 			Assert.Null(cable.Gfx.Shape);
@@ -225,8 +232,9 @@ namespace Graphics.Tests
 			((RsMoveInstructionDescription)paint.GetInstructionDescription()).UseBrush = true;
 			var set1 = new RsActionInstruction("SetBrush", ("BrushNumber", "1"));
 			var set2 = new RsActionInstruction("SetBrush", ("BrushNumber", "2"), ("X", "100"));
-			var set3 = new RsActionInstruction("SetBrush", ("BrushNumber", "2"), ("X", "500"));
-			var path = Show(task, new RsPathProcedure("P"), Move("P0"), set1, set2, set3, paint);
+			var set3 = new RsActionInstruction("SetBrush", ("BrushNumber", "2"), ("X", "205"));
+			var set4 = new RsActionInstruction("SetBrush", ("BrushNumber", "2"), ("X", "500"));
+			var path = Show(task, new RsPathProcedure("P"), Move("P0"), set1, set2, set3, set4, paint);
 			IGfxShape shape = path.Gfx.Shape;
 			Assert.Equal(2, Segs(shape));
 			GfxSegmentData a = Seg(shape, 0), b = Seg(shape, 1);
@@ -236,9 +244,11 @@ namespace Graphics.Tests
 			Assert.Equal(TrigValidity.None, set2.TrigValidity);
 			Assert.Equal(1.1, set2.Gfx.Matrix.Translation.x, 3);
 			Assert.Equal(Color.White.ToArgb(), Colour(shape, set2.Gfx.GfxId).ToArgb());
-			// A plane the move does not cross is placed at its end.
+			// A plane the move does not cross is placed at its end if within 10 mm of it, else dropped.
 			Assert.Equal(TrigValidity.OccursOnMoveTo, set3.TrigValidity);
+			Assert.Equal(1.205, set3.Gfx.Matrix.Translation.x, 4);
 			Assert.Equal(Color.Red.ToArgb(), Colour(shape, set3.Gfx.GfxId).ToArgb());
+			Assert.Equal(TrigValidity.None, set4.TrigValidity);
 			Assert.Equal(new[] { 0, 0.2 }, new[] { set2.FreehandMin, set2.FreehandMax }.Select(v => Math.Round(v, 6)));
 			Assert.Equal(1, set2.FreehandRef.Translation.x, 3);
 			Drop(station);

@@ -216,6 +216,26 @@ namespace Graphics.Tests
 			var saved = options.Select(o => (o.Item1, Options.GetValue("RobotStudio", o.Item1))).ToArray();
 			try
 			{
+				// Session starts acquire their models on the render thread while the host updates
+				// every model on the UI thread.
+				int thrown = 0;
+				bool started = false;
+				var host = new Thread(() =>
+				{
+					while (!Volatile.Read(ref started))
+						try { Harness.Ui(() => Harness.Service.UpdateGraphics(null, true)); }
+						catch (Exception) { thrown++; }
+				});
+				host.Start();
+				for (int i = 0; i < 100; i++)
+				{
+					EnterOpenVr(view, Id);
+					Stereo(view, None);
+				}
+				Volatile.Write(ref started, true);
+				host.Join();
+				Assert.Equal(0, thrown);
+
 				foreach (var o in options)
 					Options.SetValue("RobotStudio", o.Item1, o.Item2);
 				var head = new Matrix4(new Vector3(0.3, 0.2, 1.7));
