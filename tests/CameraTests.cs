@@ -250,6 +250,9 @@ namespace Graphics.Tests
 			Near(a.direction, b.direction);
 			Near((view.LookAt - view.LookFrom).Normalized(), a.direction);
 			Assert.True((a.origin - b.origin).Length() > 0.1);
+			// A pick radius of 5 pixels spans 5 pixels.
+			Ray five = Harness.Ui(() => view.RayFromScreenPos(200, 155));
+			Assert.Equal((five.origin - a.origin).Length(), Harness.Ui(() => view.PickRayFromScreenPos(200, 150, 5)).Radius, 4);
 			Harness.Close(view);
 		}
 	}

@@ -123,6 +123,12 @@ namespace Graphics.Tests
 			var model = Harness.Ui(() => Harness.Service.AcquireGfxModel(station));
 			Update();
 			Assert.Equal(new[] { 4 }, States(model));
+			// A state made with the default view id holds in every view.
+			GraphicView view = Harness.NewView();
+			Harness.Ui(() => view.AddRenderList(model.NativeRenderList));
+			var down = new PickRay { Ray = new Ray(new Vector3(0.05, 0.05, 1), -Vector3.ZVector), ProjType = GraphicProjection.Perspective };
+			Assert.Empty(Harness.Ui(() => view.Pick(down, PickResultType.Surface).ToArray()));
+			Harness.Close(view);
 			body.Gfx.SetRenderStates();
 			Update();
 			Assert.Empty(States(model));

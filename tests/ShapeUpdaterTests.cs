@@ -120,6 +120,7 @@ namespace Graphics.Tests
 			var particles = new ParticleSystem("P", new ParticleSystemData());
 			var cable = new Cable("C", new[] { Vector3.ZeroVector, new Vector3(1, 0, 0) });
 			var cloud = new PointCloud("PC", null);
+			var points = new PointCloud("Points", new[] { new Vector3(1, 1, 0), new Vector3(2, 2, 0) });
 			var part = new Part("Part");
 			part.Gfx.Shape = (IGfxShape)Harness.LoadBox(0.1);
 			IGfxShape box = part.Gfx.Shape;
@@ -127,13 +128,15 @@ namespace Graphics.Tests
 			conveyor.Add(new Part("Item")).Gfx.Shape = (IGfxShape)Harness.LoadBox(0.2);
 			var window = conveyor.Add(new ConveyorConnection("W"));
 			int logged = ApplicationLogger.Messages.Count;
-			Station station = Build(light, markup, particles, cable, cloud, part, conveyor);
+			Station station = Build(light, markup, particles, cable, cloud, points, part, conveyor);
 
 			Assert.Equal(Color.DarkGray.ToArgb(), Colour(light.Gfx.Shape).ToArgb());
 			Assert.Equal("Hello", Text(markup.Gfx.Shape));
 			Assert.Equal(255, Colour(markup.Gfx.Shape).A);
 			Assert.Same(box, part.Gfx.Shape);
 			Assert.Null(cloud.Gfx.Shape);
+			// The points' box, grown by half the point size (1 mm) on each side.
+			Assert.Equal(new[] { 0.9995, 2.0005 }, new[] { points.Gfx.Shape.GetBoundingBox(-1).min.x, points.Gfx.Shape.GetBoundingBox(-1).max.y }.Select(v => Math.Round(v, 4)));
 			Assert.True(ApplicationLogger.Messages.Count > logged);
 			// The window spans the conveyor's items (y 0..0.2), padded to a height of 0.5.
 			BoundingBox w = window.Gfx.Shape.GetBoundingBox(-1);

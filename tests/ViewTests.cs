@@ -243,6 +243,15 @@ namespace Graphics.Tests
 			Harness.Service.RenderDynamic = false;
 			b.Redraw(false, true);
 			Assert.True(b.GetAndResetRedrawCount() > 0);
+			// In dynamic mode a camera change alone is drawn on the next pass.
+			Harness.Service.RenderDynamic = true;
+			b.Redraw(false, true);
+			b.GetAndResetRedrawCount();
+			Harness.Ui(() => b.LookAt = new Vector3(0.1, 0, 0));
+			b.Redraw(false, true);
+			int drawn = b.GetAndResetRedrawCount();
+			Harness.Service.RenderDynamic = false;
+			Assert.True(drawn > 0);
 			Harness.Close(a);
 			Harness.Close(b);
 		}

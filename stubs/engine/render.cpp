@@ -3,6 +3,8 @@
 // colour or a colour key, sprites, rubber band), picking, collision queries and VR state.
 #include "gfx.h"
 #include <algorithm>
+#include <chrono>
+#include <thread>
 
 struct Renderer {
 	bool bitmap = false, transparent = false, ovrDebug = false;
@@ -11,6 +13,7 @@ struct Renderer {
 	std::vector<uint32_t> px; std::vector<float> depth; PickSet keys;   // colour key k -> keys.results[k - 1]
 	Ref<Shape> ctrlShape; M4 ctrlTf{}; Ref<RenderList> ctrlLists[2];
 	int sets[5]{};   // test read-back: pushes of window settings, view settings, camera, lights, rubber band
+	std::chrono::steady_clock::time_point nextFrame;   // stereo: when a headset would take the next frame
 };
 static uint32_t g_ovrInput; static VRTracking g_tracking; static bool g_hasTracking;
 static float g_haptic[2]; static int g_hapticCount;
@@ -42,7 +45,7 @@ static void calcView(Renderer& r) {
 	M4 p{};
 	if (c.projection == PROJ_Parallel) {
 		if (fa < n + 1) fa = n + 1;
-		double hh = dist * t;
+		double hh = 0.75 * dist * t;   // the project's MathUtils.HeightFromPersp: 1.5 times the half height
 		p.x.x = (float)(1 / (hh * aspect)); p.y.y = (float)(1 / hh); p.z.z = (float)(-1 / (fa - n)); p.t.z = (float)(-n / (fa - n)); p.t.w = 1;
 	} else {
 		fa = std::max(fa, 1.0); n = std::max(n, fa * 1e-5);
@@ -62,7 +65,7 @@ API HRESULT Renderer_SetWindowSettings(Renderer* r, WindowSettings ws) {
 	return S_OK_;
 }
 API void Renderer_SetScene(Renderer* r, Scene* s) { LOCK; r->scene = s; r->lastGen = 0; }
-API void Renderer_SetCamera(Renderer* r, Camera c) { LOCK; r->cam = c; calcView(*r); r->sets[2]++; }
+API void Renderer_SetCamera(Renderer* r, Camera c) { LOCK; r->cam = c; calcView(*r); r->lastGen = 0; r->sets[2]++; }
 API void Renderer_SetViewSettings(Renderer* r, ViewSettings vs) { LOCK; r->vs = vs; r->lastGen = 0; r->sets[1]++; }
 API void Renderer_SetLights(Renderer* r, int32_t n, const LightData* l) { LOCK; r->lights.assign(l, l + std::max(n, 0)); r->lastGen = 0; r->sets[3]++; }
 API void Renderer_SetRubberband(Renderer* r, int32_t l, int32_t t, int32_t rt, int32_t b) { LOCK; r->rubber[0] = l; r->rubber[1] = t; r->rubber[2] = rt; r->rubber[3] = b; r->lastGen = 0; r->sets[4]++; }
@@ -77,12 +80,12 @@ API void Renderer_SetStereoMode(Renderer* r, int32_t mode, StereoSettings s) {
 
 // ---- render states ----
 static bool hiddenByState(RenderList* rl, int id, int viewId) {
-	for (auto& s : rl->states) if (s.type == RS_Hide && s.gfxId == id && (s.viewId == 0 || s.viewId == viewId)) return true;
+	for (auto& s : rl->states) if (s.type == RS_Hide && s.gfxId == id && (s.viewId < 0 || s.viewId == viewId)) return true;
 	return false;
 }
 static Effect* stateEffect(RenderList* rl, int id, int bodyId, int viewId) {
 	for (auto& s : rl->states)
-		if (s.fx && s.gfxId == id && (s.shapeId < 0 || s.shapeId == bodyId) && (s.viewId == 0 || s.viewId == viewId) && (s.type & (RS_Highlight | RS_Effect | RS_Transparent))) return s.fx;
+		if (s.fx && s.gfxId == id && (s.shapeId < 0 || s.shapeId == bodyId) && (s.viewId < 0 || s.viewId == viewId) && (s.type & (RS_Highlight | RS_Effect | RS_Transparent))) return s.fx;
 	return nullptr;
 }
 
@@ -151,6 +154,10 @@ static void drawShape(Renderer& r, const M4& vp, RenderList* rl, Cmd& cmd, Shape
 	for (auto& ch : s->children) drawShape(r, vp, rl, cmd, ch, m, flags);
 }
 API void Render(Renderer* rp, int32_t flags, int32_t lists, float) {
+	// In a stereo mode frames are paced at a headset's 90 Hz, waited out without the lock.
+	std::chrono::steady_clock::time_point next;
+	{ LOCK; if (rp->stereo) next = rp->nextFrame = std::max(rp->nextFrame + std::chrono::microseconds(11111), std::chrono::steady_clock::now()); }
+	std::this_thread::sleep_until(next);
 	LOCK;
 	Renderer& r = *rp;
 	calcView(r);

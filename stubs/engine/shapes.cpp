@@ -97,7 +97,8 @@ API Shape* Shape_CreatePointCloud(PointCloudData d) {
 	Face f; f.fx = colorEffect(d.color); int n = d.numPoints > 0 ? d.numPoints : 0;
 	if (d.points) f.v.assign((V3*)d.points, (V3*)d.points + n);
 	if (d.colors) f.col.assign((Color*)d.colors, (Color*)d.colors + n);
-	s->extra = BBox{ V3{ -d.size / 2, -d.size / 2, -d.size / 2 }, V3{ d.size / 2, d.size / 2, d.size / 2 } };
+	V3 h{ d.size / 2, d.size / 2, d.size / 2 };
+	for (auto& p : f.v) { grow(s->extra, p - h); grow(s->extra, p + h); }
 	s->mesh().bodies.push_back(Body{ 0, { f } });
 	return s;
 }
@@ -353,12 +354,12 @@ static std::vector<V3> endPoints(const Face& f) {
 	std::sort(ids.begin(), ids.end()); ids.erase(std::unique(ids.begin(), ids.end()), ids.end());
 	std::vector<V3> r; for (int i : ids) r.push_back(f.v[i]); return r;
 }
-// SnapMode: 1 vertex (end points), 2 edge (mid points), 3 centre of a face.
+// SnapMode: 1 vertex, 2 edge (mid points), 3 centre of a face.
 API BOOL GeoShape_GetSnapPoint(Shape* s, int32_t childId, V3 p, int32_t mode, V3* out) {
 	LOCK;
 	double best = 1e300;
 	if (s) forFaces(s, childId, [&](Body&, Face& f) {
-		std::vector<V3> c = mode == 1 ? (f.wire.empty() && f.tri.empty() ? f.v : endPoints(f)) : mode == 2 ? midPoints(f) : mode == 3 ? std::vector<V3>{ center(f) } : std::vector<V3>{};
+		std::vector<V3> c = mode == 1 ? f.v : mode == 2 ? midPoints(f) : mode == 3 ? std::vector<V3>{ center(f) } : std::vector<V3>{};
 		if (f.v.empty()) c.clear();
 		for (auto& q : c) if (len(q - p) < best) { best = len(q - p); *out = q; }
 	});
