@@ -20,7 +20,7 @@ namespace Graphics.Tests
 		{
 			GraphicView view = Harness.NewView(w, h);
 			view.FlyTo(at, from, 0, up);
-			view.Redraw(true, true);
+			Harness.Pass(view);
 			return view;
 		}
 
@@ -32,7 +32,7 @@ namespace Graphics.Tests
 			GraphicView view = Harness.NewView();
 			Harness.Show(view, station);
 			view.FlyTo(at, from, 0, Vector3.ZVector);
-			view.Redraw(true, true);
+			Harness.Pass(view);
 			return view;
 		}
 
@@ -50,9 +50,13 @@ namespace Graphics.Tests
 			view.FlyTo(new Vector3(double.NaN, 0, 0), Vector3.ZeroVector);
 			Near(before, view.LookFrom);
 
+			// The flight is held by suspending the view, so the first check cannot come late.
 			var target = new Vector3(0, 0, 0.5);
+			view.SuspendRedraw = true;
+			Harness.PassEnded();
 			view.FlyTo(target, new Vector3(0, -2, 1), 0.3);
 			Assert.True((view.LookAt - target).Length() > 0.1);
+			view.SuspendRedraw = false;
 			DateTime end = DateTime.Now.AddSeconds(10);
 			while ((view.LookFrom - new Vector3(0, -2, 1)).Length() > 1e-4 && DateTime.Now < end)
 				view.Redraw(true, true);
@@ -105,7 +109,7 @@ namespace Graphics.Tests
 
 			// Looking up at nothing: towards the cursor ray's point at the look distance.
 			view.FlyTo(new Vector3(0, 0, 5), new Vector3(0, 0, 3), 0);
-			view.Redraw(true, true);
+			Harness.Pass(view);
 			Harness.Ui(() => view.Zoom(new Point(view.Width / 2, view.Height / 2), 50, 0));
 			Near(new Vector3(0, 0, 4), view.LookFrom);
 			Near(new Vector3(0, 0, 5), view.LookAt);
@@ -138,7 +142,7 @@ namespace Graphics.Tests
 			}
 			Vector3[] pts = Harness.Ui(() => new[] { OnFloor(70, 60), OnFloor(70, 30), OnFloor(70, 90) });
 			Harness.Ui(() => view.ZoomRect(40, 30, 100, 90, 0));
-			view.Redraw(true, true);
+			Harness.Pass(view);
 			Point[] sp = Harness.Ui(() => Array.ConvertAll(pts, view.ProjectPointToScreen));
 			Assert.InRange(sp[0].X, 148, 152);
 			Assert.InRange(sp[0].Y, 148, 152);
@@ -241,7 +245,7 @@ namespace Graphics.Tests
 			var cam = new Camera("Parallel") { Projection = GraphicProjection.Parallel };
 			cam.SetView(view.LookAt, view.LookFrom, Vector3.ZVector);
 			view.SyncCamera(cam, true, 0);
-			view.Redraw(true, true);
+			Harness.Pass(view);
 			Ray a = Harness.Ui(() => view.RayFromScreenPos(200, 150));
 			Ray b = Harness.Ui(() => view.RayFromScreenPos(100.5, 70.5));
 			foreach (double d in new[] { 1.0, 3, 8 })

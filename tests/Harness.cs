@@ -28,6 +28,12 @@ namespace Graphics.Tests
 		[DllImport("GfxEngine")]
 		internal static extern bool Test_RendererInfo(IntPtr renderer, out GfxCamera camera, out GfxViewSettings settings, out int numLights, out int stereoMode);
 
+		static readonly Type X11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+		const System.Reflection.BindingFlags Static = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+
+		[DllImport("libX11.so.6")]
+		static extern int XSync(IntPtr display, bool discard);
+
 		static Harness()
 		{
 			// The gamepad stand-in is looked for in the working directory.
@@ -83,6 +89,58 @@ namespace Graphics.Tests
 		/// <summary>Closes the view's form on the UI thread.</summary>
 		public static void Close(GraphicView view) => Ui(() => view.FindForm().Close());
 
+		/// <summary>Closes the views that a failed test left open, so that the next view is the first.</summary>
+		public static void CloseAll() => Ui(() =>
+		{
+			foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != _ui).ToArray())
+				f.Close();
+		});
+
+		/// <summary>Waits until ok holds, for 5 s at most, and tells whether it does.</summary>
+		public static bool Until(Func<bool> ok)
+		{
+			for (int i = 0; i < 250 && !ok(); i++)
+				Thread.Sleep(20);
+			return ok();
+		}
+
+		/// <summary>
+		/// Waits for a render pass of the view that began after this call: a blocking redraw is
+		/// released by the end of the pass under way, which may have begun before the caller's change.
+		/// </summary>
+		public static void Pass(GraphicView view, bool force = true)
+		{
+			view.Redraw(force, true);
+			view.Redraw(force, true);
+		}
+
+		/// <summary>Waits for the end of the render pass under way, which holds the views' static lock.</summary>
+		public static void PassEnded()
+		{
+			lock (typeof(GraphicView).GetField("_staticLock", Static).GetValue(null)) { }
+		}
+
+		/// <summary>Lets every X event of what was done so far (a pointer warp, a new form's paint) land on the UI thread.</summary>
+		public static void Pump() => Ui(() =>
+		{
+			lock (X11.GetField("XlibLock", Static).GetValue(null))
+				XSync((IntPtr)X11.GetField("DisplayHandle", Static).GetValue(null), false);
+			Application.DoEvents();
+		});
+
+		/// <summary>Passes until one draws nothing, once a new form's paint events have landed.</summary>
+		public static void Settle(GraphicView view)
+		{
+			Pump();
+			for (int i = 0; i < 20; i++)
+			{
+				Pass(view, false);
+				if (view.GetAndResetRedrawCount() == 0)
+					return;
+			}
+			Assert.Fail("an unforced redraw always draws");
+		}
+
 		/// <summary>Adds the station's model to the view, builds it and waits for a frame.</summary>
 		public static IApiGfxModel Show(GraphicView view, object root)
 		{
@@ -92,7 +150,7 @@ namespace Graphics.Tests
 				view.AddRenderList(model.NativeRenderList);
 				Service.UpdateGraphics(null, true);
 			});
-			view.Redraw(true, true);
+			Pass(view);
 			return model;
 		}
 

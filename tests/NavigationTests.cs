@@ -44,7 +44,8 @@ namespace Graphics.Tests
 		// between would clear mods) presses, moves along path, releases.
 		static Cursor Drag(GraphicView v, MouseButtons b, Keys mods, params Point[] path)
 		{
-			Harness.Ui(() => { Cursor.Position = v.PointToScreen(path[0]); Application.DoEvents(); });
+			Harness.Ui(() => Cursor.Position = v.PointToScreen(path[0]));
+			Harness.Pump();
 			return Harness.Ui(() =>
 			{
 				Hold(b, mods);
@@ -75,7 +76,7 @@ namespace Graphics.Tests
 			try
 			{
 				Harness.Ui(() => v.FlyTo(Vector3.ZeroVector, new Vector3(3, 0, 1)));
-				v.Redraw(true, true);
+				Harness.Pass(v);
 				body(v);
 			}
 			finally { Harness.Close(v); }
@@ -83,11 +84,18 @@ namespace Graphics.Tests
 
 		static void Pad(string s) => Environment.SetEnvironmentVariable("GFX_PAD", s);
 
-		static bool Until(Func<bool> ok)
+		// Waits for n ticks of a UI timer as fast as the view's 40 ms key timer: one still running
+		// has ticked by then.
+		static void Ticks(int n)
 		{
-			for (int i = 0; i < 150 && !ok(); i++)
-				Thread.Sleep(20);
-			return ok();
+			var done = new ManualResetEvent(false);
+			Harness.Ui(() =>
+			{
+				var t = new System.Windows.Forms.Timer { Interval = 40 };
+				t.Tick += (s, e) => { if (--n == 0) { t.Dispose(); done.Set(); } };
+				t.Start();
+			});
+			done.WaitOne();
 		}
 
 		static void WithEnv(string name, string value, Action a)
@@ -131,12 +139,12 @@ namespace Graphics.Tests
 			WithEnv("GFX_KEYS", ((int)Keys.PageUp).ToString(), () =>
 			{
 				Call(v, "OnKeyDown", new KeyEventArgs(Keys.PageUp));
-				Thread.Sleep(300);
+				Harness.Until(() => Dist(v) < d0 * 0.9);
 			});
 			Call(v, "OnKeyUp", new KeyEventArgs(Keys.PageUp));
 			double d1 = Dist(v);
 			Assert.True(d1 < d0 * 0.9);
-			Thread.Sleep(150);
+			Ticks(2);
 			Assert.Equal(d1, Dist(v));
 		});
 
@@ -147,9 +155,7 @@ namespace Graphics.Tests
 			Drag(v, Right, Keys.Shift, new Point(100, 100), new Point(200, 110));
 			Assert.Equal(new Rectangle(100, 100, 100, 75), band);
 			Assert.Equal(Rectangle.Empty, Field<Rectangle>(v, "_rubberbandRect"));
-			Thread.Sleep(400);
-			v.Redraw(true, true);
-			Assert.True(Dist(v) < d0 * 0.5);
+			Assert.True(Harness.Until(() => Dist(v) < d0 * 0.5));
 		});
 
 		[Fact]
@@ -231,7 +237,7 @@ namespace Graphics.Tests
 
 		static void Fade(GfxButton b, float alpha)
 		{
-			Until(() => Math.Abs(b.Alpha - alpha) < 1e-5);
+			Harness.Until(() => Math.Abs(b.Alpha - alpha) < 1e-5);
 			Assert.Equal(alpha, b.Alpha, 3);
 		}
 
@@ -278,6 +284,7 @@ namespace Graphics.Tests
 		public void ThreeDMouseLivesWithViewsWhenDriverKeyExistsAndMovesActiveView()
 		{
 			FieldInfo sensor = typeof(GraphicView).GetField("_3DxSensor", Any);
+			Harness.CloseAll();
 			Registry.LocalMachine.CreateSubKey(@"Software\3DConnexion\3DxWare").Dispose();
 			try
 			{
@@ -309,6 +316,7 @@ namespace Graphics.Tests
 		[Fact]
 		public void GamepadAtFirstViewMovesCameraOutsideDeadZonesPitchStopsNearVertical()
 		{
+			Harness.CloseAll();
 			try
 			{
 				// Connected after the first view: never seen.
@@ -316,27 +324,27 @@ namespace Graphics.Tests
 				{
 					Vector3 from = v.LookFrom;
 					Pad("0,0,0,0,20000,0,0");
-					Thread.Sleep(200);
+					Harness.Pass(v);
 					Assert.Equal(from, v.LookFrom);
 				});
 				OnView(v =>
 				{
 					Vector3 from = v.LookFrom;
-					Assert.True(Until(() => (v.LookFrom - from).x < -0.05));
+					Assert.True(Harness.Until(() => (v.LookFrom - from).x < -0.05));
 					Assert.True((v.LookFrom - from).Cross(Vector3.XVector).Length() < 1e-6);
 
+					// Each pass of the active view reads the pad.
 					Pad("0,30,30,7800,-7800,8600,-8600");
-					v.Redraw(true, true);
-					v.Redraw(true, true);
+					Harness.Pass(v);
 					from = v.LookFrom;
 					Vector3 at = v.LookAt;
-					Thread.Sleep(200);
+					Harness.Pass(v);
 					Assert.True(from == v.LookFrom && at == v.LookAt);
 
 					Pad("0,0,0,0,0,0,32767");
 					Func<double> toDown = () => (v.LookAt - v.LookFrom).Angle(-Vector3.ZVector);
-					Until(() => toDown() < Math.PI / 10 + 1e-6);
-					Thread.Sleep(200);
+					Harness.Until(() => toDown() < Math.PI / 10 + 1e-6);
+					Harness.Pass(v);
 					Assert.InRange(toDown(), Math.PI / 10 - 0.3, Math.PI / 10 + 1e-6);
 				});
 			}

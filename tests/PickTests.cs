@@ -27,7 +27,7 @@ namespace Graphics.Tests
 			GraphicView v = Harness.NewView();
 			Harness.Show(v, st);
 			Harness.Ui(() => { v.UpVec = up ?? Vector3.ZVector; v.LookAt = new Vector3(0.05, 0.05, 0.05); v.LookFrom = from; });
-			v.Redraw(true, true);
+			Harness.Pass(v);
 			return v;
 		}
 
@@ -115,7 +115,7 @@ namespace Graphics.Tests
 			});
 			// Eye between the boxes looking down: the upper box is behind it.
 			Harness.Ui(() => { v.UpVec = Vector3.YVector; v.LookFrom = new Vector3(0.05, 0.05, 0.25); });
-			v.Redraw(true, true);
+			Harness.Pass(v);
 			Assert.Equal(new[] { id1 }, Harness.Ui(() => v.Pick(new Rectangle(0, 0, v.Width, v.Height), PickResultType.Surface).Select(r => r.GfxID).ToArray()));
 			Harness.Close(v);
 		}
@@ -191,6 +191,7 @@ namespace Graphics.Tests
 		{
 			GraphicView v = Harness.NewView();
 			Harness.Ui(() => v.SuspendRedraw = true);
+			Harness.PassEnded();
 			Task<Bitmap> shot = v.RenderToBitmap(null, 32, 32, ScreenshotOptions.None, null, null, null);
 			Harness.Close(v);
 			Assert.True(shot.IsCanceled);

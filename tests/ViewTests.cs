@@ -24,25 +24,12 @@ namespace Graphics.Tests
 		/// <summary>What the view's renderer was last given, after a render pass.</summary>
 		static GfxViewSettings Info(GraphicView view, out GfxCamera cam, out int lights)
 		{
-			view.Redraw(true, true);
+			Harness.Pass(view);
 			Assert.True(Harness.Test_RendererInfo(Field<IntPtr>(view, "_viewRenderer"), out cam, out GfxViewSettings vs, out lights, out _));
 			return vs;
 		}
 
 		static GfxViewSettings Info(GraphicView view) => Info(view, out _, out _);
-
-		/// <summary>Passes until one draws nothing (late paint events of a new form make a pass draw).</summary>
-		static void Settle(GraphicView view)
-		{
-			for (int i = 0; i < 20; i++)
-			{
-				view.Redraw(false, true);
-				if (view.GetAndResetRedrawCount() == 0)
-					return;
-				System.Threading.Thread.Sleep(50);
-			}
-			Assert.Fail("an unforced redraw always draws");
-		}
 
 		static Station BoxStation(params Vector3[] corners)
 		{
@@ -210,6 +197,7 @@ namespace Graphics.Tests
 			view.Redraw(true, true);
 			view.Redraw(true, true);
 			view.SuspendRedraw = true;
+			Harness.PassEnded();
 			view.VirtualTime = true;
 			float start = Field<float>(view, "_frameTime");
 			foreach (float t in new[] { 1f, 1.5f, 1.2f, 1.4f })
@@ -227,9 +215,10 @@ namespace Graphics.Tests
 			GraphicView a = Harness.NewView(), b = Harness.NewView();
 			a.Redraw(true, true);
 			a.SuspendRedraw = true;
+			Harness.PassEnded();
 			a.GetAndResetRedrawCount();
 			Harness.Ui(() => a.BackgroundColorTop = Color.Red);
-			Settle(b);
+			Harness.Settle(b);
 			Assert.Equal(0, a.GetAndResetRedrawCount());
 			Harness.Test_RendererInfo(Field<IntPtr>(a, "_viewRenderer"), out _, out GfxViewSettings vs, out _, out _);
 			Assert.NotEqual(Color.Red.ToArgb(), vs.BgColorTop.ToApi().ToArgb());
@@ -238,17 +227,17 @@ namespace Graphics.Tests
 			Assert.True(a.GetAndResetRedrawCount() > 0);
 			Assert.Equal(0, a.GetAndResetRedrawCount());
 
-			Settle(b);
+			Harness.Settle(b);
 			Harness.Service.RenderDynamic = true;
 			Harness.Service.RenderDynamic = false;
-			b.Redraw(false, true);
+			Harness.Pass(b, false);
 			Assert.True(b.GetAndResetRedrawCount() > 0);
 			// In dynamic mode a camera change alone is drawn on the next pass.
 			Harness.Service.RenderDynamic = true;
-			b.Redraw(false, true);
+			Harness.Pass(b, false);
 			b.GetAndResetRedrawCount();
 			Harness.Ui(() => b.LookAt = new Vector3(0.1, 0, 0));
-			b.Redraw(false, true);
+			Harness.Pass(b, false);
 			int drawn = b.GetAndResetRedrawCount();
 			Harness.Service.RenderDynamic = false;
 			Assert.True(drawn > 0);
@@ -259,7 +248,7 @@ namespace Graphics.Tests
 		/// <summary>The renderer's pushes of window, settings, camera, lights and rubber band since the last call.</summary>
 		static int[] Pushes(GraphicView view, int[] last, int[] size = null, int[] rubber = null)
 		{
-			view.Redraw(false, true);
+			Harness.Pass(view, false);
 			var now = new int[5];
 			Test_RendererPushes(Field<IntPtr>(view, "_viewRenderer"), now, size ?? new int[2], rubber ?? new int[4]);
 			var d = now.Select((n, i) => n - last[i]).ToArray();
@@ -271,7 +260,7 @@ namespace Graphics.Tests
 		public void RenderThreadPushesEachChangedItemOnce()
 		{
 			GraphicView view = Harness.NewView();
-			Settle(view);
+			Harness.Settle(view);
 			int[] last = new int[5], size = new int[2], rubber = new int[4];
 			Pushes(view, last);
 			Harness.Ui(() => view.FindForm().ClientSize = new Size(320, 200));

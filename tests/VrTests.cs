@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -98,14 +99,6 @@ namespace Graphics.Tests
 			}
 		}
 
-		static int RedrawsIn300ms(GraphicView view)
-		{
-			view.Redraw(true, true);
-			view.GetAndResetRedrawCount();
-			Thread.Sleep(300);
-			return view.GetAndResetRedrawCount();
-		}
-
 		[Fact]
 		public void StereoModeRendersContinuouslyOnOneViewAtATime()
 		{
@@ -117,14 +110,18 @@ namespace Graphics.Tests
 				Assert.Equal(None, view.StereoMode);
 				Assert.True(view.SimpleLighting);
 
-				Assert.True(RedrawsIn300ms(view) < 3);
+				// Not continuous: an unforced pass draws nothing.
+				Harness.Settle(view);
 
 				Stereo(view, Anaglyph);
 				Assert.Same(view, GraphicView.ActiveStereoView);
 				Assert.False(view.SimpleLighting);
 				Assert.Throws<InvalidOperationException>(() => other.StereoMode = Anaglyph);
 
-				Assert.True(RedrawsIn300ms(view) > 5);
+				// Continuous: passes draw with nobody asking.
+				view.GetAndResetRedrawCount();
+				int drawn = 0;
+				Assert.True(Harness.Until(() => (drawn += view.GetAndResetRedrawCount()) > 5));
 			}
 			finally
 			{
@@ -159,6 +156,7 @@ namespace Graphics.Tests
 		[Fact]
 		public void OculusGamepadRecentresAndTogglesDebugOnlyInDeveloperBuild()
 		{
+			Harness.CloseAll();
 			Headset("oculus");
 			Pad("0");
 			GraphicView view = Harness.NewView();
@@ -227,13 +225,19 @@ namespace Graphics.Tests
 						catch (Exception) { thrown++; }
 				});
 				host.Start();
-				for (int i = 0; i < 100; i++)
+				try
 				{
-					EnterOpenVr(view, Id);
-					Stereo(view, None);
+					for (int i = 0; i < 100; i++)
+					{
+						EnterOpenVr(view, Id);
+						Stereo(view, None);
+					}
 				}
-				Volatile.Write(ref started, true);
-				host.Join();
+				finally
+				{
+					Volatile.Write(ref started, true);
+					host.Join();
+				}
 				Assert.Equal(0, thrown);
 
 				foreach (var o in options)
@@ -254,8 +258,11 @@ namespace Graphics.Tests
 				// A new controller shape is pushed once, and only once one was given.
 				session.UpdateControllerShape(IntPtr.Zero, Id);
 				Settle(view);
-				session.UpdateControllerShape(((IGfxShape)Harness.LoadBox(0.1)).NativeShape, Id);
+				// The session keeps the bare pointer until a pass pushes it: the shape must live till then.
+				IGfxShape controller = (IGfxShape)Harness.LoadBox(0.1);
+				session.UpdateControllerShape(controller.NativeShape, Id);
 				Settle(view);
+				GC.KeepAlive(controller);
 				Test_OvrCounts(out _, out int pushed, out _);
 				Assert.Equal(shapes + 1, pushed);
 
@@ -279,7 +286,7 @@ namespace Graphics.Tests
 			var mode = new CountingMode();
 			session.ActiveInputMode = mode;
 			Harness.Ui(() => view.SuspendRedraw = true);
-			Thread.Sleep(50);
+			Harness.PassEnded();
 			Harness.Ui(() => { });
 
 			int n = mode.Count;
@@ -308,31 +315,36 @@ namespace Graphics.Tests
 			var hand = new Vector3(0, 0, 1.5);
 			Matrix4 level = Pointing(hand, Vector3.XVector), down = Pointing(hand, new Vector3(1, 0, -1));
 			Func<G[]> drawn = () => Types(station.TemporaryGraphics);
-			EnterOpenVr(view, head);
+			OpenVrSession session = EnterOpenVr(view, head);
+			// From here the test hands the session each frame, as a render pass does.
+			Harness.Ui(() => view.SuspendRedraw = true);
+			Harness.PassEnded();
+			Action<Matrix4, bool> frame = (right, pad) =>
+			{
+				session.OnTrackingData(Tracking(head, right, touchPad: pad));
+				Harness.Ui(() => { });
+			};
 			Vector3 from = view.LookFrom, at = view.LookAt;
 
 			// Level: the arc lands about 5 m away, outside the station's box grown by 2 m.
-			SetTracking(Tracking(head, level, touchPad: true));
-			Thread.Sleep(300);
-			Settle(view);
+			frame(level, true);
+			var held = Stopwatch.StartNew();
+			Harness.Until(() => held.ElapsedMilliseconds > 250);
+			frame(level, true);
 			Assert.Equal(new[] { G.LineStrip, G.Circle, G.Line, G.Line }, drawn());
-			SetTracking(Tracking(head, level));
-			Settle(view);
+			frame(level, false);
 			Assert.Empty(drawn());
 			Assert.True((view.LookFrom - from).Length() < 1e-6);
 
 			// Downwards: invalid for the first 250 ms, then valid.
-			SetTracking(Tracking(head, down, touchPad: true));
-			Settle(view);
+			frame(down, true);
 			Assert.Contains(G.Line, drawn());
-			Thread.Sleep(300);
-			Settle(view);
+			Assert.True(Harness.Until(() => { frame(down, true); return drawn().Contains(G.SurfaceCircle); }));
 			Assert.Equal(new[] { G.LineStrip, G.Circle, G.SurfaceCircle }, drawn());
 			Vector3 target = Harness.Ui(() => station.TemporaryGraphics.Graphics[1].Transform.Translation);
 			target.z = 0;
 
-			SetTracking(Tracking(head, down));
-			Settle(view);
+			frame(down, false);
 			Vector3 expected = from + (target - head.Translation);
 			expected.z = 0;
 			Assert.True((view.LookFrom - expected).Length() < 1e-3);
