@@ -52,8 +52,7 @@ namespace Graphics.Tests
 
 			// The flight is held by suspending the view, so the first check cannot come late.
 			var target = new Vector3(0, 0, 0.5);
-			view.SuspendRedraw = true;
-			Harness.PassEnded();
+			Harness.Suspend(view);
 			view.FlyTo(target, new Vector3(0, -2, 1), 0.3);
 			Assert.True((view.LookAt - target).Length() > 0.1);
 			view.SuspendRedraw = false;

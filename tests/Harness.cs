@@ -28,7 +28,8 @@ namespace Graphics.Tests
 		[DllImport("GfxEngine")]
 		internal static extern bool Test_RendererInfo(IntPtr renderer, out GfxCamera camera, out GfxViewSettings settings, out int numLights, out int stereoMode);
 
-		static readonly Type X11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+		/// <summary>Mono's X11 driver, whose statics the tests read and set.</summary>
+		internal static readonly Type X11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
 		const System.Reflection.BindingFlags Static = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
 
 		[DllImport("libX11.so.6")]
@@ -114,9 +115,10 @@ namespace Graphics.Tests
 			view.Redraw(force, true);
 		}
 
-		/// <summary>Waits for the end of the render pass under way, which holds the views' static lock.</summary>
-		public static void PassEnded()
+		/// <summary>Suspends the view's redraw, then waits for the end of the pass under way, which holds the views' static lock.</summary>
+		public static void Suspend(GraphicView view)
 		{
+			Ui(() => view.SuspendRedraw = true);
 			lock (typeof(GraphicView).GetField("_staticLock", Static).GetValue(null)) { }
 		}
 

@@ -21,13 +21,12 @@ namespace Graphics.Tests
 	public class NavigationTests
 	{
 		const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-		static readonly Type X11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
 
 		// Mono's X11 driver keeps what Control.MouseButtons/ModifierKeys read here (Xvfb has no input).
 		static void Hold(MouseButtons mb, Keys mods)
 		{
-			X11.GetField("MouseState", Any).SetValue(null, mb);
-			object kb = X11.GetField("Keyboard", Any).GetValue(null);
+			Harness.X11.GetField("MouseState", Any).SetValue(null, mb);
+			object kb = Harness.X11.GetField("Keyboard", Any).GetValue(null);
 			var table = (byte[])kb.GetType().GetField("key_state_table", Any).GetValue(kb);
 			table[0x10] = (byte)((mods & Keys.Shift) != 0 ? 0x80 : 0);
 			table[0x11] = (byte)((mods & Keys.Control) != 0 ? 0x80 : 0);

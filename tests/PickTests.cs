@@ -190,8 +190,7 @@ namespace Graphics.Tests
 		public void ClosingTheViewCancelsAPendingScreenshot()
 		{
 			GraphicView v = Harness.NewView();
-			Harness.Ui(() => v.SuspendRedraw = true);
-			Harness.PassEnded();
+			Harness.Suspend(v);
 			Task<Bitmap> shot = v.RenderToBitmap(null, 32, 32, ScreenshotOptions.None, null, null, null);
 			Harness.Close(v);
 			Assert.True(shot.IsCanceled);

@@ -196,8 +196,7 @@ namespace Graphics.Tests
 			GraphicView view = Harness.NewView();
 			view.Redraw(true, true);
 			view.Redraw(true, true);
-			view.SuspendRedraw = true;
-			Harness.PassEnded();
+			Harness.Suspend(view);
 			view.VirtualTime = true;
 			float start = Field<float>(view, "_frameTime");
 			foreach (float t in new[] { 1f, 1.5f, 1.2f, 1.4f })
@@ -214,8 +213,7 @@ namespace Graphics.Tests
 		{
 			GraphicView a = Harness.NewView(), b = Harness.NewView();
 			a.Redraw(true, true);
-			a.SuspendRedraw = true;
-			Harness.PassEnded();
+			Harness.Suspend(a);
 			a.GetAndResetRedrawCount();
 			Harness.Ui(() => a.BackgroundColorTop = Color.Red);
 			Harness.Settle(b);

@@ -285,8 +285,7 @@ namespace Graphics.Tests
 			OpenVrSession session = EnterOpenVr(view, Id);
 			var mode = new CountingMode();
 			session.ActiveInputMode = mode;
-			Harness.Ui(() => view.SuspendRedraw = true);
-			Harness.PassEnded();
+			Harness.Suspend(view);
 			Harness.Ui(() => { });
 
 			int n = mode.Count;
@@ -317,8 +316,7 @@ namespace Graphics.Tests
 			Func<G[]> drawn = () => Types(station.TemporaryGraphics);
 			OpenVrSession session = EnterOpenVr(view, head);
 			// From here the test hands the session each frame, as a render pass does.
-			Harness.Ui(() => view.SuspendRedraw = true);
-			Harness.PassEnded();
+			Harness.Suspend(view);
 			Action<Matrix4, bool> frame = (right, pad) =>
 			{
 				session.OnTrackingData(Tracking(head, right, touchPad: pad));
