@@ -678,7 +678,8 @@ namespace RobotStudio.Services.Graphics
                 nodeInfo.speed = speedString;
                 nodeInfo.fromPoint = lastPoint;
                 nodeInfo.wobj = toWObj;
-                nodeInfo.motionType = moveDesc.MotionType;
+                if (moveDesc != null)
+                    nodeInfo.motionType = moveDesc.MotionType;
 
                 // The queued events are only kept for moves that use a brush. For other moves they
                 // are dropped when the list is replaced below.

@@ -98,18 +98,21 @@ namespace RobotStudio.Services.Graphics
 
         public virtual void SetEffect(int childId, GfxMaterialFilter filter, Material mat)
         {
+            IntPtr oldShape = IntPtr.Zero;
             using (Lock(true))
             {
                 // The native side may return a new shape instead of editing in place; this wrapper
-                // then swaps its reference to it.
+                // then swaps its reference to it and releases the old one after unlocking it.
                 IntPtr newShape = GfxInterop.Shape_SetEffect(_nativeShape, childId, filter, new GfxEffectData(mat));
                 if (newShape != IntPtr.Zero)
                 {
-                    GfxInterop.RefCounted_Release(_nativeShape);
+                    oldShape = _nativeShape;
                     _nativeShape = newShape;
                     GfxInterop.RefCounted_AddRef(_nativeShape);
                 }
             }
+            if (oldShape != IntPtr.Zero)
+                GfxInterop.RefCounted_Release(oldShape);
         }
     }
 
@@ -441,19 +444,20 @@ namespace RobotStudio.Services.Graphics
     /// </summary>
     class GfxShapeLock : IDisposable
     {
-        IGfxShape _shape;
+        IntPtr _nativeShape;
         bool _write;
 
         public GfxShapeLock(IGfxShape shape, bool write)
         {
-            _shape = shape;
+            // Unlocks the native shape it locked, even if the shape swaps it meanwhile.
+            _nativeShape = shape.NativeShape;
             _write = write;
-            GfxInterop.Shape_GetLock(shape.NativeShape, write);
+            GfxInterop.Shape_GetLock(_nativeShape, write);
         }
 
         public void Dispose()
         {
-            GfxInterop.Shape_ReleaseLock(_shape.NativeShape, _write);
+            GfxInterop.Shape_ReleaseLock(_nativeShape, _write);
         }
     }
 }

@@ -63,10 +63,11 @@ namespace RobotStudio.Services.Graphics
                     && _updateBoundingBoxes.Count == 0 && _updateRenderFlags.Count == 0) return;
 
                 GfxUpdater.NeedRedraw = true;
-                GfxUpdater.NeedCheckCollisions = _fullUpdate || _updateTransforms.Count > 0;
+                GfxUpdater.NeedCheckCollisions |= _fullUpdate || _updateTransforms.Count > 0 || _updateShapes.Count > 0;
 
-                // Only a full rebuild or a moved object can change what collides, so collision
-                // checks are skipped for shape, bounds, flag and render-state-only updates.
+                // Only a full rebuild, a moved object or a changed shape can change what collides,
+                // so collision checks are not asked for bounds, flag and render-state-only updates.
+                // A check asked for earlier, by this or another model, stays asked for.
                 BeginUpdate(_fullUpdate);
 
                 if (_fullUpdate)
@@ -292,7 +293,7 @@ namespace RobotStudio.Services.Graphics
                     // Skinning matrix: bone global pose times inverse bind pose, then into
                     // part-local space. The part's inverse is taken with InvertRigid, which
                     // assumes the part's global matrix has no scale or shear.
-                    Matrix4 boneMat = skeleton.Bones[i].Transform.GlobalMatrix * skeleton.InverseBindMatrices[i] * worldToPart;
+                    Matrix4 boneMat = worldToPart * skeleton.Bones[i].Transform.GlobalMatrix * skeleton.InverseBindMatrices[i];
                     SetBoneTransform(((IGfxObject)part).Gfx.GfxId, i, boneMat);
                 }
             }

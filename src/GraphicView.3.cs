@@ -100,7 +100,11 @@ namespace RobotStudio.Services.Graphics
 		private int Norm(int value, int deadZone)
 		{
 			// Shifts the value toward zero by the dead zone so output starts at 0 at the dead-zone
-			// edge. It is only called once the value is past the dead zone.
+			// edge. A value inside the dead zone (a trigger below its threshold) gives 0.
+			if (Math.Abs(value) <= deadZone)
+			{
+				return 0;
+			}
 			return value - (int)(deadZone * Math.Sign(value));
 		}
 
@@ -353,18 +357,24 @@ namespace RobotStudio.Services.Graphics
 		}
 
 		/// <summary>
-		/// Lazy iterator: the native result set is released only when enumeration runs to the end.
+		/// Lazy iterator: the native result set is released when enumeration ends or is stopped.
 		/// </summary>
 		public System.Collections.Generic.IEnumerable<PickResult> Pick(PickRay ray, PickResultType filter)
 		{
 			IntPtr pResults = GfxInterop.Pick_PickRay(
 				_scene.NativeScene, _viewRenderer, new GfxPickRay(ray), filter, GfxRenderFlags.FrontFacingTriangles, GfxRenderListType.Primary);
 			GfxPickResult result;
-			while (GfxInterop.Pick_NextResult(pResults, out result))
+			try
 			{
-				yield return result.ToApi();
+				while (GfxInterop.Pick_NextResult(pResults, out result))
+				{
+					yield return result.ToApi();
+				}
 			}
-			GfxInterop.RefCounted_Release(pResults);
+			finally
+			{
+				GfxInterop.RefCounted_Release(pResults);
+			}
 		}
 
 		/// <summary>
@@ -567,11 +577,17 @@ namespace RobotStudio.Services.Graphics
 
 			IntPtr pResults = GfxInterop.Pick_PickBox(_scene.NativeScene, _viewRenderer, box, filter, GfxRenderFlags.FrontFacingTriangles, GfxRenderListType.Primary);
 			GfxPickResult result;
-			while (GfxInterop.Pick_NextResult(pResults, out result))
+			try
 			{
-				yield return result.ToApi();
+				while (GfxInterop.Pick_NextResult(pResults, out result))
+				{
+					yield return result.ToApi();
+				}
 			}
-			GfxInterop.RefCounted_Release(pResults);
+			finally
+			{
+				GfxInterop.RefCounted_Release(pResults);
+			}
 		}
 
 		#region Settings

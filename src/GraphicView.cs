@@ -862,7 +862,8 @@ namespace RobotStudio.Services.Graphics
 		#region Public interface
 
 		/// <summary>
-		/// When block is set, the caller waits until the render thread completes a pass. Calling it
+		/// When block is set, the caller waits until the render thread completes a pass; a
+		/// suspended view, or one without a renderer, gets no pass and does not wait. Calling it
 		/// with block on the render thread itself would deadlock.
 		/// </summary>
 		public void Redraw(bool force, bool block)
@@ -874,6 +875,7 @@ namespace RobotStudio.Services.Graphics
 					_needRedraw = true;
 				}
 
+				block &= !_suspendRedraw && _viewRenderer != IntPtr.Zero;
 				if (block)
 				{
 					_redrawTask = new TaskCompletionSource<object>();
@@ -1404,8 +1406,7 @@ namespace RobotStudio.Services.Graphics
 				}
 				_needUpdateLights = true;
 			}
-			// In dynamic mode the render thread runs on its own schedule, so no wake-up is needed.
-			if (_viewRenderer != IntPtr.Zero && !RenderDynamic)
+			if (_viewRenderer != IntPtr.Zero)
 			{
 				_renderEvent.Set();
 			}

@@ -178,7 +178,7 @@ namespace RobotStudio.Services.Graphics
             // queued, so the UI never replays stale poses.
             if (_pending > 3)
                 return; // we're falling behind, skip this frame and use the data from the next one
-            _pending++;
+            Interlocked.Increment(ref _pending);
             _syncCtx.Post((_) =>
             {
                 try
@@ -195,7 +195,7 @@ namespace RobotStudio.Services.Graphics
                 {
                     // This runs in finally, so a failed update still releases its slot. Otherwise
                     // _pending would climb and block all further frames.
-                    _pending--;
+                    Interlocked.Decrement(ref _pending);
                 }
             }, null);
         }

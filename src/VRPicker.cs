@@ -59,12 +59,11 @@ namespace RobotStudio.Services.Graphics
             }
             else // Else start tracking currently sensed part
             {
-                // The haptic pulse below is sent on every frame where a part is in range, not only
-                // on the first.
+                Part prevTracked = TrackedPart;
                 TrackedPart = SensePart(session);
 
                 // If a part starts tracking, send a haptic feedback
-                if (TrackedPart != null)
+                if (TrackedPart != null && TrackedPart != prevTracked)
                     session.RightController.HapticFeedback(1);
             }
         }

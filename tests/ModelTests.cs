@@ -17,6 +17,7 @@ namespace Graphics.Tests
 		[DllImport("GfxEngine")] static extern int Test_RenderListCommandCount(IntPtr renderList);
 		[DllImport("GfxEngine")] static extern int Test_RenderListStates(IntPtr renderList, int[] types, int max);
 		[DllImport("GfxEngine")] static extern int Test_RenderListItem(IntPtr renderList, int id, out int flags);
+		[DllImport("GfxEngine")] static extern bool Test_RenderListBone(IntPtr renderList, int id, int i, out GfxMatrix4 m);
 
 		static int[] States(IApiGfxModel m)
 		{
@@ -90,9 +91,19 @@ namespace Graphics.Tests
 			Update();
 			Near(new Vector3(0, 2, 3), Origin(model, part));
 
-			// Shape replaced in place; one the list cannot replace rebuilds next time.
+			// A turned bone, in the part's frame.
+			bone.Gfx.Matrix = new Matrix4(Vector3.ZVector, Math.PI / 2);
+			Update();
+			Matrix4 toPart = model.GetGlobalTransform(part).Value;
+			toPart.InvertRigid();
+			Assert.True(Test_RenderListBone(model.NativeRenderList, part.Gfx.GfxId, 0, out GfxMatrix4 boneMat));
+			Near((toPart * model.GetGlobalTransform(bone).Value).Translation, boneMat.ToApi(true).Translation);
+
+			// Shape replaced in place (collisions are checked again); one the list cannot replace rebuilds next time.
+			GfxUpdater.NeedCheckCollisions = false;
 			bone.Gfx.Shape = (IGfxShape)Harness.LoadBox(0.2);
 			Update();
+			Assert.True(GfxUpdater.NeedCheckCollisions);
 			Assert.Null(model.GetBoundingBox(bone, false));
 			Update();
 			Near(new Vector3(0.2, 0.2, 0.2), model.GetBoundingBox(bone, false).Value.max);

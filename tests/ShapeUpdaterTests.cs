@@ -183,7 +183,16 @@ namespace Graphics.Tests
 			Assert.Equal(new GfxColor(Color.FromArgb(255, 255, 109)), j.color);
 			Assert.Equal(new GfxColor(Color.FromArgb(182, 219, 255)), l.color);
 			Assert.Equal(j.color, back.color);
+			// A move whose description is not a move description still draws its segment.
+			var plain = Show(task, new RsPathProcedure("Q"), Move("P0"), new Undescribed("P1"));
+			Assert.Equal(1, Segs(plain.Gfx.Shape));
 			Drop(station);
+		}
+
+		class Undescribed : RsMoveInstruction
+		{
+			public Undescribed(string to) : base("MoveX", MotionType.Linear, ("ToPoint", to), ("Speed", "v100"), ("Zone", "fine"), ("WObj", "wobj1")) { }
+			public override object GetInstructionDescription() => null;
 		}
 
 		[Fact]

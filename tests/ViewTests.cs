@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using ABB.Robotics.Math;
 using ABB.Robotics.RobotStudio;
 using ABB.Robotics.RobotStudio.Stations;
@@ -214,6 +215,8 @@ namespace Graphics.Tests
 			GraphicView a = Harness.NewView(), b = Harness.NewView();
 			a.Redraw(true, true);
 			Harness.Suspend(a);
+			// A blocking redraw of a view that gets no pass (suspended, closed) returns.
+			Assert.True(Task.Run(() => a.Redraw(false, true)).Wait(5000));
 			a.GetAndResetRedrawCount();
 			Harness.Ui(() => a.BackgroundColorTop = Color.Red);
 			Harness.Settle(b);
@@ -240,6 +243,7 @@ namespace Graphics.Tests
 			Harness.Service.RenderDynamic = false;
 			Assert.True(drawn > 0);
 			Harness.Close(a);
+			Assert.True(Task.Run(() => a.Redraw(false, true)).Wait(5000));
 			Harness.Close(b);
 		}
 

@@ -222,6 +222,11 @@ API int32_t Test_RenderListItem(RenderList* rl, int32_t id, int32_t* flags) {
 	for (auto& c : rl->cmds) if (c.id == id && c.op != Cmd::Pop) { *flags |= c.flags; n = std::max(n, (int)c.bones.size()); }
 	return n;
 }
+// Test read-back: bone matrix i of item id.
+API BOOL Test_RenderListBone(RenderList* rl, int32_t id, int32_t i, M4* m) {
+	LOCK; for (auto& c : rl->cmds) if (c.id == id && i >= 0 && i < (int)c.bones.size()) { *m = c.bones[i]; return 1; }
+	return 0;
+}
 API int32_t Test_RefCount(Obj* o) { LOCK; return o ? o->refs : 0; }
 API uint32_t Test_TexturePixel(Texture* t, int32_t x, int32_t y) { LOCK; int w = t ? t->data.width : 0; return t && x >= 0 && x < w && y >= 0 && (size_t)(y * w + x) < t->pixels.size() ? t->pixels[y * w + x] : 0; }
 API BOOL Test_SpriteElement(Sprite* s, int32_t i, SpriteElement* out) { LOCK; if (!s || i < 0 || i >= (int)s->elements.size()) return 0; *out = s->elements[i]; return 1; }
