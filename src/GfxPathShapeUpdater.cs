@@ -402,16 +402,16 @@ namespace RobotStudio.Services.Graphics
             {
                 // With divs = 20, x runs from 1.9 down to 0.1 in steps of 0.1.
                 double x = 2 - 2 * i / (double)divs;
-                var posRed = posFromStart(circR(x)) + posFromEnd(circL(x)) + cornerPoint;
+                var curvePoint = posFromStart(circR(x)) + posFromEnd(circL(x)) + cornerPoint;
 
                 // Points with i up to 10 are appended to the current segment, and points from 10
                 // on are inserted in order at the front of the next one. The point at i = 10
                 // belongs to both, which joins the two segments.
                 if (i <= endIdx)
-                    curSeg.Add(posRed);
+                    curSeg.Add(curvePoint);
 
                 if (i >= endIdx)
-                    nextSeg.Insert(idx++, posRed);
+                    nextSeg.Insert(idx++, curvePoint);
             }
         }
 
@@ -657,10 +657,10 @@ namespace RobotStudio.Services.Graphics
                 RsDataDeclaration circPos, circPos2;
                 RsWorkObject toWObj;
                 RsJointTarget toJoint;
-                double maxSpeed;
+                double zoneSize;
                 string speedString;
 
-                if (!parentTask.GetGeometricDeclarations(path.ModuleName, moveInstruction, out circPos, out circPos2, out toRef, out toWObj, out toJoint, out maxSpeed, out speedString))
+                if (!parentTask.GetGeometricDeclarations(path.ModuleName, moveInstruction, out circPos, out circPos2, out toRef, out toWObj, out toJoint, out zoneSize, out speedString))
                 {
                     // If a move cannot be resolved, the chain is broken. The next move then has no
                     // fromPoint and draws no segment from the last known target.
@@ -672,9 +672,9 @@ namespace RobotStudio.Services.Graphics
                 var nodeInfo = new MoveInstructionData();
                 nodeInfo.moveInstruction = moveInstruction;
                 nodeInfo.fromZone = lastZone;
-                // The value from GetGeometricDeclarations is scaled by 1/1000 to get the
+                // The zone size from GetGeometricDeclarations is scaled by 1/1000 to get the
                 // programmed zone.
-                nodeInfo.programmedZone = maxSpeed / 1000;
+                nodeInfo.programmedZone = zoneSize / 1000;
                 nodeInfo.speed = speedString;
                 nodeInfo.fromPoint = lastPoint;
                 nodeInfo.wobj = toWObj;

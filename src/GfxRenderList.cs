@@ -91,9 +91,9 @@ namespace RobotStudio.Services.Graphics
             GfxInterop.RenderList_ReplaceRenderFlags(_writeBuf, gfxId, flags);
         }
 
-        public void SetBoneTransform(int gfxId, int idx, Matrix4 mat)
+        public void SetBoneTransform(int gfxId, int boneIndex, Matrix4 mat)
         {
-            GfxInterop.RenderList_SetBoneMatrix(_writeBuf, gfxId, idx, new GfxMatrix4(mat, true));
+            GfxInterop.RenderList_SetBoneMatrix(_writeBuf, gfxId, boneIndex, new GfxMatrix4(mat, true));
         }
     }
 

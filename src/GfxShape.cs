@@ -322,11 +322,11 @@ namespace RobotStudio.Services.Graphics
             {
                 for (int i = 0; true; ++i)
                 {
-                    int topo = GfxInterop.GeoShape_GetBody(NativeShape, lod, i);
-                    if (topo == -1)
+                    int body = GfxInterop.GeoShape_GetBody(NativeShape, lod, i);
+                    if (body == -1)
                         yield break;
 
-                    yield return topo;
+                    yield return body;
                 }
             }
         }

@@ -174,13 +174,13 @@ namespace RobotStudio.Services.Graphics
 
 			// The axis along the approach vector, in either sign, is drawn 1.5 times as long: 1500
 			// instead of 1000 times FrameSize.
-			uint l11 = (target.ApproachVector == AxisDirection.X || target.ApproachVector == AxisDirection.MinusX) ? (uint) 1500 : (uint) 1000;
-			uint l21 = (target.ApproachVector == AxisDirection.Y || target.ApproachVector == AxisDirection.MinusY) ? (uint) 1500 : (uint) 1000;
-			uint l31 = (target.ApproachVector == AxisDirection.Z || target.ApproachVector == AxisDirection.MinusZ) ? (uint) 1500 : (uint) 1000;
+			uint lengthX = (target.ApproachVector == AxisDirection.X || target.ApproachVector == AxisDirection.MinusX) ? 1500u : 1000u;
+			uint lengthY = (target.ApproachVector == AxisDirection.Y || target.ApproachVector == AxisDirection.MinusY) ? 1500u : 1000u;
+			uint lengthZ = (target.ApproachVector == AxisDirection.Z || target.ApproachVector == AxisDirection.MinusZ) ? 1500u : 1000u;
 
-			data.p1 = new GfxVector3(target.FrameSize * l11, 0, 0);
-			data.p3 = new GfxVector3(0, target.FrameSize * l21, 0);
-			data.p5 = new GfxVector3(0, 0, target.FrameSize * l31);
+			data.p1 = new GfxVector3(target.FrameSize * lengthX, 0, 0);
+			data.p3 = new GfxVector3(0, target.FrameSize * lengthY, 0);
+			data.p5 = new GfxVector3(0, 0, target.FrameSize * lengthZ);
 
 			// An empty colour means the target has none set, so the axes get red, green and blue.
 			if (target.Color.IsEmpty)

@@ -22,7 +22,7 @@ namespace RobotStudio.Services.Graphics
             _updateRenderFlags.Clear();
             _renderStateObjects.Clear();
 
-            GfxEvents.GfxEvent -= GfxUpdater_GfxEvent;
+            GfxEvents.GfxEvent -= GfxEvents_GfxEvent;
         }
 
         private bool _firstUpdate;
@@ -47,7 +47,7 @@ namespace RobotStudio.Services.Graphics
             // model; the first Update always performs a full rebuild anyway.
             GfxUpdater.InitialUpdate(root, this);
 
-            GfxEvents.GfxEvent += GfxUpdater_GfxEvent;
+            GfxEvents.GfxEvent += GfxEvents_GfxEvent;
         }
 
         public override void Update(bool full)
@@ -220,7 +220,7 @@ namespace RobotStudio.Services.Graphics
             }
         }
 
-        private void GfxUpdater_GfxEvent(IGfxObject gfxObject, GfxChange change, object oldValue)
+        private void GfxEvents_GfxEvent(IGfxObject gfxObject, GfxChange change, object oldValue)
         {
             // Unlocked early exit: once a full rebuild is pending, every queued small update is
             // redundant, but render-state changes must still be tracked because the rebuild only
@@ -328,7 +328,7 @@ namespace RobotStudio.Services.Graphics
                     foreach (var renderState in renderStates)
                     {
                         GfxRenderStateType type;
-                        IntPtr p = IntPtr.Zero;
+                        IntPtr effect = IntPtr.Zero;
                         switch (renderState.Usage)
                         {
                             case GfxRenderStateUsage.Hide:
@@ -336,26 +336,26 @@ namespace RobotStudio.Services.Graphics
                                 break;
                             case GfxRenderStateUsage.Outline:
                                 type = GfxRenderStateType.Outline;
-                                p = GfxInterop.Effect_CreateEffect(new GfxEffectData(renderState.Material));
+                                effect = GfxInterop.Effect_CreateEffect(new GfxEffectData(renderState.Material));
                                 break;
                             case GfxRenderStateUsage.Effect:
                                 type = GfxRenderStateType.Effect;
-                                p = GfxInterop.Effect_CreateEffect(new GfxEffectData(renderState.Material));
+                                effect = GfxInterop.Effect_CreateEffect(new GfxEffectData(renderState.Material));
                                 break;
                             case GfxRenderStateUsage.HighlightAndOutline:
                                 type = GfxRenderStateType.HighlightAndOutline;
-                                p = GfxInterop.Effect_CreateEffect(new GfxEffectData(renderState.Material));
+                                effect = GfxInterop.Effect_CreateEffect(new GfxEffectData(renderState.Material));
                                 break;
                             case GfxRenderStateUsage.Selection:
                                 // Selection materials with diffuse alpha below 240 are drawn as
                                 // transparent; alpha 240 to 255 uses the plain effect.
                                 type = renderState.Material.Diffuse.A < 240 ? GfxRenderStateType.Transparent : GfxRenderStateType.Effect;
-                                p = GfxInterop.Effect_CreateEffect(new GfxEffectData(renderState.Material));
+                                effect = GfxInterop.Effect_CreateEffect(new GfxEffectData(renderState.Material));
                                 break;
                             case GfxRenderStateUsage.Context:
                             case GfxRenderStateUsage.Wire:
                                 type = GfxRenderStateType.Highlight;
-                                p = GfxInterop.Effect_CreateEffect(new GfxEffectData(renderState.Material));
+                                effect = GfxInterop.Effect_CreateEffect(new GfxEffectData(renderState.Material));
                                 break;
                             // Custom states are clip planes. They carry a plane instead of an
                             // effect and use the second add call, so the shared call after the
@@ -368,7 +368,7 @@ namespace RobotStudio.Services.Graphics
                             default:
                                 throw new NotSupportedException();
                         }
-                        GfxInterop.RenderList_AddRenderState(_writeBuf, gfxId, shapeId, (int)renderState.Usage, renderState.ViewId, type, p);
+                        GfxInterop.RenderList_AddRenderState(_writeBuf, gfxId, shapeId, (int)renderState.Usage, renderState.ViewId, type, effect);
                     }
                 }
             }

@@ -34,7 +34,7 @@ namespace RobotStudio.Services.Graphics
 				}
 				k.Dispose();
 
-				Init3Dx2();
+				Connect3Dx();
 			}
 			catch
 			{
@@ -42,7 +42,7 @@ namespace RobotStudio.Services.Graphics
 		}
 
 		[ExcludeFromCodeCoverage]
-		private static void Init3Dx2()
+		private static void Connect3Dx()
 		{
 			_3DxDevice = new Device();
 			_3DxSensor = _3DxDevice.Sensor;
@@ -291,11 +291,11 @@ namespace RobotStudio.Services.Graphics
 			// inside the floor rectangle.
 			if (type.HasFlag(PickResultType.FloorMask) && ShowFloor && (ray.Ray.direction.z < 0 || FloorColor.A == 255))
 			{
-				double floorY = -ray.Ray.origin.z / ray.Ray.direction.z;
-				Vector3 floorPoint = ray.Ray.origin + ray.Ray.direction * floorY;
+				double floorDist = -ray.Ray.origin.z / ray.Ray.direction.z;
+				Vector3 floorPoint = ray.Ray.origin + ray.Ray.direction * floorDist;
 				floorPoint.z = 0;
 
-				if (floorY >= 0 && floorY < closestResult.Distance)
+				if (floorDist >= 0 && floorDist < closestResult.Distance)
 				{
 					if (FloorSize.Left <= floorPoint.x && floorPoint.x <= FloorSize.Right
 						&& FloorSize.Top <= floorPoint.y && floorPoint.y <= FloorSize.Bottom)
@@ -305,7 +305,7 @@ namespace RobotStudio.Services.Graphics
 						{
 							Type = PickResultType.FloorMask,
 							Point = floorPoint,
-							Distance = floorY,
+							Distance = floorDist,
 							GfxID = -1,
 							BodyID = -1,
 							FaceID = -1
@@ -319,13 +319,13 @@ namespace RobotStudio.Services.Graphics
 				var ucsTfInv = UCS;
 				ucsTfInv.InvertRigid();
 				Ray ucsRay = new Ray(ucsTfInv.MultiplyPoint(ray.Ray.origin), ucsTfInv.MultiplyVector(ray.Ray.direction));
-				double floorY = -ucsRay.origin.z / ucsRay.direction.z;
-				Vector3 floorPoint = ucsRay.origin + ucsRay.direction * floorY;
+				double floorDist = -ucsRay.origin.z / ucsRay.direction.z;
+				Vector3 floorPoint = ucsRay.origin + ucsRay.direction * floorDist;
 				floorPoint.z = 0;
 
 				// The UCS grid hit is tested in UCS space and snapped to the nearest grid node,
 				// then returned in world coordinates.
-				if (floorY >= 0 && floorY < closestResult.Distance)
+				if (floorDist >= 0 && floorDist < closestResult.Distance)
 				{
 					BoundingBox bb = _settings.FloorSize.ToApi();
 					bb = bb.TransformAffine(ucsTfInv);
@@ -340,7 +340,7 @@ namespace RobotStudio.Services.Graphics
 						{
 							Type = PickResultType.UCSGridMask,
 							Point = UCS.MultiplyPoint(floorPoint),
-							Distance = floorY,
+							Distance = floorDist,
 							GfxID = -1,
 							BodyID = -1,
 							FaceID = -1
@@ -442,28 +442,28 @@ namespace RobotStudio.Services.Graphics
 						System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, pixelRow, 0, rect.Width);
 						for (int x = 0; x < rect.Width; x++)
 						{
-							int idx = pixelRow[x];
+							int pixel = pixelRow[x];
 							// A zero alpha byte means background. The low 24 bits are the colour
 							// key that identifies the object.
-							if ((idx & 0xff000000) == 0)
+							if ((pixel & 0xff000000) == 0)
 							{
 								continue;
 							}
-							int index = idx & 0x00ffffff;
-							if (!results.ContainsKey(index))
+							int colorKey = pixel & 0x00ffffff;
+							if (!results.ContainsKey(colorKey))
 							{
 								GfxPickResult pr;
 								// Keys are resolved against the shared bitmap renderer after the
 								// render, so they refer to its most recent scene.
-								if (GfxInterop.Renderer_FindColorKey(_bitmapRenderer, index, out pr))
+								if (GfxInterop.Renderer_FindColorKey(_bitmapRenderer, colorKey, out pr))
 								{
-									results.Add(index, pr.ToApi());
+									results.Add(colorKey, pr.ToApi());
 								}
 								else
 								{
 									// Keys that do not resolve are recorded with GfxID −1 so each
 									// is looked up only once, and are then filtered out.
-									results.Add(index, new PickResult() { GfxID = -1 });
+									results.Add(colorKey, new PickResult() { GfxID = -1 });
 								}
 							}
 						}
@@ -501,22 +501,22 @@ namespace RobotStudio.Services.Graphics
 						System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, pixelRow, 0, rect.Width);
 						for (int x = 0; x < rect.Width; x++)
 						{
-							int idx = pixelRow[x];
-							if ((idx & 0xff000000) == 0)
+							int pixel = pixelRow[x];
+							if ((pixel & 0xff000000) == 0)
 							{
 								continue;
 							}
-							int index = idx & 0x00ffffff;
-							if (!results.ContainsKey(index))
+							int colorKey = pixel & 0x00ffffff;
+							if (!results.ContainsKey(colorKey))
 							{
 								GfxPickResult pr;
-								if (GfxInterop.Renderer_FindColorKey(_bitmapRenderer, index, out pr))
+								if (GfxInterop.Renderer_FindColorKey(_bitmapRenderer, colorKey, out pr))
 								{
-									results.Add(index, pr.ToApi());
+									results.Add(colorKey, pr.ToApi());
 								}
 								else
 								{
-									results.Add(index, new PickResult() { GfxID = -1 });
+									results.Add(colorKey, new PickResult() { GfxID = -1 });
 								}
 							}
 						}

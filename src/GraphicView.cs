@@ -1462,16 +1462,16 @@ namespace RobotStudio.Services.Graphics
 			{
 				if (subscribe)
 				{
-					GfxEvents.GfxEvent += GfxUpdater_GfxEvent;
+					GfxEvents.GfxEvent += GfxEvents_GfxEvent;
 				}
 				else
 				{
-                    GfxEvents.GfxEvent -= GfxUpdater_GfxEvent;
+                    GfxEvents.GfxEvent -= GfxEvents_GfxEvent;
                 }
 			}
 		}
 
-		private void GfxUpdater_GfxEvent(IGfxObject obj, GfxChange change, object oldValue)
+		private void GfxEvents_GfxEvent(IGfxObject obj, GfxChange change, object oldValue)
 		{
 			if (obj == _apiCamera && (change == GfxChange.PropertyValue || change == GfxChange.ChildAdded || change == GfxChange.ChildRemoved))
 			{

@@ -47,12 +47,12 @@ namespace ABB.Robotics.RobotStudio.Stations
 		/// Resolves the data a move names, looked up in moduleName first, then in the whole task:
 		/// ToPoint (robtarget) or ToJointPos (jointtarget), CirPoint (a robtarget goes to circPos2,
 		/// the arc's middle point, a joint target to circPos), WObj (default wobj0), the zone
-		/// radius in mm (returned in maxSpeed: a zonedata declaration, "fine" or zN) and the Speed
+		/// radius in mm (returned in zoneSize: a zonedata declaration, "fine" or zN) and the Speed
 		/// argument as written. False when the move's target is not declared.
 		/// </summary>
 		public bool GetGeometricDeclarations(string moduleName, RsMoveInstruction instruction,
 			out RsDataDeclaration circPos, out RsDataDeclaration circPos2, out RsRobTarget toRef,
-			out RsWorkObject toWObj, out RsJointTarget toJoint, out double maxSpeed, out string speed)
+			out RsWorkObject toWObj, out RsJointTarget toJoint, out double zoneSize, out string speed)
 		{
 			string Arg(string name) => instruction.GetArgumentList().RoutineArguments.FirstOrDefault(a => a.Enabled && a.Name == name)?.Value;
 			RsDataDeclaration Find(string name)
@@ -73,9 +73,9 @@ namespace ABB.Robotics.RobotStudio.Stations
 			string zone = Arg("Zone");
 			RsDataDeclaration zoneData = Find(zone);
 			string[] fields = zoneData?.DataType == "zonedata" ? zoneData.Value?.Trim('[', ']').Split(',') : null;
-			if (fields == null || fields.Length < 2 || !double.TryParse(fields[1], NumberStyles.Float, CultureInfo.InvariantCulture, out maxSpeed))
-				if (zone == null || zone.Length < 2 || zone[0] != 'z' || !double.TryParse(zone.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out maxSpeed))
-					maxSpeed = 0; // fine
+			if (fields == null || fields.Length < 2 || !double.TryParse(fields[1], NumberStyles.Float, CultureInfo.InvariantCulture, out zoneSize))
+				if (zone == null || zone.Length < 2 || zone[0] != 'z' || !double.TryParse(zone.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out zoneSize))
+					zoneSize = 0; // fine
 			return toRef != null || toJoint != null;
 		}
 	}
