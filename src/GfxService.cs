@@ -80,8 +80,8 @@ namespace RobotStudio.Services.Graphics
             GfxDeviceCaps devCaps;
             GfxInterop.GfxGetDeviceCaps(out devCaps);
 
-            // 0xA100 is feature level 10.1; lower devices report no advanced lighting.
-            _caps.SupportsAdvancedLighting = (int)devCaps.FeatureLevel >= 0xA100; // D3D_FEATURE_LEVEL_10_1
+            // Devices below feature level 10.1 report no advanced lighting.
+            _caps.SupportsAdvancedLighting = devCaps.FeatureLevel >= GfxFeatureLevel.D3D_FEATURE_LEVEL_10_1;
             _caps.MaxMultiSampleCount = (int)devCaps.MaxMultiSampleCount;
             _caps.MaxTextureSize = (int)devCaps.MaxTextureSize;
 

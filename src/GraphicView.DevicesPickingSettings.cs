@@ -176,11 +176,11 @@ namespace RobotStudio.Services.Graphics
 				{
 					// Only bits that were newly pressed since the last poll are acted on.
 					ushort pressed = (ushort)(_xInputState.Gamepad.wButtons & ~prevButtons);
-					if ((pressed & 0x4000) != 0)
+					if ((pressed & XInput.XINPUT_GAMEPAD_X) != 0)
 					{
 						GfxInterop.ViewRenderer_OvrRecenterPose(_viewRenderer);
 					}
-					else if ((pressed & 0x2000) != 0
+					else if ((pressed & XInput.XINPUT_GAMEPAD_B) != 0
 						&& ApiConfiguration.BuildTag == "Developer")
 					{
 						GfxInterop.ViewRenderer_OvrToggleDebugDisplay(_viewRenderer);
