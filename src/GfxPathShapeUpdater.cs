@@ -556,8 +556,7 @@ namespace RobotStudio.Services.Graphics
                         double start = closestEvent.axis == Axis.AxisX ? pStart.x : closestEvent.axis == Axis.AxisY ? pStart.y : pStart.z;
                         double end = closestEvent.axis == Axis.AxisX ? pEnd.x : closestEvent.axis == Axis.AxisY ? pEnd.y : pEnd.z;
 
-                        var wobj = movInfo.wobj.Gfx.GlobalMatrix;
-                        GfxHelper.SetFreehandRef(closestEvent.instruction, wobj, Math.Min(closestEvent.posArg, Math.Min(start, end)), Math.Max(closestEvent.posArg, Math.Max(start, end)));
+                        GfxHelper.SetFreehandRef(closestEvent.instruction, movInfo.wobj.Gfx.GlobalMatrix, Math.Min(closestEvent.posArg, Math.Min(start, end)), Math.Max(closestEvent.posArg, Math.Max(start, end)));
                     }
                 }
             }
@@ -697,17 +696,16 @@ namespace RobotStudio.Services.Graphics
                 IGfxObject refGfx;
                 if (toWObj != null && toWObj != currentWObj)
                 {
-                    var wobj = toWObj;
-                    GfxUpdater.AddDependency(path, wobj);
-                    if (wobj.Gfx.IsAttached())
+                    GfxUpdater.AddDependency(path, toWObj);
+                    if (toWObj.Gfx.IsAttached())
                     {
                         // For attached work objects, the transform is made relative to the path's
                         // own frame. It is only recomputed when the work object changes.
-                        modelDataMat = invPathMat * wobj.Gfx.GlobalMatrix;
-                        GfxUpdater.AddDependency(path, wobj.Gfx.SpatialParent);
+                        modelDataMat = invPathMat * toWObj.Gfx.GlobalMatrix;
+                        GfxUpdater.AddDependency(path, toWObj.Gfx.SpatialParent);
                     }
                     else
-                        modelDataMat = wobj.Gfx.Matrix;
+                        modelDataMat = toWObj.Gfx.Matrix;
                     currentWObj = toWObj;
                 }
                 if (toJoint != null)

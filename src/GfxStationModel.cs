@@ -362,8 +362,7 @@ namespace RobotStudio.Services.Graphics
                             // switch is skipped.
                             case GfxRenderStateUsage.Custom:
                                 type = GfxRenderStateType.ClipPlane;
-                                GfxVector4 gfxPlane = new GfxVector4(renderState.Plane);
-                                GfxInterop.RenderList_AddRenderState2(_writeBuf, gfxId, shapeId, (int)renderState.Usage, renderState.ViewId, type, gfxPlane);
+                                GfxInterop.RenderList_AddRenderState2(_writeBuf, gfxId, shapeId, (int)renderState.Usage, renderState.ViewId, type, new GfxVector4(renderState.Plane));
                                 continue;
                             default:
                                 throw new NotSupportedException();

@@ -263,7 +263,7 @@ namespace RobotStudio.Services.Graphics
 				FaceID = faceID,
 				Type = type,
 				Point = validPoint ? point.ToPoint() : (Vector3?)null,
-				Distance = (double)distance * 0.001,
+				Distance = distance * 0.001,
 				Topmost = topmost,
 				Material = pEffect != IntPtr.Zero ? GfxInterop.Effect_GetData(pEffect).ToMaterial() : null,
 			};

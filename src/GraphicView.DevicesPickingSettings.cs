@@ -89,8 +89,7 @@ namespace RobotStudio.Services.Graphics
 		[ExcludeFromCodeCoverage]
 		private static void InitXInput()
 		{
-			XInputState state;
-			state = new XInputState();
+			XInputState state = new XInputState();
 			// Only controller 0 is checked, and only when the first view registers. A controller
 			// connected later is not seen.
 			_xControllerConnected = XInput.XInputGetState(0, ref state) == Win32.ERROR_SUCCESS;
@@ -431,9 +430,8 @@ namespace RobotStudio.Services.Graphics
 				camera.vLookFrom = GfxVector3.FromPoint(center - lookDist * lookDir);
 				camera.vUp = GfxVector3.FromDirection(dirs[dir + 1]);
 				var rect = new Rectangle(0, 0, RES, RES);
-				var b = await RenderToBitmap(scene, camera, rect.Width, rect.Height, opt);
 
- 				using (var bitmap = b)
+				using (var bitmap = await RenderToBitmap(scene, camera, rect.Width, rect.Height, opt))
 				{
 					var data = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 					int[] pixelRow = new int[rect.Width];

@@ -805,11 +805,7 @@ namespace RobotStudio.Services.Graphics
                                 {
                                     GfxInteropOpenVRTrackingData d;
                                     GfxInterop.ViewRenderer_OpenVRGetTrackingData(viewRenderer, out d);
-
-                                    if (m != null)
-                                    {
-                                        m.OnTrackingData(d);
-                                    }
+                                    m.OnTrackingData(d);
                                 }
                             }
 

@@ -109,8 +109,6 @@ namespace RobotStudio.Services.Graphics
                         // be Inside.
                         if (findFirst ? inters != IntersectionType.None : inters == IntersectionType.Inside)
                         {
-                            Part p = (Part)obj;
-
                             // do not track/pick parts that are children of mechanisms if we're doing auto pick
                             Mechanism mechanism = part.GetInternalParentOfType<Mechanism>();
                             // The first hit decides the result. If its mechanism membership does
@@ -119,7 +117,7 @@ namespace RobotStudio.Services.Graphics
                             if ((mechanism != null) != PickMechanisms)
                                 return null;
 
-                            return p;
+                            return part;
                         }
                     }
                 }
