@@ -404,8 +404,8 @@ namespace RobotStudio.Services.Graphics
 
 		public GfxLightData(Stations.Light l)
 		{
-			// A light of type None is passed to the renderer as Dynamic, and line 303 then marks
-			// it as a view-space light.
+			// A light of type None is passed to the renderer as Dynamic, and ViewSpace below then
+			// marks it as a view-space light.
 			Type = l.Type == Stations.LightType.None ? Stations.LightType.Dynamic : l.Type;
 			// The direction is negated before it is passed; the renderer gets the reversed vector.
 			Direction = GfxVector3.FromDirection(-l.Direction);
