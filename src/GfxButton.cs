@@ -97,29 +97,29 @@ namespace RobotStudio.Services.Graphics
 			float scale = Tracked && Enabled ? Scale * 1.2f : Scale;
 
 			// Background
-			GfxSpriteElement bg = new GfxSpriteElement();
+			GfxSpriteElement element = new GfxSpriteElement();
             // Keeps the button centred while scaled, e.g. width 32 at scale 1.5 gives x = X + 16 -
             // 24 = X - 8.
-            bg.Position = new GfxVector2(
+            element.Position = new GfxVector2(
                 (float)(Position.X + Size.Width * 0.5 - Size.Width * 0.5 * scale),
                 (float)(Position.Y + Size.Height * 0.5 - Size.Height * 0.5 * scale));
-            bg.Size = new GfxVector2(Size.Width * scale, Size.Height * scale);
-			bg.TextureSize = new GfxVector2(0.5f, 1f);
-			bg.TexturePosition = new GfxVector2(0f, 0f);
-			bg.Color = new GfxColor(Checked ? Color.FromArgb(250, 166, 79) : Color.White);
+            element.Size = new GfxVector2(Size.Width * scale, Size.Height * scale);
+			element.TextureSize = new GfxVector2(0.5f, 1f);
+			element.TexturePosition = new GfxVector2(0f, 0f);
+			element.Color = new GfxColor(Checked ? Color.FromArgb(250, 166, 79) : Color.White);
 			// Background is drawn 0.2 more transparent than the icon.
-			bg.Color.a = Alpha - 0.2f;
-			GfxInterop.Sprite_SetElement(NativeSprite, 0, bg);
+			element.Color.a = Alpha - 0.2f;
+			GfxInterop.Sprite_SetElement(NativeSprite, 0, element);
 
 			// Foreground
-			bg.TexturePosition.u = 0.5f;
-			bg.Color = new GfxColor(1f, 1f, 1f, Alpha);
+			element.TexturePosition.u = 0.5f;
+			element.Color = new GfxColor(1f, 1f, 1f, Alpha);
 			if (!Enabled)
 			{
 				// Disabled icons render at half the current alpha.
-				bg.Color.a *= 0.5f;
+				element.Color.a *= 0.5f;
 			}
-			GfxInterop.Sprite_SetElement(NativeSprite, 1, bg);
+			GfxInterop.Sprite_SetElement(NativeSprite, 1, element);
 		}
 	}
 }

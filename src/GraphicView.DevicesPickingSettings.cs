@@ -9,7 +9,7 @@ using Microsoft.Win32;
 using TDx.TDxInput;
 using ABB.Robotics.RobotStudio.Stations.Forms;
 using RobotStudio.API.Internal;
-using GfxPlane = ABB.Robotics.Math.Plane;
+using Plane = ABB.Robotics.Math.Plane;
 
 namespace RobotStudio.Services.Graphics
 {
@@ -223,7 +223,7 @@ namespace RobotStudio.Services.Graphics
                 ray.direction.Normalize();
 				// In orthographic projection all rays are parallel, so the origin is the near
 				// point moved onto the plane through the eye.
-				ray.origin = new GfxPlane(ray.direction, LookFrom).ProjectPoint(near);
+				ray.origin = new Plane(ray.direction, LookFrom).ProjectPoint(near);
 			}
 
 			return ray;
@@ -559,15 +559,15 @@ namespace RobotStudio.Services.Graphics
 				rays[3].origin + rays[3].direction
 			};
 
-			box.plane0 = new GfxVector4(new GfxPlane(points[0], points[1], points[3]));
-			box.plane1 = new GfxVector4(new GfxPlane(points[2], points[3], points[5]));
-			box.plane2 = new GfxVector4(new GfxPlane(points[4], points[5], points[7]));
-			box.plane3 = new GfxVector4(new GfxPlane(points[6], points[7], points[1]));
+			box.plane0 = new GfxVector4(new Plane(points[0], points[1], points[3]));
+			box.plane1 = new GfxVector4(new Plane(points[2], points[3], points[5]));
+			box.plane2 = new GfxVector4(new Plane(points[4], points[5], points[7]));
+			box.plane3 = new GfxVector4(new Plane(points[6], points[7], points[1]));
 
 			Vector3 camFrontDir = LookAt - LookFrom;
 			camFrontDir.Normalize();
 			double camFrontDist = camFrontDir.Dot(LookFrom);
-			box.plane4 = new GfxVector4(new GfxPlane(camFrontDir, -camFrontDist));
+			box.plane4 = new GfxVector4(new Plane(camFrontDir, -camFrontDist));
 
 			box.viewId = _windowSettings.ViewId;
 			box.projection = _camera.projection;
